@@ -142,6 +142,9 @@ namespace KsaRestaurantPos.Wpf
                         if (env != null && env.Environment != null && _secondaryWebView != null)
                         {
                             await _secondaryWebView.EnsureCoreWebView2Async(env.Environment);
+                            // Once the page has loaded it gets the welcome texts and the till's
+                            // last order state, which may have been sent before it could listen.
+                            _secondaryWebView.CoreWebView2.NavigationCompleted += (_, _) => ReplayCustomerDisplay();
                             _secondaryWebView.CoreWebView2.NavigateToString(KsaRestaurantPos.Wpf.Services.Hardware.CustomerDisplayService.GetHtmlForWebView());
                         }
                     }
@@ -626,16 +629,19 @@ namespace KsaRestaurantPos.Wpf
                     var message = new
                     {
                         type = "zalrevo:update:progress",
-                        percent = Math.Round(pct, 1),
-                        downloadedBytes,
-                        totalBytes,
-                        downloadedMb = (downloadedBytes / 1024.0 / 1024.0).ToString("F1"),
-                        totalMb = totalBytes > 0 ? (totalBytes / 1024.0 / 1024.0).ToString("F1") : "Unknown",
-                        speed
+                        data = new
+                        {
+                            percent = Math.Round(pct, 1),
+                            downloadedBytes,
+                            totalBytes,
+                            downloadedMb = (downloadedBytes / 1024.0 / 1024.0).ToString("F1"),
+                            totalMb = totalBytes > 0 ? (totalBytes / 1024.0 / 1024.0).ToString("F1") : "Unknown",
+                            speed
+                        }
                     };
                     // The anonymous type's property names are already lower camelCase, so default
                     // serialization keeps them as written. type sits at the top level of the
-                    // posted object.
+                    // posted object and the fields under data, which the bridge hands to callbacks.
                     PosWebView.CoreWebView2.PostWebMessageAsJson(System.Text.Json.JsonSerializer.Serialize(message));
                 }
             });

@@ -299,6 +299,23 @@ public partial class MainWindow : Window
         Grid.SetRow(DevFormsGrid, 0);
         root.Children.Add(DevFormsGrid);
 
+        // The back-office screens: one navigation button per MainViewModel destination above the
+        // current screen, which the App's DataTemplates turn into its view.
+        DevFormsGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        DevFormsGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+        var devNav = new WrapPanel();
+        foreach (var destination in new[] { "pos", "kds", "purchase", "expenses", "vouchers", "designer", "report", "settings" })
+        {
+            var navButton = new Button { Content = destination, CommandParameter = destination, Margin = new Thickness(4), Padding = new Thickness(8, 2, 8, 2) };
+            navButton.SetBinding(Button.CommandProperty, new System.Windows.Data.Binding("NavigateCommand"));
+            devNav.Children.Add(navButton);
+        }
+        DevFormsGrid.Children.Add(devNav);
+        var devContent = new ContentControl();
+        devContent.SetBinding(ContentControl.ContentProperty, new System.Windows.Data.Binding("CurrentViewModel"));
+        Grid.SetRow(devContent, 1);
+        DevFormsGrid.Children.Add(devContent);
+
         StatusBarBorder = new Border
         {
             Background = new SolidColorBrush(Color.FromRgb(0x1F, 0x29, 0x37)),
@@ -327,10 +344,12 @@ public partial class MainWindow : Window
         statusPanel.Children.Add(txtClock);
 
         btnToggleDev = new Button { Content = "Dev", Margin = new Thickness(4, 0, 4, 0), Padding = new Thickness(8, 2, 8, 2) };
+        btnToggleDev.Click += BtnToggleDevForms_Click;
         DockPanel.SetDock(btnToggleDev, Dock.Right);
         statusPanel.Children.Add(btnToggleDev);
 
         btnDbConfig = new Button { Content = "Database", Margin = new Thickness(4, 0, 4, 0), Padding = new Thickness(8, 2, 8, 2) };
+        btnDbConfig.Click += BtnDbConfig_Click;
         DockPanel.SetDock(btnDbConfig, Dock.Right);
         statusPanel.Children.Add(btnDbConfig);
 
@@ -410,14 +429,10 @@ public partial class MainWindow : Window
 
     // Forward a print job to the FenroDex Print Manager daemon at
     // http://127.0.0.1:9101. Returns true if the daemon accepted the job.
-    // Process-wide HttpClient so every print forward reuses ONE connection to the
+    // Process-wide HttpClient (_printDaemonHttp, declared with its 5 s timeout in
+    // MainWindow.3.xaml.cs) so every print forward reuses ONE connection to the
     // Print Manager daemon instead of allocating + finalizing a fresh TCP socket
-    // per receipt (which stacked up under burst printing). Per-request timeouts
-    // are applied via CancellationTokenSource, so a single shared client is safe.
-    private static readonly HttpClient _printDaemonHttp = new()
-    {
-        Timeout = Timeout.InfiniteTimeSpan
-    };
+    // per receipt (which stacked up under burst printing).
 
     // Forward a print job to the daemon. Self-heals: if the daemon was closed
     // (manual kill, Task Manager, crash), relaunch it via EnsurePrintManagerRunning()

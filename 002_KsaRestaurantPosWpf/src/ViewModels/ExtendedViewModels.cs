@@ -491,7 +491,7 @@ namespace KsaRestaurantPos.Wpf.ViewModels
             {
                 // The dialog is built from the service's current Config, so it opens with the
                 // values in use.
-                var win = new Views.DatabaseSetupWindow(_dbService.Config);
+                var win = new Views.DatabaseSetupWindow(_dbService.Config, _dbService);
                 // ShowDialog returns a nullable bool; only true applies changes, and false or null
                 // leaves the service and these properties unchanged.
                 if (win.ShowDialog() == true)

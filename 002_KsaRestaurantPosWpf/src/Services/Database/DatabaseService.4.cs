@@ -3,12 +3,13 @@ using System.Collections.Generic;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Threading.Tasks;
 
 namespace KsaRestaurantPos.Wpf.Services.Database
 {
     public partial class DatabaseService
     {
-        public void EnsureCompanyDetailsFromLicense(string forcedName = null)
+        public Task EnsureCompanyDetailsFromLicense(string forcedName = null) => Task.Run(() =>
         {
             try
             {
@@ -46,7 +47,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                 }
             }
             catch (Exception) { }
-        }
+        });
 
         private static JsonElement NormalizeUserElement(JsonElement dataElem, string fallbackId)
         {

@@ -415,6 +415,67 @@ namespace KsaRestaurantPos.Wpf.Services.Database
         }
 
         /// <summary>
+        /// Works out the next queue token inside the caller's lock and transaction, reading and
+        /// writing only through the three delegates. The scope is the branch's open counter session
+        /// when mode is "session" or "counter" and one is open, otherwise the branch and day. The
+        /// token is one above the highest of the scope's counter (token_counters under the scope
+        /// key) and every voucher token of the branch issued since the scope began, and never below
+        /// startAt or minFloor. The new counter is written back under the scope key.
+        /// </summary>
+        private (int token, string scopeKey, string? counterSession, string counterJson, long stampMs) AllocateTokenWithinLock(
+            Func<string, long, List<string>> listDocs,
+            Func<string, string, string?> getDoc,
+            Action<string, string, string, long> putDoc,
+            string branch, string mode, string today, long dayMidnightMs, long dayEndMs, int startAt, int minFloor)
+        {
+            string? session = null;
+            long since = dayMidnightMs, until = dayEndMs, openedAt = 0;
+            if (mode == "session" || mode == "counter")
+            {
+                foreach (var sJson in listDocs("sessions", 0))
+                {
+                    using var sd = JsonDocument.Parse(sJson);
+                    var s = sd.RootElement;
+                    if (s.ValueKind != JsonValueKind.Object) continue;
+                    string sb = ReadJsonStr(s, "branch");
+                    if (sb == "") sb = ReadJsonStr(s, "branchId");
+                    if (ReadJsonStr(s, "status").Equals("closed", StringComparison.OrdinalIgnoreCase) || ReadJsonLong(s, "closedAt") > 0 || !BranchMatchesForToken(sb, branch)) continue;
+                    long at = ReadJsonLong(s, "openedAt");
+                    if (session == null || at > openedAt) { session = ReadJsonStr(s, "id"); openedAt = at; }
+                }
+                if (session != null) { since = openedAt; until = long.MaxValue; }
+            }
+            string scopeKey = "token:" + branch.ToLowerInvariant() + (session != null ? ":session:" + session : ":" + today);
+
+            int last = 0;
+            string? counter = getDoc("token_counters", scopeKey);
+            if (!string.IsNullOrEmpty(counter))
+            {
+                using var cd = JsonDocument.Parse(counter);
+                last = ReadJsonInt(cd.RootElement, "last");
+            }
+            foreach (var vJson in listDocs("vouchers", since))
+            {
+                using var vd = JsonDocument.Parse(vJson);
+                var v = vd.RootElement;
+                if (v.ValueKind != JsonValueKind.Object) continue;
+                string vb = ReadJsonStr(v, "branch");
+                if (vb == "") vb = ReadJsonStr(v, "branchId");
+                long vAt = ReadJsonLong(v, "createdAt");
+                string vSession = ReadJsonStr(v, "sessionId");
+                if (!BranchMatchesForToken(vb, branch) || (vAt > 0 && (vAt < since || vAt >= until))) continue;
+                if (session != null && vSession != "" && vSession != session) continue;
+                last = Math.Max(last, ReadJsonInt(v, "token"));
+            }
+
+            int token = Math.Max(last + 1, Math.Max(startAt, minFloor));
+            long stamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            string counterJson = JsonSerializer.Serialize(new { id = scopeKey, branch, day = today, session, last = token, updatedAt = stamp });
+            putDoc("token_counters", scopeKey, counterJson, stamp);
+            return (token, scopeKey, session, counterJson, stamp);
+        }
+
+        /// <summary>
         /// Makes sure a JSON object carries an id. Blank input becomes an object holding only the
         /// id. An object without an id, or with a blank id, gets docId added. For example,
         /// {"name":"x"} with id "s1" becomes {"name":"x","id":"s1"}.
@@ -566,10 +627,12 @@ namespace KsaRestaurantPos.Wpf.Services.Database
         /// <summary>
         /// Upserts one document with the caller's updatedAt stamp. The server write, if any, comes
         /// first, then the SQLite write, then the collection-specific cache work and the optional
-        /// cloud push.
+        /// cloud push. No stamp means now; syncOnline false means no cloud push; throwOnError
+        /// rethrows the SQLite failure when no server took the write either.
         /// </summary>
-        public void PutDoc(string collection, string id, string dataJson, long updatedAt, bool skipAwsPush = false)
+        public void PutDoc(string collection, string id, string dataJson, long updatedAt = 0, bool skipAwsPush = false, bool syncOnline = true, bool throwOnError = false)
         {
+            if (updatedAt <= 0) updatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             bool pgSuccess = false;
             if (_isPostgresActive)
             {
@@ -659,7 +722,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
             try
             {
                 // SQLite is written whether or not a server write happened or succeeded. A failure
-                // here is swallowed, so PutDoc does not throw for local storage errors.
+                // here is swallowed unless throwOnError is set and no server took the write.
                 using var connSqlite = new SqliteConnection(_sqliteConnectionString);
                 connSqlite.Open();
                 using var cmdSqlite = new SqliteCommand(@"
@@ -672,7 +735,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                 cmdSqlite.Parameters.AddWithValue("@stamp", updatedAt);
                 cmdSqlite.ExecuteNonQuery();
             }
-            catch (Exception) { }
+            catch (Exception) { if (throwOnError && !pgSuccess) throw; }
 
             // تحديث عدّاد عدد الاستخدامات per-coupon عند حفظ سند جديد
             if (collection == "vouchers")
@@ -692,10 +755,10 @@ namespace KsaRestaurantPos.Wpf.Services.Database
             }
 
             // Push to AWS if AWS Sync is enabled and it's not an internal meta document
-            if (!skipAwsPush && _config.AwsSyncEnabled && !string.IsNullOrWhiteSpace(_config.AwsLambdaUrl) && collection != "_sync_meta")
+            if (!skipAwsPush && syncOnline && _config.AwsSyncEnabled && !string.IsNullOrWhiteSpace(_config.AwsLambdaUrl) && collection != "_sync_meta")
             {
                 // Runs on the thread pool without waiting. The push is skipped when the caller
-                // passes skipAwsPush, when sync is off or has no URL, and always for the
+                // passes skipAwsPush or syncOnline false, when sync is off or has no URL, and always for the
                 // _sync_meta collection. Exceptions from the task are not observed here.
                 _ = Task.Run(() => PushSingleDocToAwsAsync(collection, id, dataJson, updatedAt));
             }

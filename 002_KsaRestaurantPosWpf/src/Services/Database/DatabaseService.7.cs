@@ -184,8 +184,9 @@ namespace KsaRestaurantPos.Wpf.Services.Database
 
         /// <summary>
         /// Posts payloadObj as JSON and returns the useful part of the reply, or null when no
-        /// endpoint is configured, the status is not a success code or the body is blank. Network
-        /// and JSON parse errors are not caught here and reach the caller. The returned element is
+        /// endpoint is configured or the body is blank. A status that is not a success code (a
+        /// refused key, a server error), network and JSON parse errors are not caught here and
+        /// reach the caller, so a sync fails instead of moving its cursors. The returned element is
         /// always a clone or freshly serialized, so it stays valid after doc is disposed.
         /// </summary>
         private async Task<JsonElement?> SendAwsDbRequestAsync(object payloadObj)
@@ -209,7 +210,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
             using var resp = await _awsHttpClient.SendAsync(req);
             if (!resp.IsSuccessStatusCode)
             {
-                return null;
+                throw new HttpRequestException($"Cloud endpoint responded with HTTP {(int)resp.StatusCode} ({resp.ReasonPhrase}).");
             }
 
             string respBody = await resp.Content.ReadAsStringAsync();

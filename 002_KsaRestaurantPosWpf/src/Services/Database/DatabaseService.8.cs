@@ -35,7 +35,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
         /// everything. `onProgress` receives each status string. Exceptions inside the main body
         /// are turned into a false result rather than thrown.
         /// </summary>
-        public async Task<(bool success, int uploaded, int downloaded, string message)> SyncWithAwsLambdaAsync(bool fullSync = false, bool resetLocal = false, bool pullOnly = false, Action<string>? onProgress = null)
+        public async Task<(bool success, int pushed, int pulled, string message)> SyncWithAwsLambdaAsync(bool fullSync = false, bool resetLocal = false, bool pullOnly = false, Action<string>? onProgress = null)
         {
             // This returns before the running flag is touched, so there is nothing to release.
             if (!_config.AwsSyncEnabled || string.IsNullOrWhiteSpace(_config.AwsLambdaUrl))
@@ -150,9 +150,9 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                 {
                     var localChanges = new List<(string collection, string id, string data, long updatedAt)>();
                     // The query takes rows strictly newer than the push cursor and excludes
-                    // `_sync_meta` rows and stamps of 1000 or below. It returns at most 400 rows,
-                    // oldest first.
-                    string sqlQuery = "SELECT collection, id, data, updated_at FROM docs WHERE collection <> '_sync_meta' AND updated_at > @since AND updated_at > 1000 ORDER BY updated_at ASC LIMIT 400";
+                    // `_sync_meta` rows and stamps of 1000 or below. It returns every such row,
+                    // oldest first, since the push cursor moves past all of them below.
+                    string sqlQuery = "SELECT collection, id, data, updated_at FROM docs WHERE collection <> '_sync_meta' AND updated_at > @since AND updated_at > 1000 ORDER BY updated_at ASC";
 
                     // Only PostgreSQL and SQLite are read here; when SQL Server is the active
                     // backend, this branch falls to the SQLite connection.
@@ -238,6 +238,9 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                 // Starting from the current pull cursor keeps this maximum from ever dropping
                 // below it.
                 long maxPulledStamp = _lastAwsPullTimestamp;
+                // Set when a delta page of voucher changes comes back full: more are waiting, so
+                // the pull cursor stops at that page's last stamp and the next sync fetches on.
+                long voucherPageEnd = 0;
 
                 foreach (var col in collectionsToPull)
                 {
@@ -257,6 +260,8 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                     var resp = await SendAwsDbRequestAsync(payload);
                     if (resp.HasValue && resp.Value.ValueKind == JsonValueKind.Array)
                     {
+                        int pageCount = resp.Value.GetArrayLength();
+                        if (!isInitialPull && col == "vouchers" && pageCount >= 500 && resp.Value[pageCount - 1].ValueKind == JsonValueKind.Object && resp.Value[pageCount - 1].TryGetProperty("updatedAt", out var pageEndProp) && pageEndProp.TryGetInt64(out long pageEnd)) voucherPageEnd = pageEnd;
                         var pulledDocs = new List<(string id, string data, long updatedAt)>();
 
                         foreach (var item in resp.Value.EnumerateArray())
@@ -380,8 +385,8 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                     // never echoed back to the cloud.
                     _lastAwsPushTimestamp = Math.Max(_lastAwsPushTimestamp, syncStartMs);
                     // The pull cursor moves to the later of the newest pulled stamp and the sync
-                    // start.
-                    _lastAwsPullTimestamp = Math.Max(maxPulledStamp, syncStartMs);
+                    // start, unless a full page of voucher changes left more waiting.
+                    _lastAwsPullTimestamp = voucherPageEnd > 0 ? voucherPageEnd : Math.Max(maxPulledStamp, syncStartMs);
                 }
                 // The cursors are saved only when every step above succeeded. An exception skips
                 // this call, although the in-memory push cursor may already have been moved by the
@@ -418,7 +423,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
         /// value], ...], limit: n }`. The result is always a JSON array element, empty when nothing
         /// matches, never null.
         /// </summary>
-        public JsonElement? QueryDocs(string collection, object? specObj)
+        public JsonElement? QueryDocs(string collection, object? specObj = null)
         {
             var resultList = new List<JsonElement>();
 

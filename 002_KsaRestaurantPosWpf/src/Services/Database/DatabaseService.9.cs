@@ -161,6 +161,20 @@ namespace KsaRestaurantPos.Wpf.Services.Database
             using var sq = new SqliteConnection(_sqliteConnectionString); sq.Open(); using var c2 = new SqliteCommand("SELECT DISTINCT collection FROM docs ORDER BY collection", sq); using var r2 = c2.ExecuteReader(); while (r2.Read()) out_.Add(r2.GetString(0));
             return out_;
         }
+        /// <summary>Deletes every document of one collection from the active server and from SQLite.</summary>
+        public void ClearCollection(string collection)
+        {
+            ResetVoucherStatsCache();
+            if (_isPostgresActive) { try { using var pg = new NpgsqlConnection(_config.BuildPostgresConnectionString()); pg.Open(); using var cmd = new NpgsqlCommand("DELETE FROM docs WHERE collection = @col", pg); cmd.Parameters.AddWithValue("@col", collection); cmd.ExecuteNonQuery(); } catch { } }
+            else if (_isSqlServerActive) { try { using var ms = new SqlConnection(_config.BuildSqlServerConnectionString()); ms.Open(); using var cmd = new SqlCommand("DELETE FROM docs WHERE collection = @col", ms); cmd.Parameters.AddWithValue("@col", collection); cmd.ExecuteNonQuery(); } catch { } }
+            try { using var sq = new SqliteConnection(_sqliteConnectionString); sq.Open(); using var c2 = new SqliteCommand("DELETE FROM docs WHERE collection = @col", sq); c2.Parameters.AddWithValue("@col", collection); c2.ExecuteNonQuery(); } catch { }
+        }
+        /// <summary>Clears the transaction collections (sales, sessions, voids, tokens), keeping masters and settings.</summary>
+        public void ClearAllTransactions()
+        {
+            foreach (var col in new[] { "vouchers", "sessions", "auditVoids", "quotations", "manufacturingOrders", "token_counters" })
+                ClearCollection(col);
+        }
         /// <summary>Merge a JSON patch into the existing doc (top-level merge).</summary>
         private static string MergeJson(string targetJson, string patchJson)
         {
@@ -300,8 +314,8 @@ namespace KsaRestaurantPos.Wpf.Services.Database
         }
         public string ExportAllDocsJson()
         {
-            // Maps each collection name to the bare "data" bodies of its documents. Row-level
-            // fields outside "data" are not exported.
+            // Maps each collection name to its documents as { id, data, updatedAt } rows, so the
+            // restore below keeps each document's id and stamp.
             var output = new Dictionary<string, List<JsonElement>>();
             foreach (var col in ListCollections())
             {
@@ -311,7 +325,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                 if (json == null || json.Value.ValueKind != JsonValueKind.Array) continue;
                 var docs = new List<JsonElement>();
                 foreach (var e in json.Value.EnumerateArray())
-                    if (e.TryGetProperty("data", out var d)) docs.Add(d.Clone());
+                    if (e.TryGetProperty("data", out var d)) docs.Add(e.Clone());
                 output[col] = docs;
             }
             // Produces the native collections-at-top shape that the JSON restore below recognises
@@ -326,6 +340,21 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                 collections = output,
             };
             return JsonSerializer.Serialize(payload, new JsonSerializerOptions { WriteIndented = true });
+        }
+        /// <summary>Writes ExportAllDocsJson to the path and returns its full path, file name and size.</summary>
+        public (string file, string name, long size) CreateBackupFile(string path)
+        {
+            File.WriteAllText(path, ExportAllDocsJson());
+            var fi = new FileInfo(path);
+            return (fi.FullName, fi.Name, fi.Length);
+        }
+        /// <summary>Restores a backup file: a SQLite file by its header, anything else as JSON.</summary>
+        public int RestoreBackupFile(string path, bool replace = true)
+        {
+            var head = new byte[16];
+            using (var fs = File.OpenRead(path)) fs.ReadAtLeast(head, head.Length, false);
+            if (System.Text.Encoding.ASCII.GetString(head) == "SQLite format 3\0") return RestoreDatabaseFromSqliteFile(path, replace);
+            return RestoreDatabaseFromJson(File.ReadAllText(path), replace);
         }
         /// <summary>Restore from a backup payload, accepting any shape produced by FenroDex
         /// 1.0, FenroDex 1.1, or the BackupService.js wrapper produced for Salon.
@@ -413,12 +442,11 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                         rows.Add((id, rawJson, fallbackUpdatedAt)); total++;
                     }
                 }
-                // Both values of replace load rows the same way. Replace differs only by the
-                // backup and wipe done earlier.
+                // A replace overwrites unconditionally; a merge keeps stored rows that are newer.
                 if (rows.Count > 0)
                 {
-                    if (!replace) UpsertRemoteBatchLocally(coll.Name, rows);
-                    else UpsertRemoteBatchLocally(coll.Name, rows);
+                    if (!replace) UpsertRemoteBatchLocally(coll.Name, rows, false);
+                    else UpsertRemoteBatchLocally(coll.Name, rows, true);
                 }
             }
             // The company document is read only from the root, so a company object nested under
@@ -474,7 +502,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
             foreach (var kv in rowsByColl)
             {
                 if (kv.Value.Count == 0) continue;
-                UpsertRemoteBatchLocally(kv.Key, kv.Value);
+                UpsertRemoteBatchLocally(kv.Key, kv.Value, replace);
             }
             // When the restored rows leave no users, `ResetAdminPin` is called with the same fixed
             // admin credentials as the JSON restore.

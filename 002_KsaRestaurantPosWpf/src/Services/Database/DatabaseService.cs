@@ -103,6 +103,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
         {
             Timeout = TimeSpan.FromSeconds(90)
         };
+        private static readonly HttpClient _awsHttpClient = CreateAwsHttpClient();
 
         /// <summary>
         /// Clears every cached value and the set of seen ids under the same lock the updaters use,
@@ -290,9 +291,10 @@ namespace KsaRestaurantPos.Wpf.Services.Database
         /// <summary>
         /// The cache is cleared first so the voucher stats are reloaded for the new store. A given
         /// config is saved before use; with no argument the stored config is reloaded, and
-        /// InitializeDatabase then runs the full setup again.
+        /// InitializeDatabase then runs the full setup again; ensureSchema false only reconnects,
+        /// without creating the server database or its tables.
         /// </summary>
-        public void Reinitialize(DbConfig? newConfig = null, bool triggerAutoSync = true)
+        public void Reinitialize(DbConfig? newConfig = null, bool triggerAutoSync = true, bool ensureSchema = true)
         {
             ResetVoucherStatsCache();
             if (newConfig != null)
@@ -305,7 +307,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                 _config = DbConfig.Load();
             }
 
-            InitializeDatabase(triggerAutoSync);
+            InitializeDatabase(triggerAutoSync, ensureSchema);
         }
 
         /// <summary>
@@ -569,8 +571,12 @@ namespace KsaRestaurantPos.Wpf.Services.Database
         /// Decides which engine is live and sets the two flags so that at most one is true. Every
         /// branch seeds data, and the AWS trigger runs even when the primary database is down.
         /// </summary>
-        private void InitializeDatabase(bool triggerAutoSync = true)
+        private void InitializeDatabase(bool triggerAutoSync = true, bool ensureSchema = true)
         {
+            // Every start begins with both flags cleared, so a failed switch of engine never
+            // leaves the previous engine active.
+            _isPostgresActive = false;
+            _isSqlServerActive = false;
             // SQLite is prepared on every path, so the fallback store is ready before any remote
             // attempt and stays usable if that attempt fails.
             InitSqliteFallback();
@@ -592,7 +598,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
             {
                 try
                 {
-                    if (EnsureSqlServerDatabaseAndTablesCreated(_config, out string error))
+                    if (ensureSchema ? EnsureSqlServerDatabaseAndTablesCreated(_config, out string error) : TestConnection(_config, out error, out _))
                     {
                         _isSqlServerActive = true;
                         _isPostgresActive = false;
@@ -618,7 +624,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
             {
                 try
                 {
-                    if (EnsurePostgresDatabaseAndTablesCreated(_config, out string error))
+                    if (ensureSchema ? EnsurePostgresDatabaseAndTablesCreated(_config, out string error) : TestConnection(_config, out error, out _))
                     {
                         _isPostgresActive = true;
                         _isSqlServerActive = false;

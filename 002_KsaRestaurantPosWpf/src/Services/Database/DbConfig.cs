@@ -97,10 +97,10 @@ namespace KsaRestaurantPos.Wpf.Services.Database
         }
 
         /// <summary>
-        /// Runs two probes in turn and reports the first success as Ok. Network errors and the
+        /// Runs two probes in turn and reports the first success as success. Network errors and the
         /// 10-second timeout become a failure message instead of an exception.
         /// </summary>
-        public static async Task<(bool Ok, string Message)> TestAwsLambdaAsync(string? rawUrl, string? apiKey = null)
+        public static async Task<(bool success, string message)> TestAwsLambdaAsync(string? rawUrl, string? apiKey = null)
         {
             var baseUrl = NormalizeAwsUrl(rawUrl);
             if (string.IsNullOrEmpty(baseUrl)) return (false, "Please enter your AWS Lambda URL or Cloud API Endpoint (e.g. https://dorvilia.fenrodex.com).");

@@ -113,5 +113,54 @@ namespace KsaRestaurantPos.Wpf.Services.Hardware
                 return false;
             }
         }
+
+        /// <summary>
+        /// The customer-display window's page. It shows the welcome texts until an order arrives,
+        /// and takes every update as a WebView2 message: a config object (welcomeTitle,
+        /// welcomeSubtitle, tagline, showScale, under "config" or at the top level) and the order
+        /// state the till sends (items with name, qty and total; subtotal, vat, total; weight).
+        /// </summary>
+        public static string GetHtmlForWebView() => """
+<!DOCTYPE html>
+<html><head><meta charset="utf-8"><style>
+body{margin:0;font-family:Segoe UI,Tahoma,sans-serif;background:#0F172A;color:#E2E8F0;display:flex;flex-direction:column;height:100vh}
+header{padding:24px;text-align:center}h1{margin:0;font-size:40px}h2{margin:8px 0 0;font-weight:normal;color:#94A3B8}
+main{flex:1;overflow:auto;padding:0 32px}table{width:100%;border-collapse:collapse;font-size:26px}td{padding:8px;border-bottom:1px solid #334155}
+td.n{text-align:right}footer{padding:24px 32px;font-size:34px;display:flex;justify-content:space-between}#tag{text-align:center;color:#94A3B8;padding:12px}
+</style></head><body>
+<header><h1 id="title">Welcome</h1><h2 id="subtitle"></h2></header>
+<main><table id="items"></table></main>
+<footer><span id="weight"></span><span id="totals"></span></footer>
+<div id="tag"></div>
+<script>
+var showScale = true;
+function text(id, v) { document.getElementById(id).textContent = v == null ? '' : String(v); }
+function money(v) { return Number(v || 0).toFixed(2); }
+function apply(m) {
+  if (typeof m === 'string') { try { m = JSON.parse(m); } catch (e) { return; } }
+  if (!m) return;
+  var c = m.config || m;
+  if (c.welcomeTitle !== undefined) text('title', c.welcomeTitle);
+  if (c.welcomeSubtitle !== undefined) text('subtitle', c.welcomeSubtitle);
+  if (c.tagline !== undefined) text('tag', c.tagline);
+  if (c.showScale !== undefined) showScale = !!c.showScale;
+  var s = m.state || m;
+  if (Array.isArray(s.items)) {
+    var table = document.getElementById('items');
+    table.innerHTML = '';
+    s.items.forEach(function (i) {
+      var qty = i.qty != null ? i.qty : i.quantity;
+      var row = table.insertRow();
+      [i.name || '', qty != null ? qty : '', money(i.total != null ? i.total : (i.price || 0) * (qty || 1))].forEach(function (v, k) {
+        var cell = row.insertCell(); cell.textContent = v; if (k) cell.className = 'n';
+      });
+    });
+  }
+  if (s.total !== undefined) text('totals', 'Subtotal ' + money(s.subtotal) + '   VAT ' + money(s.vat) + '   Total ' + money(s.total));
+  if (s.weight !== undefined) text('weight', showScale ? Number(s.weight).toFixed(3) + ' kg' : '');
+}
+if (window.chrome && window.chrome.webview) window.chrome.webview.addEventListener('message', function (e) { apply(e.data); });
+</script></body></html>
+""";
     }
 }

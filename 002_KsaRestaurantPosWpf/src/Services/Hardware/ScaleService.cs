@@ -214,8 +214,6 @@ namespace KsaRestaurantPos.Wpf.Services.Hardware
                     ReadTimeout = 1000,
                     WriteTimeout = 1000,
                     Handshake = Handshake.None,
-                    DtrEnable = true,
-                    RtsEnable = true,
                     Encoding = Encoding.Latin1
                 };
                 // Detached again in CloseSerialPortOnly so a disposed port raises nothing here.
@@ -223,6 +221,9 @@ namespace KsaRestaurantPos.Wpf.Services.Hardware
                 _serialPort.ErrorReceived += (s, e) => { LastError = "Serial line error: " + e.EventType; };
 
                 _serialPort.Open();
+                // DTR/RTS are raised once the port is open: a line without modem control lines
+                // (a pseudo-terminal) refuses them, and is then used as it is.
+                try { _serialPort.DtrEnable = true; _serialPort.RtsEnable = true; } catch (System.IO.IOException) { }
                 // Drops bytes queued before the open so the first frame is not a stale fragment.
                 _serialPort.DiscardInBuffer();
 
@@ -684,11 +685,10 @@ namespace KsaRestaurantPos.Wpf.Services.Hardware
                     ReadTimeout = 300,
                     WriteTimeout = 500,
                     Handshake = Handshake.None,
-                    DtrEnable = true,
-                    RtsEnable = true,
                     Encoding = Encoding.Latin1
                 };
                 probe.Open();
+                try { probe.DtrEnable = true; probe.RtsEnable = true; } catch (System.IO.IOException) { }
                 probe.DiscardInBuffer();
 
                 // Added only after Open succeeds; parity's first letter upper-cased gives N, E or
