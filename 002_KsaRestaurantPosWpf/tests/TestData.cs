@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Reflection;
+using System.Threading;
 using KsaRestaurantPos.Wpf.Services.Database;
 using Microsoft.Data.Sqlite;
 using Npgsql;
@@ -45,8 +47,18 @@ namespace KsaRestaurantPos.Wpf.Tests
             if (start) Start();
         }
 
-        /// <summary>Starts (or restarts) the service on this store's folder.</summary>
-        public DatabaseService Start() => Db = new DatabaseService();
+        /// <summary>
+        /// Starts (or restarts) the service on this store's folder. A start on PostgreSQL copies the
+        /// local rows up in the background; this waits (up to 10 s) until that pass has set its
+        /// cursor, so a test's own deletes and wipes don't race with it.
+        /// </summary>
+        public DatabaseService Start()
+        {
+            Db = new DatabaseService();
+            var cursor = typeof(DatabaseService).GetField("_lastSyncTimestamp", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            for (int i = 0; i < 100 && Db.IsPostgresActive && (long)cursor.GetValue(Db)! == 0; i++) Thread.Sleep(100);
+            return Db;
+        }
 
         public static string NewPgDatabaseName() => "pos_test_" + Guid.NewGuid().ToString("N");
 
