@@ -13,7 +13,7 @@ log=$(mktemp -d)
 packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
 status=0
 xvfb-run -a mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
-  001_TormeVo/tests/bin/Release/net48/TormeVo.Tests.dll -parallel none -noshadow | tee "$log/tormevo.txt" || status=1
+  001_TormeVo/tests/bin/Release/net48/TormeVo.Tests.dll -noappdomain | tee "$log/tormevo.txt" || status=1
 dotnet test -c Release 002_KsaRestaurantPosWpf/tests/KsaRestaurantPos.Wpf.Tests.csproj | tee "$log/wpf.txt" || status=1
 
 # xunit console: "Total: 30, Errors: 0, Failed: 1, Skipped: 0"; dotnet test: "Failed: 1, Passed: 40, Skipped: 0, Total: 41".

@@ -427,7 +427,7 @@ public sealed class LocalPrintHttpServer : IDisposable
                 {
                     if (payload == null || payload.Length == 0)
                     {
-                        if (!string.IsNullOrWhiteSpace(job.Text ?? job.Html))
+                        if (!string.IsNullOrWhiteSpace(job.Text) || !string.IsNullOrWhiteSpace(job.Html))
                             payload = RawSpoolerEngine.RenderFallbackReceiptEscPos(
                                 !string.IsNullOrWhiteSpace(job.Text) ? job.Text! : job.Html!,
                                 dotsW,
@@ -534,7 +534,7 @@ public sealed class LocalPrintHttpServer : IDisposable
             {
                 if (rawPayload == null || rawPayload.Length == 0)
                 {
-                    if (!string.IsNullOrWhiteSpace(job.Text ?? job.Html))
+                    if (!string.IsNullOrWhiteSpace(job.Text) || !string.IsNullOrWhiteSpace(job.Html))
                         rawPayload = RawSpoolerEngine.RenderFallbackReceiptEscPos(
                             !string.IsNullOrWhiteSpace(job.Text) ? job.Text! : job.Html!,
                             tDotsW,

@@ -12,7 +12,7 @@ using System.Windows.Forms;
 
 namespace System.Windows.Forms
 {
-    public enum HighDpiMode
+    internal enum HighDpiMode
     {
         DpiUnaware,
         SystemAware,

@@ -102,7 +102,7 @@ public sealed class HtmlPrintTests : IDisposable
     }
 
     [Fact]
-    public void PrintHtml_ToIpListener_RasterWithoutKick()
+    public async Task PrintHtml_ToIpListener_RasterWithoutKick()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -118,8 +118,8 @@ public sealed class HtmlPrintTests : IDisposable
 
             Call("/api/print", new { ip = "127.0.0.1", port = ((IPEndPoint)listener.LocalEndpoint).Port, html = Receipt });
 
-            Assert.True(received.Wait(20000));
-            AssertRaster(received.Result, 72, kick: false);
+            Assert.Same(received, await Task.WhenAny(received, Task.Delay(20000)));
+            AssertRaster(await received, 72, kick: false);
         }
         finally
         {

@@ -25,12 +25,6 @@ namespace KsaRestaurantPos.Wpf
 {
     public partial class MainWindow : Window
     {
-        /// <summary>
-        /// Where UpdateService.FetchUpdateAsync saves the patch and ApplyUpdate looks for it.
-        /// </summary>
-        private static readonly string UpdatePatchPath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FenroDexRestaurant", "updates", "ksa-pos-patch.zip");
-
         private object? _lastUpdateCheck;
         private bool _isFullScreen;
         private WindowState _stateBeforeFullScreen;
@@ -169,7 +163,7 @@ namespace KsaRestaurantPos.Wpf
                 case "zalrevo:update:apply":
                     return _updateService.ApplyUpdate();
                 case "zalrevo:update:status":
-                    return new { lastCheck = _lastUpdateCheck, patchReady = File.Exists(UpdatePatchPath), currentVersion = UpdateService.CurrentVersion };
+                    return new { lastCheck = _lastUpdateCheck, patchReady = _updateService.IsPatchReady, currentVersion = UpdateService.CurrentVersion };
                 case "zalrevo:version":
                     return UpdateService.CurrentVersion;
 

@@ -55,6 +55,11 @@ public class UpdateService
         Directory.CreateDirectory(_updatesFolder);
     }
 
+    /// <summary>
+    /// Whether a downloaded patch waits in the updates folder for ApplyUpdate.
+    /// </summary>
+    public bool IsPatchReady => File.Exists(Path.Combine(_updatesFolder, "ksa-pos-patch.zip"));
+
     public async Task<object> CheckForUpdateAsync(string? url = null)
     {
         string manifestUrl = !string.IsNullOrWhiteSpace(url) ? url.Trim() : DefaultManifestUrl;
