@@ -261,12 +261,15 @@ public sealed class PrintManagerTests : IDisposable
     }
 
     [Fact]
-    public void FallbackReceipt_Html_IsStrippedDecodedAndWrappedTo32ColumnsOn58mm()
+    public void Print_RawEscPosHtml_IsStrippedDecodedAndWrappedTo32ColumnsOn58mm()
     {
+        var pos = AddPrinter("POS-58", "USB001", "POS-58 Printer");
+        Click("Refresh Printers");
         var html = "<html><head><title>Bill</title><style>p { margin: 0 }</style></head><body>"
                  + "<p>Total&nbsp;&amp;&nbsp;VAT</p><script>print()</script><div>Chicken shawarma plate with garlic sauce</div>B<br>C</body></html>";
 
-        var text = Latin1(RawSpoolerEngine.RenderFallbackReceiptEscPos(html, 384, true, 4));
+        Call("/api/print", new { printer = "POS-58", html, printSpeedMode = "raw_escpos" });
+        var text = Latin1(WaitFor(() => Jobs(pos), j => j.Count == 1).Single());
 
         Assert.Equal("\x1B@\x1Bt\x10Total & VAT\nChicken shawarma plate with\ngarlic sauce\nB\nC\n\x1B" + "d\x04\x1DV\x01", text);
     }
