@@ -4,7 +4,8 @@
  * not a browser: a document is reduced to its text (head, styles and scripts dropped, block ends
  * and br as line breaks), which is laid out in black on white at the view's width with
  * System.Drawing. It runs no script: a script is answered with the height in pixels of the
- * document's layout, and a script that writes a document (document.write of a string) has that
+ * document's layout, or the floor that the script's last Math.max names where that is more, as a
+ * browser would answer the measuring scripts; a script that writes a document (document.write of a string) has that
  * document taken as the view's document first. Page.captureScreenshot (base64 PNG in "data") and
  * CapturePreviewAsync return that layout as a picture; PrintAsync draws one page of it at 96 dpi
  * and hands it as a PNG document to the printer named in the print settings through the spooler
@@ -16,7 +17,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using System.Net;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -128,6 +128,8 @@ namespace Microsoft.Web.WebView2.Core
             using var font = new Font(FontFamily.GenericSansSerif, FontPx, GraphicsUnit.Pixel);
             var lines = Layout(g, font);
             int height = lines.Count == 0 ? 0 : (int)Math.Ceiling(lines[lines.Count - 1].Box.Bottom);
+            var floor = Regex.Match(javaScript, @"Math\.max\([^()]*,\s*(\d+)\)", RegexOptions.RightToLeft);
+            if (floor.Success) height = Math.Max(height, int.Parse(floor.Groups[1].Value));
             return Task.FromResult(height.ToString());
         }
 
@@ -203,17 +205,10 @@ namespace Microsoft.Web.WebView2.Core
         /// </summary>
         private List<(string Text, RectangleF Box)> Layout(Graphics g, Font font)
         {
-            var s = Regex.Replace(_html, @"<(head|style|script|title)\b[^>]*>.*?</\1\s*>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase);
-            s = Regex.Replace(s, @"<!--.*?-->", "", RegexOptions.Singleline);
-            s = Regex.Replace(s, @"\s+", " ");
-            s = Regex.Replace(s, @"<br\s*/?>|</(p|div|tr|li|h[1-6]|table|section|header|footer|pre)\s*>", "\n", RegexOptions.IgnoreCase);
-            s = Regex.Replace(s, @"</t[dh]\s*>", " ", RegexOptions.IgnoreCase);
-            s = WebUtility.HtmlDecode(Regex.Replace(s, @"<[^>]*>", "")).Replace('\u00A0', ' ');
-
             var lines = new List<(string, RectangleF)>();
             int width = Math.Max(1, _view.Width);
             float top = 0;
-            foreach (var raw in s.Split('\n'))
+            foreach (var raw in RawSpoolerEngine.HtmlToText(_html).Split('\n'))
             {
                 var text = raw.Trim();
                 if (text.Length == 0) continue;

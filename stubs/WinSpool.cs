@@ -1,6 +1,7 @@
 /*
  * Stand-in for the Windows print spooler (winspool.drv), for builds that are not on Windows. It has
- * the same class name and members as TormeVo's WinSpool declarations, backed by a folder named by
+ * the same class name and functions as TormeVo's WinSpool declarations (its structures and
+ * constants are TormeVo's src/WinSpool.Structs.cs), backed by a folder named by
  * the environment variable TORMEVO_SPOOLER_DIR: each sub-folder is one printer, holding the files
  * "port", "driver", "status" and "attributes" (numbers in decimal) and, for the default printer, a
  * file "default". Each RAW document is written to the printer's folder as a .prn file when it ends;
@@ -16,56 +17,9 @@ using System.Threading;
 
 namespace TormeVo;
 
-internal static class WinSpool
+internal static partial class WinSpool
 {
-    public const int PRINTER_ENUM_LOCAL = 0x2;
-    public const int PRINTER_ENUM_CONNECTIONS = 0x4;
-    public const int PRINTER_ACCESS_ADMINISTER = 0x4;
-    public const int PRINTER_ACCESS_USE = 0x8;
-    public const int PRINTER_ALL_ACCESS = 0xF000C;
-    public const int PRINTER_CONTROL_PURGE = 3;
-
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    public struct PRINTER_INFO_2
-    {
-        public string? pServerName;
-        public string? pPrinterName;
-        public string? pShareName;
-        public string? pPortName;
-        public string? pDriverName;
-        public string? pComment;
-        public string? pLocation;
-        public IntPtr pDevMode;
-        public string? pSepFile;
-        public string? pPrintProcessor;
-        public string? pDatatype;
-        public string? pParameters;
-        public IntPtr pSecurityDescriptor;
-        public uint Attributes;
-        public uint Priority;
-        public uint DefaultPriority;
-        public uint StartTime;
-        public uint UntilTime;
-        public uint Status;
-        public uint cJobs;
-        public uint AveragePPM;
-    }
-
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    public struct PRINTER_DEFAULTS
-    {
-        public string? pDatatype;
-        public IntPtr pDevMode;
-        public int DesiredAccess;
-    }
-
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    public struct DOC_INFO_1
-    {
-        public string? pDocName;
-        public string? pOutputFile;
-        public string? pDatatype;
-    }
+    private const int ERROR_INVALID_PRINTER_NAME = 1801;
 
     private sealed class OpenHandle
     {
@@ -165,7 +119,11 @@ internal static class WinSpool
     {
         phPrinter = IntPtr.Zero;
         var folder = PrinterFolders().FirstOrDefault(f => string.Equals(Path.GetFileName(f), pPrinterName, StringComparison.OrdinalIgnoreCase));
-        if (folder == null) return false;
+        if (folder == null)
+        {
+            Marshal.SetLastPInvokeError(ERROR_INVALID_PRINTER_NAME);
+            return false;
+        }
 
         phPrinter = new IntPtr(Interlocked.Increment(ref _nextHandle));
         _handles[phPrinter] = new OpenHandle { Folder = folder };

@@ -404,6 +404,17 @@ public sealed class LocalPrintHttpServer : IDisposable
         }
     }
 
+    // Strip cash drawer kick from payload for copies 2+
+    private static byte[] PayloadForCopy(PrintJobRequest job, byte[] payload, int copy)
+    {
+        if (copy == 0 || !job.KickDrawer || string.IsNullOrWhiteSpace(job.Html) || payload.Length <= 10 || payload[5] != 0x1B || payload[6] != 0x70)
+            return payload;
+        var stripped = new byte[payload.Length - 5];
+        Buffer.BlockCopy(payload, 0, stripped, 0, 5);
+        Buffer.BlockCopy(payload, 10, stripped, 5, payload.Length - 10);
+        return stripped;
+    }
+
     private async Task ExecuteJobAsync(PrintJobRequest job)
     {
         var swTotal = Stopwatch.StartNew();
@@ -469,7 +480,7 @@ public sealed class LocalPrintHttpServer : IDisposable
                 string error = "";
                 for (int i = 0; i < copies; i++)
                 {
-                    if (RawSpoolerEngine.SendRawToNetworkPrinter(job.Ip!, job.Port, payload, out error))
+                    if (RawSpoolerEngine.SendRawToNetworkPrinter(job.Ip!, job.Port, PayloadForCopy(job, payload, i), out error))
                         success = true;
                     else if (i == 0)
                         break;
@@ -577,14 +588,7 @@ public sealed class LocalPrintHttpServer : IDisposable
 
             for (int i = 0; i < copies; i++)
             {
-                var currentPayload = rawPayload;
-                // Strip cash drawer kick from payload for copies 2+
-                if (i > 0 && job.KickDrawer && !string.IsNullOrWhiteSpace(job.Html) && rawPayload.Length > 10 && rawPayload[5] == 0x1B && rawPayload[6] == 0x70)
-                {
-                    currentPayload = new byte[rawPayload.Length - 5];
-                    Buffer.BlockCopy(rawPayload, 0, currentPayload, 0, 5);
-                    Buffer.BlockCopy(rawPayload, 10, currentPayload, 5, rawPayload.Length - 10);
-                }
+                var currentPayload = PayloadForCopy(job, rawPayload, i);
 
                 if (RawSpoolerEngine.SendRawToWindowsPrinter(resolvedName, resolvedPort, currentPayload, out okVia, out lastErr))
                 {

@@ -1,10 +1,13 @@
 /*
  * Compiled for .NET Framework 4.8 only: the few newer APIs the other files call that neither the
  * framework nor the Polyfill package gives it, with the behaviour they have on newer .NET. The DPI
- * mode cannot be changed after start on .NET Framework, so SetHighDpiMode only reports that.
+ * mode cannot be changed after start on .NET Framework, so SetHighDpiMode only reports that;
+ * SetLastPInvokeError calls the framework's internal setter of the last error.
  */
 using System;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -29,6 +32,13 @@ namespace TormeVo
         extension(Application)
         {
             public static bool SetHighDpiMode(HighDpiMode highDpiMode) => false;
+        }
+
+        extension(Marshal)
+        {
+            // The framework keeps this setter internal.
+            public static void SetLastPInvokeError(int error) =>
+                typeof(Marshal).GetMethod("SetLastWin32Error", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { error });
         }
 
         extension(Task task)

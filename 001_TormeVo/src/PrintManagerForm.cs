@@ -56,9 +56,9 @@ public sealed class PrintManagerForm : Form
         Icon appIcon = LoadAppIcon();
         Icon = appIcon;
 
-        var topPanel = new Panel { Dock = DockStyle.Top, Height = 58, BackColor = Color.FromArgb(15, 23, 42), Padding = new Padding(16, 10, 16, 10) };
+        var topPanel = new Panel { Dock = DockStyle.Top, Width = ClientSize.Width, Height = 58, BackColor = Color.FromArgb(15, 23, 42), Padding = new Padding(16, 10, 16, 10) };
         var lblTitle = new Label { Text = "⚡ FenroDex Print Manager", ForeColor = Color.White, Font = new Font("Segoe UI Semibold", 13f, FontStyle.Bold), AutoSize = true, Location = new Point(16, 8) };
-        var lblSub = new Label { Text = "Non-WPF Direct USB Kernel & TCP 9100 Thermal Spooler Daemon (Zero 15s GDI Delay)", ForeColor = Color.FromArgb(148, 163, 184), Font = new Font("Segoe UI", 8.5f), AutoSize = true, Location = new Point(18, 33) };
+        var lblSub = new Label { Text = "Non-WPF Direct USB Kernel & TCP 9100 Thermal Spooler Daemon (Zero 15s GDI Delay)", ForeColor = Color.FromArgb(148, 163, 184), Font = new Font("Segoe UI", 8.5f), AutoSize = true, UseMnemonic = false, Location = new Point(18, 33) };
         _lblStatusPill = new Label { Text = "● STARTING PORT 9101...", ForeColor = Color.FromArgb(74, 222, 128), BackColor = Color.FromArgb(30, 41, 59), Font = new Font("Consolas", 9.5f, FontStyle.Bold), AutoSize = true, Padding = new Padding(10, 5, 10, 5), Anchor = AnchorStyles.Right | AnchorStyles.Top, Location = new Point(565, 15) };
         topPanel.Controls.Add(lblTitle);
         topPanel.Controls.Add(lblSub);

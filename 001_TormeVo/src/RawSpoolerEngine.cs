@@ -142,6 +142,8 @@ public static class RawSpoolerEngine
                                                      || wanted.IndexOf(p.Name, StringComparison.OrdinalIgnoreCase) >= 0
                                                      || p.PortName.Equals(wanted, StringComparison.OrdinalIgnoreCase));
             if (match != null) return match;
+            // A printer added since the last scan is found by a rescan before falling back.
+            if (!forceRescan) return ResolveTargetPrinter(requestedName, preferThermal, forceRescan: true);
         }
 
         return (preferThermal ? printers.FirstOrDefault(p => p.IsOnline && p.IsThermalCandidate) : null)
@@ -518,7 +520,7 @@ public static class RawSpoolerEngine
         return ms.ToArray();
     }
 
-    private static string HtmlToText(string s)
+    internal static string HtmlToText(string s)
     {
         // Plain text keeps its own spacing.
         if (!Regex.IsMatch(s, @"<[a-zA-Z!/]")) return s;
