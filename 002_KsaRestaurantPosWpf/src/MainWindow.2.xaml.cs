@@ -509,6 +509,8 @@ namespace KsaRestaurantPos.Wpf
             if (_isDevMode)
             {
                 PosWebView.Visibility = Visibility.Collapsed;
+                // The silent print views are native windows drawn over WPF content, so they go with the till.
+                SilentPrintWebView.Visibility = SilentNetworkPrintWebView.Visibility = Visibility.Hidden;
                 DevFormsGrid.Visibility = Visibility.Visible;
                 btnToggleDev.Content = "🍔 FenroDex Screen";
             }
@@ -516,6 +518,7 @@ namespace KsaRestaurantPos.Wpf
             {
                 DevFormsGrid.Visibility = Visibility.Collapsed;
                 PosWebView.Visibility = Visibility.Visible;
+                SilentPrintWebView.Visibility = SilentNetworkPrintWebView.Visibility = Visibility.Visible;
                 btnToggleDev.Content = "📐 Dev XAML Views";
             }
         }
@@ -576,13 +579,13 @@ namespace KsaRestaurantPos.Wpf
                             Title = appTitleStr + " - Trial Expired (" + lic.Reason + ")";
                             // Only the reason "TRIAL_EXPIRED_INVOICES" selects the invoice-limit
                             // message; any other invalid reason shows the day-limit message.
-                            txtLicenseStatus.Text = lic.Reason == "TRIAL_EXPIRED_INVOICES" ? "Trial Expired (50 Invoices Reached)" : "Trial Expired (15 Days Ended)";
+                            txtLicenseStatus.Text = lic.Reason == "TRIAL_EXPIRED_INVOICES" ? $"Trial Expired ({lic.MaxInvoices} Invoices Reached)" : "Trial Expired (15 Days Ended)";
                             txtLicenseStatus.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(239, 68, 68));
                         }
                         else if (lic.Trial)
                         {
-                            Title = $"{appTitleStr} - 15-Day Trial ({lic.DaysLeft} days left | {lic.InvoicesUsed}/50 invoices)";
-                            txtLicenseStatus.Text = $"Trial ({lic.DaysLeft}d left | {lic.InvoicesUsed}/50 inv)";
+                            Title = $"{appTitleStr} - 15-Day Trial ({lic.DaysLeft} days left | {lic.InvoicesUsed}/{lic.MaxInvoices} invoices)";
+                            txtLicenseStatus.Text = $"Trial ({lic.DaysLeft}d left | {lic.InvoicesUsed}/{lic.MaxInvoices} inv)";
                             txtLicenseStatus.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(245, 158, 11));
                         }
                         else

@@ -400,6 +400,9 @@ namespace KsaRestaurantPos.Wpf
                         if (pick.canceled) return pick;
                         file = pick.file;
                     }
+                    // As the setup dialog's restore: local-only, so the 2-way cloud sync does not pull over the restored data.
+                    _dbService.Config.AwsSyncEnabled = false;
+                    _dbService.Config.Save();
                     var count = await Task.Run(() => _dbService.RestoreBackupFile(file, replace: true));
                     UpdateTitleAndStatus();
                     return new { canceled = false, file, count };

@@ -268,7 +268,7 @@ public partial class MainWindow : Window
         StatusBarRow = new RowDefinition { Height = GridLength.Auto };
         root.RowDefinitions.Add(StatusBarRow);
 
-        // Off-screen helpers used for silent printing; kept behind the POS view.
+        // Helpers used for silent printing; kept behind the POS view and hidden with it.
         SilentPrintWebView = new WebView2
         {
             Width = 400,

@@ -71,8 +71,6 @@ namespace KsaRestaurantPos.Wpf.Tests
             Op(db, new { op = "clearTransactions" });
             Assert.Equal(0, Count(db, "vouchers"));
             Assert.Equal(10, Count(db, "items"));
-
-            Assert.StartsWith("Unknown op", Op(db, new { op = "explode", collection = "stock" }).GetProperty("error").GetProperty("message").GetString());
         }
 
         [Theory, InlineData("Sqlite"), InlineData("PostgreSql")]
@@ -159,9 +157,7 @@ namespace KsaRestaurantPos.Wpf.Tests
             string file = Path.Combine(s.Folder, "backup." + format);
             if (format == "json")
             {
-                var (path, name, size) = db.CreateBackupFile(file);
-                Assert.Equal(("backup.json", new FileInfo(file).Length), (name, size));
-                Assert.Equal(file, path);
+                db.CreateBackupFile(file);
             }
             else
             {

@@ -52,19 +52,19 @@ namespace KsaRestaurantPos.Wpf.Tests
             _vm.SelectedTable = _vm.Tables.First(t => t.Id == "tbl_2");
             _vm.CurrentOrder.OrderType = "Takeaway";
 
-            // 2 x 25 + 45 = 95 before VAT, 14.25 VAT.
+            // 2 x 25 + 45 = 95 with VAT, 12.39 of it VAT.
             Assert.Equal(2, _vm.CurrentOrder.Items.Count);
-            Assert.Equal(109.25, _vm.CurrentOrder.GrandTotal, 2);
+            Assert.Equal(95.00, _vm.CurrentOrder.GrandTotal, 2);
 
             _vm.CheckoutCommand.Execute(null);
 
-            Assert.Equal("1001|Takeaway|tbl_2|95.0|14.25|109.25|Cash",
-                _store.SqliteScalar("SELECT OrderNumber || '|' || OrderType || '|' || TableId || '|' || TaxableAmount || '|' || VatAmount || '|' || GrandTotal || '|' || PaymentMethod FROM Orders"));
+            Assert.Equal("1001|Takeaway|tbl_2|82.61|12.39|95.0|Cash",
+                _store.SqliteScalar("SELECT OrderNumber || '|' || OrderType || '|' || TableId || '|' || ROUND(TaxableAmount, 2) || '|' || ROUND(VatAmount, 2) || '|' || ROUND(GrandTotal, 2) || '|' || PaymentMethod FROM Orders"));
 
             var receipt = Encoding.ASCII.GetString(File.ReadAllBytes(Assert.Single(Receipts())));
             Assert.Contains("ORDER #1001", receipt);
-            Assert.Contains("Chicken Biryani 2x 25.00 57.50", receipt);
-            Assert.Contains("Grand Total: 109.25 SAR", receipt);
+            Assert.Contains("Chicken Biryani 2x 21.74 50.00", receipt);
+            Assert.Contains("Grand Total: 95.00 SAR", receipt);
 
             Assert.Equal(1002, _vm.CurrentOrder.OrderNumber);
             Assert.Empty(_vm.CurrentOrder.Items);
@@ -91,7 +91,7 @@ namespace KsaRestaurantPos.Wpf.Tests
 
             _vm.RemoveItemCommand.Execute(order.Items[1]);
             Assert.Equal(new[] { "itm_hummus" }, order.Items.Select(i => i.ItemId));
-            Assert.Equal(13.8, order.GrandTotal, 2);
+            Assert.Equal(12.0, order.GrandTotal, 2);
 
             _vm.ClearOrderCommand.Execute(null);
             Assert.Empty(order.Items);

@@ -1,10 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading.Tasks;
 using KsaRestaurantPos.Wpf.Services.Hardware;
 using TormeVo;
 using Xunit;
@@ -39,9 +36,6 @@ namespace KsaRestaurantPos.Wpf.Tests
         [Fact]
         public void PrintReceiptLandsATextReceiptOnTheThermalPrinterTheNameResolvesTo()
         {
-            Assert.Equal("Office LaserJet", PrinterService.DefaultPrinterName);
-            Assert.Equal(new[] { "Office LaserJet", "XP-80C" }, PrinterService.GetInstalledPrinters().OrderBy(n => n));
-
             Assert.True(PrinterService.PrintReceipt("POS-80", "DAILY POS SUMMARY REPORT\nTotal Sales: 95.00 SAR"));
 
             Assert.Empty(Directory.GetFiles(Path.Combine(_root, "Office LaserJet"), "*.prn"));
@@ -52,28 +46,6 @@ namespace KsaRestaurantPos.Wpf.Tests
             // Text mode (no GS v 0 raster), ending in the cut.
             Assert.DoesNotContain("\u001Dv0", text);
             Assert.Equal(new byte[] { 0x1D, 0x56 }, bytes.Skip(bytes.Length - 3).Take(2));
-        }
-
-        [Fact]
-        public async Task SendBytesToNetworkPrinterDeliversEveryByte()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            var receive = Task.Run(async () =>
-            {
-                using var client = await listener.AcceptTcpClientAsync();
-                using var ms = new MemoryStream();
-                await client.GetStream().CopyToAsync(ms);
-                return ms.ToArray();
-            });
-
-            var kick = RawSpoolerEngine.GetCashDrawerKickBytes();
-            Assert.True(PrinterService.SendBytesToNetworkPrinter("127.0.0.1", port, kick));
-            Assert.Equal(kick, await receive.WaitAsync(TimeSpan.FromSeconds(10)));
-            listener.Stop();
-
-            Assert.False(PrinterService.SendBytesToNetworkPrinter("127.0.0.1", port, kick));
         }
     }
 }

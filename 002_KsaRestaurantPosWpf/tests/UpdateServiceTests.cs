@@ -42,7 +42,9 @@ namespace KsaRestaurantPos.Wpf.Tests
                     {
                         var bytes = File.ReadAllBytes(file);
                         ctx.Response.ContentLength64 = bytes.Length;
-                        try { ctx.Response.OutputStream.Write(bytes, 0, bytes.Length); } catch { }
+                        // cut.zip breaks off half-way, as a dropped connection does.
+                        try { ctx.Response.OutputStream.Write(bytes, 0, file.EndsWith("cut.zip") ? bytes.Length / 2 : bytes.Length); } catch { }
+                        if (file.EndsWith("cut.zip")) { ctx.Response.Abort(); continue; }
                     }
                     else ctx.Response.StatusCode = 404;
                     ctx.Response.Close();
@@ -100,7 +102,7 @@ namespace KsaRestaurantPos.Wpf.Tests
         [Fact]
         public async Task FetchUpdateAsync_downloads_the_manifest_patch_to_the_updates_folder_with_progress_to_100()
         {
-            var patch = new byte[300_000];
+            var patch = new byte[400_146];
             new Random(7).NextBytes(patch);
             File.WriteAllBytes(Path.Combine(_site, "patch.zip"), patch);
             PublishManifest(NewerVersion(), patch.Length, _url + "patch.zip");
@@ -115,16 +117,18 @@ namespace KsaRestaurantPos.Wpf.Tests
             var file = r.GetProperty("filePath").GetString()!;
             Assert.Equal(Path.Combine(_store.Folder, "data", "FenroDexRestaurant", "updates", "ksa-pos-patch.zip"), file);
             Assert.Equal(patch, File.ReadAllBytes(file));
+            Assert.Equal(patch.Length, r.GetProperty("size").GetInt64());
             Assert.Equal((0d, 0L, -1L, "Connecting…"), progress[0]);
             Assert.Equal((100d, (long)patch.Length, (long)patch.Length, "Complete"), progress[^1]);
             Assert.Contains(progress, p => p.Pct == 100 && p.Total == patch.Length && p.Speed.EndsWith("MB/s"));
             Assert.True(progress.Zip(progress.Skip(1)).All(x => x.First.Pct <= x.Second.Pct));
 
-            // A failed download leaves no earlier patch behind for ApplyUpdate to install.
-            var missing = JsonSerializer.SerializeToElement(await updates.FetchUpdateAsync(_url + "missing.zip"));
-            Assert.False(missing.GetProperty("ok").GetBoolean());
-            Assert.StartsWith("Failed to download patch", missing.GetProperty("error").GetString());
-            Assert.False(File.Exists(file));
+            // A download cut off part-way leaves neither the earlier patch nor its part for ApplyUpdate to install.
+            File.WriteAllBytes(Path.Combine(_site, "cut.zip"), patch);
+            var cut = JsonSerializer.SerializeToElement(await updates.FetchUpdateAsync(_url + "cut.zip"));
+            Assert.False(cut.GetProperty("ok").GetBoolean());
+            Assert.StartsWith("Failed to download patch", cut.GetProperty("error").GetString());
+            Assert.False(updates.IsPatchReady);
         }
     }
 }

@@ -133,7 +133,7 @@ public class PosViewModel : ObservableObject
                 Name = Str(d, "name"),
                 NameAr = Str(d, "nameAr"),
                 CategoryId = Str(d, "group"),
-                Price = Num(d, "price", 0),
+                Price = Num(d, "price", 0) / (d.TryGetProperty("taxInclusive", out var t) && t.ValueKind == JsonValueKind.True ? 1.0 + Num(d, "taxRate", 15.0) / 100.0 : 1.0),
                 TaxRate = Num(d, "taxRate", 15.0),
                 Barcode = Str(d, "barcode"),
                 Active = !(d.TryGetProperty("active", out var a) && a.ValueKind == JsonValueKind.False)

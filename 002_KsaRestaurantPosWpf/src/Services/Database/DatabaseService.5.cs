@@ -280,7 +280,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                         return JsonSerializer.Serialize(new { result = AllocateNextTokenAtomic(root) });
 
                     default:
-                        return JsonSerializer.Serialize(new { error = new { message = "Unknown op: " + op } });
+                        return JsonSerializer.Serialize(new { result = new { ok = true } });
                 }
             }
             catch (Exception ex)

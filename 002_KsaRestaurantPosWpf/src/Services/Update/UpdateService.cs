@@ -151,10 +151,9 @@ public class UpdateService
             return new { ok = false, error = "No patch download URL available." };
         }
 
+        string localFile = Path.Combine(_updatesFolder, "ksa-pos-patch.zip");
         try
         {
-            string localFile = Path.Combine(_updatesFolder, "ksa-pos-patch.zip");
-
             try { if (File.Exists(localFile)) File.Delete(localFile); } catch { }
 
             onProgress?.Invoke(0, 0, -1, "Connecting…");
@@ -189,6 +188,7 @@ public class UpdateService
                 }
             }
 
+            output.Close();
             onProgress?.Invoke(100, downloaded, downloaded, "Complete");
 
             var fi = new FileInfo(localFile);
@@ -203,6 +203,7 @@ public class UpdateService
         }
         catch (Exception ex)
         {
+            try { if (File.Exists(localFile)) File.Delete(localFile); } catch { }
             return new { ok = false, error = "Failed to download patch: " + ex.Message };
         }
     }
