@@ -1,18 +1,15 @@
 /*
  * HTML jobs in the running print manager (the daemon shared with PrintManagerTests): receipt HTML
  * is drawn by the rasterizer's views and sent as GS v 0 raster, or printed as a page on the driver
- * path. Each test points the spooler stand-in at a folder of its own and refreshes the printer list.
+ * path. Each test adds its printers to the daemon's spooler folder and refreshes the printer list.
  */
 using System;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
-using System.Threading.Tasks;
-using System.Windows.Forms;
 using Xunit;
 
 namespace TormeVo.Tests;
@@ -26,19 +23,19 @@ public sealed class HtmlPrintTests : IDisposable
     private static readonly byte[] Kick = { 0x1B, 0x70, 0x00, 0x19, 0xFA };
 
     private readonly DaemonFixture _d;
-    private readonly string _spool = DaemonFixture.NewSpoolFolder();
+    private readonly string _spool;
     private readonly HttpClient _http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:9101"), Timeout = TimeSpan.FromSeconds(30) };
 
     public HtmlPrintTests(DaemonFixture daemon)
     {
         _d = daemon;
-        Environment.SetEnvironmentVariable("TORMEVO_SPOOLER_DIR", _spool);
+        _spool = daemon.Spool;
     }
 
     public void Dispose()
     {
         _http.Dispose();
-        try { Directory.Delete(_spool, true); } catch { }
+        _d.ClearSpool();
     }
 
     private JsonElement Call(string path, object? body = null)
@@ -59,8 +56,7 @@ public sealed class HtmlPrintTests : IDisposable
     private static byte[][] WaitForJobs(string dir, int count) =>
         DaemonFixture.WaitFor(() => Directory.GetFiles(dir, "*.prn").OrderBy(f => f).Select(File.ReadAllBytes).ToArray(), j => j.Length >= count);
 
-    private string WaitForLog(string line) =>
-        DaemonFixture.WaitFor(() => (string)_d.Form.Invoke(new Func<string>(() => _d.ConsoleBox().Text)), t => t.Contains(line));
+    private string WaitForLog(string line) => DaemonFixture.WaitFor(_d.DaemonLog, t => t.Contains(line));
 
     /// <summary>
     /// Init (bytes 0..4), the drawer kick (5..9) when asked, then GS v 0 bands rowBytes wide that
@@ -102,40 +98,29 @@ public sealed class HtmlPrintTests : IDisposable
     }
 
     [Fact]
-    public async Task PrintHtml_ToIpListener_RasterWithoutKick()
+    public void PrintHtml_TwoCopiesToIpListener_KickOnlyInFirstCopy()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        try
-        {
-            var received = Task.Run(async () =>
-            {
-                using var client = await listener.AcceptTcpClientAsync();
-                var ms = new MemoryStream();
-                await client.GetStream().CopyToAsync(ms);
-                return ms.ToArray();
-            });
+        using var sink = new PrintManagerTests.Sink();
 
-            Call("/api/print", new { ip = "127.0.0.1", port = ((IPEndPoint)listener.LocalEndpoint).Port, html = Receipt });
+        Call("/api/print", new { ip = "127.0.0.1", port = sink.Port, html = Receipt, kickDrawer = true, copies = 2 });
 
-            Assert.Same(received, await Task.WhenAny(received, Task.Delay(20000)));
-            AssertRaster(await received, 72, kick: false);
-        }
-        finally
-        {
-            listener.Stop();
-        }
+        var copies = sink.WaitForConnections(2);
+        Assert.Equal(2, copies.Length);
+        AssertRaster(copies[0], 72, kick: true);
+        AssertRaster(copies[1], 72, kick: false);
     }
 
     [Fact]
-    public void RenderEscPos_AnswersOkWithPngAndRasterSizes()
+    public void RenderEscPos_AnswersOkWithPngAndRasterSizes_RasterFollowsContent()
     {
         var json = Call("/api/render-escpos", new { html = Receipt });
+        var longReceipt = Call("/api/render-escpos", new { html = Receipt.Replace("<div>Table 4</div>", string.Concat(Enumerable.Repeat("<div>Hummus 1 x 12.00</div>", 40))) });
 
         Assert.True(json.GetProperty("ok").GetBoolean());
         Assert.True(json.GetProperty("pngBytes").GetInt32() > 64);
         // A picture at least 160 px tall scaled to 576 dots, not the text-mode fallback.
         Assert.True(json.GetProperty("escposBytes").GetInt32() > 72 * 160);
+        Assert.True(json.GetProperty("escposBytes").GetInt32() < longReceipt.GetProperty("escposBytes").GetInt32());
     }
 
     [Theory]
@@ -164,9 +149,5 @@ public sealed class HtmlPrintTests : IDisposable
 
         AssertRaster(WaitForJobs(kitchen, 1).Single(), 48, kick: false);
         AssertRaster(WaitForJobs(counter, 1).Single(), 72, kick: false);
-        // The bill view (left) was laid out at 284 px for 80 mm, the kitchen view at 200 px for 58 mm.
-        var host = (Form)_d.Form.Invoke(new Func<Form>(() => Application.OpenForms.Cast<Form>().Single(f => f.Text == "TormeVo_RasterHost")));
-        var widths = (int[])host.Invoke(new Func<int[]>(() => host.Controls.Cast<Control>().OrderBy(c => c.Left).Select(c => c.Width).ToArray()));
-        Assert.Equal(new[] { 284, 200 }, widths);
     }
 }

@@ -1,10 +1,13 @@
 /*
- * Tests of the print manager as it starts: one instance for the whole run (its HTTP port is fixed,
- * and under Mono a closed listener's port stays taken for a minute), built as PrintManagerForm on
- * its own UI thread as Program does, with a spooler folder laid out before the start. Each test
- * then points the spooler stand-in (TORMEVO_SPOOLER_DIR) at a folder of its own, refreshes the
- * printer list, and drives the local HTTP API on 127.0.0.1:9101 and the window's buttons. Network
- * printers are loopback TCP listeners made by the test.
+ * Tests of the print manager as it is deployed: one daemon for the whole run (its HTTP port is
+ * fixed, and under Mono a closed listener's port stays taken for a minute), the TormeVo.exe that
+ * the shell's build places in its output folder, started under Mono as a user starts it, with a
+ * spooler folder laid out before the start. The window's own jobs are tried on a PrintManagerForm
+ * built in the test process on its own UI thread, as Program builds it; the daemon holds the port,
+ * so that window shows the port as busy. Tests add printers to the daemon's spooler folder
+ * (TORMEVO_SPOOLER_DIR), refresh the printer list, drive the local HTTP API on 127.0.0.1:9101 and
+ * the window's buttons, and remove their printers again. Network printers are loopback TCP
+ * listeners made by the test.
  */
 using System;
 using System.Collections.Concurrent;
@@ -35,21 +38,29 @@ public sealed class DaemonCollection : ICollectionFixture<DaemonFixture>
 }
 
 /// <summary>
-/// The running print manager, shared by every test in the collection.
+/// The running print manager and the test process's window, shared by every test in the collection.
 /// </summary>
 public sealed class DaemonFixture : IDisposable
 {
+    private static readonly string TestDir = Path.GetDirectoryName(typeof(DaemonFixture).Assembly.Location)!;
+    /// <summary>The shell's output folder, in the same configuration as these tests.</summary>
+    private static readonly string Deployed = Path.GetFullPath(Path.Combine(TestDir, "../../../../../002_KsaRestaurantPosWpf/bin",
+        new DirectoryInfo(TestDir).Parent!.Name, "net10.0-windows", "TormeVo.exe"));
+
+    public readonly string Spool = NewSpoolFolder();
     public readonly string StartSpool = NewSpoolFolder();
+    private readonly string _data = NewSpoolFolder();
+    private readonly Process _daemon;
     public readonly PrintManagerForm Form;
     private readonly Thread _ui;
 
     public DaemonFixture()
     {
         // Present at start, for the bidirectional-support clean-up that Start runs.
-        AddPrinter(StartSpool, "POS-80", "USB001", "POS-80 Printer", attributes: 0x840);
-        AddPrinter(StartSpool, "Kitchen Epson", "TCP_KITCHEN", "EPSON TM-T20", attributes: 0x840);
-        AddPrinter(StartSpool, "Office LaserJet", "USB009", "HP LaserJet Pro", attributes: 0x840);
-        Environment.SetEnvironmentVariable("TORMEVO_SPOOLER_DIR", StartSpool);
+        AddPrinter(Spool, "POS-80", "USB001", "POS-80 Printer", attributes: 0x840);
+        AddPrinter(Spool, "Kitchen Epson", "TCP_KITCHEN", "EPSON TM-T20", attributes: 0x840);
+        AddPrinter(Spool, "Office LaserJet", "USB009", "HP LaserJet Pro", attributes: 0x840);
+        Environment.SetEnvironmentVariable("TORMEVO_SPOOLER_DIR", Spool);
 
         // Under Mono the port cannot be bound again while an earlier run's connections to it are
         // in TIME_WAIT (up to a minute), so wait until it can.
@@ -58,6 +69,13 @@ public sealed class DaemonFixture : IDisposable
             try { var probe = new TcpListener(IPAddress.Loopback, 9101); probe.Start(); probe.Stop(); return true; }
             catch (SocketException) { Thread.Sleep(500); return false; }
         }, free => free, 90000);
+
+        _daemon = Mono(Deployed);
+        // Start's background work reads the start folder; let it finish, then keep those printers
+        // apart so that each test begins with an empty spooler folder.
+        WaitFor(DaemonLog, t => t.Contains("Bidirectional"), 60000);
+        foreach (var dir in Directory.GetDirectories(Spool))
+            Directory.Move(dir, Path.Combine(StartSpool, Path.GetFileName(dir)));
 
         PrintManagerForm? form = null;
         Exception? failure = null;
@@ -74,15 +92,44 @@ public sealed class DaemonFixture : IDisposable
         _ui.Start();
         if (!built.Wait(30000) || form == null) throw new InvalidOperationException("window not built", failure);
         Form = form;
-        // Start's background work reads the start folder; let it finish before tests switch folders.
-        WaitFor(() => Form.IsHandleCreated && ((string)Form.Invoke(new Func<string>(() => ConsoleBox().Text))).Contains("Bidirectional"), v => v);
     }
 
     public void Dispose()
     {
         try { Form.Invoke(new Action(Form.ExitDaemon)); } catch { }
         _ui.Join(15000);
-        try { Directory.Delete(StartSpool, true); } catch { }
+        Mono(Deployed, "--shutdown").WaitForExit(15000);
+        if (!_daemon.WaitForExit(15000)) _daemon.Kill();
+        foreach (var dir in new[] { Spool, StartSpool, _data })
+            try { Directory.Delete(dir, true); } catch { }
+    }
+
+    /// <summary>
+    /// TormeVo.exe under Mono, binding its assemblies by full name as .NET Framework does, with the
+    /// spooler folder and a data folder of its own (for its log) in its environment.
+    /// </summary>
+    private Process Mono(string exe, params string[] args)
+    {
+        var psi = new ProcessStartInfo("mono", $"--assembly-loader=strict \"{exe}\" {string.Join(" ", args)}") { UseShellExecute = false };
+        psi.EnvironmentVariables["TORMEVO_SPOOLER_DIR"] = Spool;
+        psi.EnvironmentVariables["XDG_DATA_HOME"] = _data;
+        return Process.Start(psi)!;
+    }
+
+    /// <summary>The daemon's log file, as far as it is written.</summary>
+    public string DaemonLog()
+    {
+        var path = Path.Combine(_data, "FenroDexRestaurant", "print-manager.log");
+        if (!File.Exists(path)) return "";
+        using var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+        return reader.ReadToEnd();
+    }
+
+    /// <summary>Removes the printers a test added.</summary>
+    public void ClearSpool()
+    {
+        foreach (var dir in Directory.GetDirectories(Spool))
+            try { Directory.Delete(dir, true); } catch { }
     }
 
     public static string NewSpoolFolder() =>
@@ -121,19 +168,19 @@ public sealed class PrintManagerTests : IDisposable
     private static readonly byte[] Cut = { 0x1D, 0x56, 0x01 };
 
     private readonly DaemonFixture _d;
-    private readonly string _spool = DaemonFixture.NewSpoolFolder();
+    private readonly string _spool;
     private readonly HttpClient _http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:9101"), Timeout = TimeSpan.FromSeconds(10) };
 
     public PrintManagerTests(DaemonFixture daemon)
     {
         _d = daemon;
-        Environment.SetEnvironmentVariable("TORMEVO_SPOOLER_DIR", _spool);
+        _spool = daemon.Spool;
     }
 
     public void Dispose()
     {
         _http.Dispose();
-        try { Directory.Delete(_spool, true); } catch { }
+        _d.ClearSpool();
     }
 
     private string AddPrinter(string name, string port, string driver, uint status = 0, uint attributes = 0, bool isDefault = false) =>
@@ -168,7 +215,7 @@ public sealed class PrintManagerTests : IDisposable
     /// <summary>
     /// A network printer: a loopback listener that keeps the bytes of each connection.
     /// </summary>
-    private sealed class Sink : IDisposable
+    internal sealed class Sink : IDisposable
     {
         private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
         public readonly ConcurrentQueue<byte[]> Received = new ConcurrentQueue<byte[]>();
@@ -230,7 +277,7 @@ public sealed class PrintManagerTests : IDisposable
     {
         var laser = AddPrinter("Office LaserJet", "USB009", "HP LaserJet Pro", isDefault: true);
         var pos = AddPrinter("POS-80", "USB001", "POS-80 Printer");
-        Click("Refresh Printers");
+        Call("/api/printers?refresh=1");
 
         var (status, json) = Call("/api/print", new { printer = "POS-80", text = "Hello TormeVo\nTotal 12.50" });
         Assert.Equal(HttpStatusCode.OK, status);
@@ -239,7 +286,7 @@ public sealed class PrintManagerTests : IDisposable
         Assert.StartsWith("\x1B@", Latin1(doc));
         Assert.Contains("Hello TormeVo\nTotal 12.50\n", Latin1(doc));
         Assert.Equal(Cut, doc.Skip(doc.Length - 3));
-        WaitForLog("OK RECEIPT (x1) -> POS-80 via Spooler RAW (USB001)");
+        WaitFor(_d.DaemonLog, t => t.Contains("OK RECEIPT (x1) -> POS-80 via Spooler RAW (USB001)"));
 
         // With no printer named, the online thermal printer is preferred over the default laser.
         Call("/api/print", new { text = "Second" });
@@ -264,7 +311,7 @@ public sealed class PrintManagerTests : IDisposable
     public void Print_RawEscPosHtml_IsStrippedDecodedAndWrappedTo32ColumnsOn58mm()
     {
         var pos = AddPrinter("POS-58", "USB001", "POS-58 Printer");
-        Click("Refresh Printers");
+        Call("/api/printers?refresh=1");
         var html = "<html><head><title>Bill</title><style>p { margin: 0 }</style></head><body>"
                  + "<p>Total&nbsp;&amp;&nbsp;VAT</p><script>print()</script><div>Chicken shawarma plate with garlic sauce</div>B<br>C</body></html>";
 
@@ -279,7 +326,7 @@ public sealed class PrintManagerTests : IDisposable
     {
         var pos = AddPrinter("POS-80", "USB001", "POS-80 Printer");
         using var sink = new Sink();
-        Click("Refresh Printers");
+        Call("/api/printers?refresh=1");
 
         Call("/api/kick-drawer", new { ip = "127.0.0.1", port = sink.Port });
         Call("/api/kick-drawer", new { printer = "POS-80" });
@@ -312,7 +359,7 @@ public sealed class PrintManagerTests : IDisposable
     {
         AddPrinter("Bar Receipt", "USB002", "Generic / Text Only");
         AddPrinter("Office LaserJet", "LPT1:", "HP LaserJet Pro", isDefault: true);
-        Click("Refresh Printers");
+        Call("/api/printers?refresh=1");
 
         var json = Call("/api/probe", new { printer = requested }).Json;
 
@@ -374,7 +421,7 @@ public sealed class PrintManagerTests : IDisposable
         string Attributes(string printer) => File.ReadAllText(Path.Combine(_d.StartSpool, printer, "attributes"));
 
         Assert.Equal("64", Attributes("POS-80"));
-        Assert.Contains("Bidirectional support disabled on USB thermal printer 'POS-80' (USB001)", ConsoleText());
+        Assert.Contains("Bidirectional support disabled on USB thermal printer 'POS-80' (USB001)", _d.DaemonLog());
         Assert.Equal("2112", Attributes("Kitchen Epson"));
         Assert.Equal("2112", Attributes("Office LaserJet"));
     }
