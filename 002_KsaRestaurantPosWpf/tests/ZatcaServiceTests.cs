@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -43,6 +45,15 @@ namespace KsaRestaurantPos.Wpf.Tests
             await zatca.OnboardAsync(J(new { otp = api.IssueOtp() }));
             await zatca.ExchangeProductionAsync(J(new { }));
             return zatca;
+        }
+
+        /// <summary>Posts to the stand-in directly with the stored credentials of a CSID.</summary>
+        private static async Task<string> Post(ZatcaApiServer api, string path, JsonElement csid, object body)
+        {
+            var req = new HttpRequestMessage(HttpMethod.Post, api.Url + path) { Content = new StringContent(JsonSerializer.Serialize(body)) };
+            req.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes($"{csid.GetProperty("binarySecurityToken")}:{csid.GetProperty("secret")}")));
+            using var http = new HttpClient();
+            return await (await http.SendAsync(req)).Content.ReadAsStringAsync();
         }
 
         [Fact]
@@ -107,7 +118,7 @@ namespace KsaRestaurantPos.Wpf.Tests
 
             var first = J(await zatca.SubmitInvoiceAsync(J(new { invoice = new { number = "MAIN/SAL/0001", date = "2026-03-01", time = "12:45:00",
                 lines = new[] { new { name = "Chicken Biryani", qty = 2, price = 25.00 }, new { name = "Tea", qty = 1, price = 5.00 } } } })));
-            // The stand-in reports the second invoice only when its PIH is the first one's hash.
+            // The stand-in reports only stamped invoices, and the second only when its PIH is the first one's hash.
             var second = J(await zatca.SubmitInvoiceAsync(J(new { invoice = new { number = "MAIN/SAL/0002", subtotal = 100 } })));
             Assert.Equal("REPORTED", first.GetProperty("status").GetString());
             Assert.Equal("REPORTED", second.GetProperty("status").GetString());
@@ -128,6 +139,12 @@ namespace KsaRestaurantPos.Wpf.Tests
             verifier.BlockUpdate(digest, 0, digest.Length);
             Assert.True(verifier.VerifySignature(Convert.FromBase64String(Text(7))));
 
+            // The stamped invoice, altered after stamping, no longer matches its hash.
+            var altered = Encoding.UTF8.GetString(Convert.FromBase64String(first.GetProperty("invoice").GetString()!)).Replace(">63.25<", ">6.25<");
+            var production = store.Db.GetDoc("settings", "zatca")!.Value.GetProperty("data").GetProperty("production");
+            Assert.Contains("invoiceHash_INVALID", await Post(api, "/invoices/reporting/single", production,
+                new { invoiceHash = first.GetProperty("hash").GetString(), uuid = first.GetProperty("uuid").GetString(), invoice = Convert.ToBase64String(Encoding.UTF8.GetBytes(altered)) }));
+
             // A report the API refuses leaves the counter and the previous hash where they were.
             zatca.Save(J(new { previousHash = first.GetProperty("hash").GetString() }));
             var refused = J(await zatca.SubmitInvoiceAsync(J(new { invoice = new { number = "MAIN/SAL/0003", subtotal = 10, vat = 1.5 } })));
@@ -136,7 +153,7 @@ namespace KsaRestaurantPos.Wpf.Tests
         }
 
         [Fact]
-        public async Task Wrong_otp_and_invoice_before_onboarding_are_refused()
+        public async Task Wrong_otp_early_invoice_and_early_production_csid_are_refused()
         {
             using var api = new ZatcaApiServer();
             using var store = new TestStore("Sqlite");
@@ -151,6 +168,11 @@ namespace KsaRestaurantPos.Wpf.Tests
             var status = J(zatca.GetStatus());
             Assert.False(status.TryGetProperty("compliance", out _));
             Assert.Equal(0, status.GetProperty("counter").GetInt64());
+
+            // No production CSID before the compliance CSID passed the compliance invoice check.
+            await zatca.OnboardAsync(J(new { otp = api.IssueOtp() }));
+            var compliance = store.Db.GetDoc("settings", "zatca")!.Value.GetProperty("data").GetProperty("compliance");
+            Assert.Contains("Missing-ComplianceSteps", await Post(api, "/production/csids", compliance, new { compliance_request_id = compliance.GetProperty("requestId").GetString() }));
         }
     }
 }

@@ -2,9 +2,10 @@
  * ZATCA phase 2 e-invoicing for the till's zatca channels. Everything lives in one settings
  * document (settings/zatca): environment, API base URL, EGS unit details, the secp256k1 key, the
  * CSR, the compliance and production CSIDs with their secrets, the invoice counter (ICV) and the
- * previous invoice hash (PIH). Onboarding runs generate -> onboard (OTP) -> exchangeProduction;
- * submitInvoice then builds, hashes, signs and reports simplified invoices with the production
- * CSID, chaining each invoice to the hash of the last accepted one.
+ * previous invoice hash (PIH). Onboarding runs generate -> onboard (OTP) -> exchangeProduction,
+ * which passes the compliance invoice check before it asks for the production CSID; submitInvoice
+ * then builds, stamps (hash, XAdES signature, QR) and reports simplified invoices with the
+ * production CSID, chaining each invoice to the hash of the last accepted one.
  */
 using System;
 using System.Globalization;
@@ -13,6 +14,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
+using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -44,6 +46,12 @@ public class ZatcaService
     private static readonly XNamespace Inv = "urn:oasis:names:specification:ubl:schema:xsd:Invoice-2";
     private static readonly XNamespace Cac = "urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2";
     private static readonly XNamespace Cbc = "urn:oasis:names:specification:ubl:schema:xsd:CommonBasicComponents-2";
+    private static readonly XNamespace Ext = "urn:oasis:names:specification:ubl:schema:xsd:CommonExtensionComponents-2";
+    private static readonly XNamespace Sig = "urn:oasis:names:specification:ubl:schema:xsd:CommonSignatureComponents-2";
+    private static readonly XNamespace Sac = "urn:oasis:names:specification:ubl:schema:xsd:SignatureAggregateComponents-2";
+    private static readonly XNamespace Sbc = "urn:oasis:names:specification:ubl:schema:xsd:SignatureBasicComponents-2";
+    private static readonly XNamespace Ds = "http://www.w3.org/2000/09/xmldsig#";
+    private static readonly XNamespace Xades = "http://uri.etsi.org/01903/v1.3.2#";
 
     private static readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
     private readonly DatabaseService _db;
@@ -155,6 +163,17 @@ public class ZatcaService
     {
         var s = Load();
         if (s["compliance"] is not JsonObject compliance) throw new InvalidOperationException("No compliance CSID yet: onboard with an OTP first");
+        // The API issues the production CSID only after the compliance CSID passed the compliance
+        // invoice check: a sample simplified invoice stamped with the compliance certificate.
+        var sample = Stamp(s, compliance, JsonSerializer.SerializeToElement(new { number = "SME00001", subtotal = 100m }));
+        var check = new HttpRequestMessage(HttpMethod.Post, BaseUrl(s) + "/compliance/invoices");
+        check.Headers.Authorization = Basic(compliance);
+        check.Content = JsonContent(new { invoiceHash = sample.Hash, uuid = sample.Uuid, invoice = sample.Invoice });
+        var checkRes = await _http.SendAsync(AddApiHeaders(check));
+        string checkBody = await checkRes.Content.ReadAsStringAsync();
+        if (!checkRes.IsSuccessStatusCode || (string?)TryParse(checkBody)?["reportingStatus"] != "REPORTED")
+            throw new InvalidOperationException($"ZATCA compliance invoice check failed ({(int)checkRes.StatusCode}): {checkBody}");
+
         var req = new HttpRequestMessage(HttpMethod.Post, BaseUrl(s) + "/production/csids");
         req.Headers.Authorization = Basic(compliance);
         req.Content = JsonContent(new { compliance_request_id = (string?)compliance["requestId"] });
@@ -168,8 +187,34 @@ public class ZatcaService
     {
         var s = Load();
         if (s["production"] is not JsonObject production) throw new InvalidOperationException("No production CSID yet: onboard and exchange for a production CSID first");
-        var egs = s["egs"] as JsonObject ?? new JsonObject();
         var inv = payload.TryGetProperty("invoice", out var i) ? i : payload;
+        var (invoice, hash, qr, uuid, icv) = Stamp(s, production, inv);
+
+        var req = new HttpRequestMessage(HttpMethod.Post, BaseUrl(s) + "/invoices/reporting/single");
+        req.Headers.Authorization = Basic(production);
+        req.Headers.Add("Clearance-Status", "0");
+        req.Content = JsonContent(new { invoiceHash = hash, uuid, invoice });
+        var res = await _http.SendAsync(AddApiHeaders(req));
+        string body = await res.Content.ReadAsStringAsync();
+        var answer = TryParse(body);
+        string? status = (string?)answer?["reportingStatus"];
+        if (status == null) throw new InvalidOperationException($"ZATCA reporting failed ({(int)res.StatusCode}): {body}");
+        if (res.IsSuccessStatusCode && status == "REPORTED")
+        {
+            s["counter"] = icv;
+            s["previousHash"] = hash;
+            Store(s);
+        }
+        return new { hash, qr, uuid, counter = icv, status, validationResults = answer!["validationResults"], invoice };
+    }
+
+    /// <summary>
+    /// Builds the next simplified invoice (ICV and PIH from the settings) and stamps it with the
+    /// CSID's certificate and the EGS key. Gives the stamped invoice as base64, its hash and QR.
+    /// </summary>
+    private static (string Invoice, string Hash, string Qr, string Uuid, long Icv) Stamp(JsonObject s, JsonObject csid, JsonElement inv)
+    {
+        var egs = s["egs"] as JsonObject ?? new JsonObject();
         string number = inv.TryGetProperty("number", out var n) ? n.ToString() : throw new ArgumentException("The invoice has no number");
         var now = DateTime.Now;
         string date = inv.TryGetProperty("date", out var dt) ? dt.GetString()! : now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
@@ -188,7 +233,7 @@ public class ZatcaService
         string uuid = Guid.NewGuid().ToString();
         XElement Amount(string name, decimal value) => new XElement(Cbc + name, new XAttribute("currencyID", "SAR"), Money(value));
         var xml = new XDocument(new XDeclaration("1.0", "UTF-8", null), new XElement(Inv + "Invoice",
-            new XAttribute(XNamespace.Xmlns + "cac", Cac), new XAttribute(XNamespace.Xmlns + "cbc", Cbc),
+            new XAttribute(XNamespace.Xmlns + "cac", Cac), new XAttribute(XNamespace.Xmlns + "cbc", Cbc), new XAttribute(XNamespace.Xmlns + "ext", Ext),
             new XElement(Cbc + "ProfileID", "reporting:1.0"),
             new XElement(Cbc + "ID", number),
             new XElement(Cbc + "UUID", uuid),
@@ -213,23 +258,26 @@ public class ZatcaService
                 Amount("LineExtensionAmount", Math.Round(x.GetProperty("qty").GetDecimal() * x.GetProperty("price").GetDecimal(), 2)),
                 new XElement(Cac + "Item", new XElement(Cbc + "Name", x.TryGetProperty("name", out var nm) ? nm.GetString() : "")),
                 new XElement(Cac + "Price", Amount("PriceAmount", x.GetProperty("price").GetDecimal()))))));
-        byte[] xmlBytes;
-        using (var ms = new MemoryStream())
+        byte[] Bytes()
         {
+            using var ms = new MemoryStream();
             xml.Save(ms, SaveOptions.DisableFormatting);
-            xmlBytes = ms.ToArray();
+            return ms.ToArray();
         }
 
-        // Hash of the invoice XML, ECDSA signature of that hash with the EGS key, and the
-        // certificate from the production CSID for the QR's public key and CA signature tags.
-        byte[] digest = SHA256.HashData(xmlBytes);
+        // The invoice hash is the SHA-256 of the canonical form of the invoice as built so far,
+        // which is what the signature's transforms give once they leave out UBLExtensions,
+        // cac:Signature and the QR reference added below. As ZATCA's rules have it, the signature
+        // value is the ECDSA signature of that hash with the EGS key; the CSID's certificate gives
+        // the QR's public key and CA signature tags.
+        byte[] digest = Canonical(Bytes());
         string hash = Convert.ToBase64String(digest);
         var key = (AsymmetricCipherKeyPair)new PemReader(new StringReader((string)s["privateKey"]!)).ReadObject();
         var signer = SignerUtilities.GetSigner("SHA-256withECDSA");
         signer.Init(true, key.Private);
         signer.BlockUpdate(digest, 0, digest.Length);
         string signature = Convert.ToBase64String(signer.GenerateSignature());
-        var cert = new X509CertificateParser().ReadCertificate(Convert.FromBase64String(Encoding.UTF8.GetString(Convert.FromBase64String((string)production["binarySecurityToken"]!))));
+        var cert = new X509CertificateParser().ReadCertificate(Convert.FromBase64String(Encoding.UTF8.GetString(Convert.FromBase64String((string)csid["binarySecurityToken"]!))));
 
         var tlv = new MemoryStream();
         void Tag(int tag, byte[] value) { tlv.WriteByte((byte)tag); tlv.WriteByte((byte)value.Length); tlv.Write(value, 0, value.Length); }
@@ -244,22 +292,54 @@ public class ZatcaService
         Tag(9, cert.GetSignature());
         string qr = Convert.ToBase64String(tlv.ToArray());
 
-        var req = new HttpRequestMessage(HttpMethod.Post, BaseUrl(s) + "/invoices/reporting/single");
-        req.Headers.Authorization = Basic(production);
-        req.Headers.Add("Clearance-Status", "0");
-        req.Content = JsonContent(new { invoiceHash = hash, uuid, invoice = Convert.ToBase64String(xmlBytes) });
-        var res = await _http.SendAsync(AddApiHeaders(req));
-        string body = await res.Content.ReadAsStringAsync();
-        var answer = TryParse(body);
-        string? status = (string?)answer?["reportingStatus"];
-        if (status == null) throw new InvalidOperationException($"ZATCA reporting failed ({(int)res.StatusCode}): {body}");
-        if (res.IsSuccessStatusCode && status == "REPORTED")
-        {
-            s["counter"] = icv;
-            s["previousHash"] = hash;
-            Store(s);
-        }
-        return new { hash, qr, uuid, counter = icv, status, validationResults = answer!["validationResults"] };
+        // XAdES signed properties. They declare their own namespaces, so their canonical form,
+        // whose digest goes into SignedInfo, is the same alone and inside the invoice.
+        XAttribute Algorithm(string uri) => new XAttribute("Algorithm", uri);
+        object[] Digest(string value) => new object[] { new XElement(Ds + "DigestMethod", Algorithm("http://www.w3.org/2001/04/xmlenc#sha256")), new XElement(Ds + "DigestValue", value) };
+        const string C14n = "http://www.w3.org/TR/2001/REC-xml-c14n-20010315";
+        var props = new XElement(Xades + "SignedProperties", new XAttribute(XNamespace.Xmlns + "xades", Xades), new XAttribute(XNamespace.Xmlns + "ds", Ds), new XAttribute("Id", "xadesSignedProperties"),
+            new XElement(Xades + "SignedSignatureProperties", new XElement(Xades + "SigningTime", DateTime.UtcNow.ToString("s", CultureInfo.InvariantCulture)),
+                new XElement(Xades + "SigningCertificate", new XElement(Xades + "Cert",
+                    new XElement(Xades + "CertDigest", Digest(Convert.ToBase64String(SHA256.HashData(cert.GetEncoded())))),
+                    new XElement(Xades + "IssuerSerial", new XElement(Ds + "X509IssuerName", cert.IssuerDN.ToString()), new XElement(Ds + "X509SerialNumber", cert.SerialNumber.ToString()))))));
+        string propsDigest = Convert.ToBase64String(Canonical(Encoding.UTF8.GetBytes(props.ToString(SaveOptions.DisableFormatting))));
+
+        // The stamp: the XAdES signature in UBLExtensions, the invoice's first child; then, after the
+        // PIH, the QR reference and cac:Signature naming the signature.
+        xml.Root!.AddFirst(new XElement(Ext + "UBLExtensions", new XElement(Ext + "UBLExtension",
+            new XElement(Ext + "ExtensionURI", "urn:oasis:names:specification:ubl:dsig:enveloped:xades"),
+            new XElement(Ext + "ExtensionContent", new XElement(Sig + "UBLDocumentSignatures",
+                new XAttribute(XNamespace.Xmlns + "sig", Sig), new XAttribute(XNamespace.Xmlns + "sac", Sac), new XAttribute(XNamespace.Xmlns + "sbc", Sbc),
+                new XElement(Sac + "SignatureInformation", new XElement(Cbc + "ID", "urn:oasis:names:specification:ubl:signature:1"),
+                    new XElement(Sbc + "ReferencedSignatureID", "urn:oasis:names:specification:ubl:signature:Invoice"),
+                    new XElement(Ds + "Signature", new XAttribute(XNamespace.Xmlns + "ds", Ds), new XAttribute("Id", "signature"),
+                        new XElement(Ds + "SignedInfo",
+                            new XElement(Ds + "CanonicalizationMethod", Algorithm(C14n)),
+                            new XElement(Ds + "SignatureMethod", Algorithm("http://www.w3.org/2001/04/xmldsig-more#ecdsa-sha256")),
+                            new XElement(Ds + "Reference", new XAttribute("Id", "invoiceSignedData"), new XAttribute("URI", ""),
+                                new XElement(Ds + "Transforms",
+                                    new[] { "ext:UBLExtensions", "cac:Signature", "cac:AdditionalDocumentReference[cbc:ID='QR']" }.Select(part => new XElement(Ds + "Transform",
+                                        Algorithm("http://www.w3.org/TR/1999/REC-xpath-19991116"), new XElement(Ds + "XPath", $"not(//ancestor-or-self::{part})"))),
+                                    new XElement(Ds + "Transform", Algorithm(C14n))),
+                                Digest(hash)),
+                            new XElement(Ds + "Reference", new XAttribute("Type", "http://www.w3.org/2000/09/xmldsig#SignatureProperties"), new XAttribute("URI", "#xadesSignedProperties"), Digest(propsDigest))),
+                        new XElement(Ds + "SignatureValue", signature),
+                        new XElement(Ds + "KeyInfo", new XElement(Ds + "X509Data", new XElement(Ds + "X509Certificate", Convert.ToBase64String(cert.GetEncoded())))),
+                        new XElement(Ds + "Object", new XElement(Xades + "QualifyingProperties", new XAttribute(XNamespace.Xmlns + "xades", Xades), new XAttribute("Target", "signature"), props)))))))));
+        xml.Root.Element(Cac + "AccountingSupplierParty")!.AddBeforeSelf(
+            new XElement(Cac + "AdditionalDocumentReference", new XElement(Cbc + "ID", "QR"),
+                new XElement(Cac + "Attachment", new XElement(Cbc + "EmbeddedDocumentBinaryObject", new XAttribute("mimeCode", "text/plain"), qr))),
+            new XElement(Cac + "Signature", new XElement(Cbc + "ID", "urn:oasis:names:specification:ubl:signature:Invoice"),
+                new XElement(Cbc + "SignatureMethod", "urn:oasis:names:specification:ubl:dsig:enveloped:xades")));
+        return (Convert.ToBase64String(Bytes()), hash, qr, uuid, icv);
+    }
+
+    // SHA-256 over the canonical form (C14N) of an XML text.
+    private static byte[] Canonical(byte[] xml)
+    {
+        var c14n = new XmlDsigC14NTransform();
+        c14n.LoadInput(new MemoryStream(xml));
+        return c14n.GetDigestedOutput(SHA256.Create());
     }
 
     private JsonObject Load()
