@@ -6,7 +6,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
@@ -23,13 +22,11 @@ public sealed class HtmlPrintTests : IDisposable
     private static readonly byte[] Kick = { 0x1B, 0x70, 0x00, 0x19, 0xFA };
 
     private readonly DaemonFixture _d;
-    private readonly string _spool;
     private readonly HttpClient _http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:9101"), Timeout = TimeSpan.FromSeconds(30) };
 
     public HtmlPrintTests(DaemonFixture daemon)
     {
         _d = daemon;
-        _spool = daemon.Spool;
     }
 
     public void Dispose()
@@ -48,7 +45,7 @@ public sealed class HtmlPrintTests : IDisposable
 
     private string AddPrinter(string name, string port, string driver)
     {
-        var dir = DaemonFixture.AddPrinter(_spool, name, port, driver);
+        var dir = DaemonFixture.AddPrinter(_d.Spool, name, port, driver);
         Call("/api/printers?refresh=1");
         return dir;
     }

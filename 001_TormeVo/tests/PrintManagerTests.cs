@@ -168,13 +168,11 @@ public sealed class PrintManagerTests : IDisposable
     private static readonly byte[] Cut = { 0x1D, 0x56, 0x01 };
 
     private readonly DaemonFixture _d;
-    private readonly string _spool;
     private readonly HttpClient _http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:9101"), Timeout = TimeSpan.FromSeconds(10) };
 
     public PrintManagerTests(DaemonFixture daemon)
     {
         _d = daemon;
-        _spool = daemon.Spool;
     }
 
     public void Dispose()
@@ -184,7 +182,7 @@ public sealed class PrintManagerTests : IDisposable
     }
 
     private string AddPrinter(string name, string port, string driver, uint status = 0, uint attributes = 0, bool isDefault = false) =>
-        DaemonFixture.AddPrinter(_spool, name, port, driver, status, attributes, isDefault);
+        DaemonFixture.AddPrinter(_d.Spool, name, port, driver, status, attributes, isDefault);
 
     private static T WaitFor<T>(Func<T> get, Func<T, bool> done) => DaemonFixture.WaitFor(get, done);
 
