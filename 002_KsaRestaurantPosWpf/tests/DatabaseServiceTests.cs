@@ -103,6 +103,10 @@ namespace KsaRestaurantPos.Wpf.Tests
             Assert.True(created.GetProperty("ok").GetBoolean());
             string id = created.GetProperty("id").GetString()!;
             Assert.False(Json(db.CreateUser(user)).GetProperty("ok").GetBoolean());
+            // Neither the password nor the PIN is stored as given.
+            string Stored() => Get(db, "users", id).GetProperty("data").GetRawText();
+            Assert.DoesNotContain("\"pw1\"", Stored());
+            Assert.DoesNotContain("\"4321\"", Stored());
 
             string ByPassword(string pw) => Json(db.Authenticate(JsonSerializer.Serialize(new { username = "sara@shop.sa", password = pw }))) is { ValueKind: JsonValueKind.Object } r ? r.GetProperty("user").GetProperty("name").GetString()! : null!;
             string ByPin(string pin) => Json(db.Authenticate(JsonSerializer.Serialize(new { pin }))) is { ValueKind: JsonValueKind.Object } r ? r.GetProperty("user").GetProperty("id").GetString()! : null!;
@@ -115,6 +119,7 @@ namespace KsaRestaurantPos.Wpf.Tests
             db.UpdateUser(id, Json(new { name = "Sara A", pin = "5555", password = "" }));
             Assert.Null(ByPin("4321"));
             Assert.Equal(id, ByPin("5555"));
+            Assert.DoesNotContain("\"5555\"", Stored());
             Assert.Equal("Sara A", ByPassword("pw1"));
 
             Assert.True(db.DeleteUser(id, out _));
@@ -123,6 +128,34 @@ namespace KsaRestaurantPos.Wpf.Tests
 
             Assert.Equal("admin", Json(db.ResetAdminPin("8642")).GetProperty("id").GetString());
             Assert.Equal("admin", ByPin("8642"));
+            // A PIN changed after the reset replaces the reset one.
+            db.UpdateUser("admin", Json(new { pin = "9753" }));
+            Assert.Null(ByPin("8642"));
+            Assert.Equal("admin", ByPin("9753"));
+        }
+
+        [Fact]
+        public void LoginNeedsTheAccountsOwnPasswordOrPin()
+        {
+            using var s = new TestStore("Sqlite");
+            var db = s.Db;
+            string? Login(object input) => Json(db.Authenticate(JsonSerializer.Serialize(input))) is { ValueKind: JsonValueKind.Object } r ? r.GetProperty("user").GetProperty("id").GetString() : null;
+
+            // A user with a PIN and no password signs in by the PIN, not by name and any password.
+            string omar = Json(db.CreateUser(Json(new { name = "Omar", pin = "2468", role = "cashier" }))).GetProperty("id").GetString()!;
+            Assert.Null(Login(new { username = "Omar", password = "anything" }));
+            Assert.Equal(omar, Login(new { pin = "2468" }));
+
+            // Accounts that sign in by password only: the default PIN opens none of them.
+            db.DeleteUser(omar, out _);
+            Op(db, new { op = "clear", collection = "staff" });
+            Op(db, new { op = "set", collection = "users", id = "admin", data = new { name = "Administrator", role = "admin", password = "s3cret" } });
+            Assert.Null(Login(new { pin = "1234" }));
+            Assert.Equal("admin", Login(new { username = "admin", password = "s3cret" }));
+
+            // Before any account exists, the default PIN still lets the first sign-in through.
+            Op(db, new { op = "clear", collection = "users" });
+            Assert.Equal("admin", Login(new { pin = "1234" }));
         }
 
         [Theory, InlineData("Sqlite"), InlineData("PostgreSql")]

@@ -394,7 +394,7 @@ namespace KsaRestaurantPos.Wpf.Views
                         UseShellExecute = true,
                         Verb = "runas"
                     };
-                    var proc = System.Diagnostics.Process.Start(psi);
+                    using var proc = System.Diagnostics.Process.Start(psi);
                     proc?.WaitForExit(300000); // 5 minutes max
                     return proc != null && proc.ExitCode == 0;
                 }
@@ -406,7 +406,7 @@ namespace KsaRestaurantPos.Wpf.Views
                         UseShellExecute = true,
                         Verb = "runas"
                     };
-                    var proc = System.Diagnostics.Process.Start(psi);
+                    using var proc = System.Diagnostics.Process.Start(psi);
                     proc?.WaitForExit(300000);
                     return proc != null && proc.ExitCode == 0;
                 }
@@ -420,7 +420,7 @@ namespace KsaRestaurantPos.Wpf.Views
                         UseShellExecute = true,
                         Verb = "runas"
                     };
-                    var proc = System.Diagnostics.Process.Start(psi);
+                    using var proc = System.Diagnostics.Process.Start(psi);
                     proc?.WaitForExit(300000);
                     return proc != null && proc.ExitCode == 0;
                 }
@@ -513,7 +513,9 @@ namespace KsaRestaurantPos.Wpf.Views
                 UserId = user,
                 Password = pass,
                 TrustServerCertificate = true,
-                ConnectTimeout = 8
+                ConnectTimeout = 8,
+                AwsLambdaUrl = _config.AwsLambdaUrl ?? "",
+                AwsApiKey = _config.AwsApiKey ?? ""
             };
         }
 

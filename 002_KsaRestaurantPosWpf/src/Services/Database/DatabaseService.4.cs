@@ -99,6 +99,13 @@ namespace KsaRestaurantPos.Wpf.Services.Database
             catch { return false; }
         }
 
+        private static Dictionary<string, object> HashScryptRecord(string secret)
+        {
+            string saltB64 = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
+            var hash = Org.BouncyCastle.Crypto.Generators.SCrypt.Generate(Encoding.UTF8.GetBytes(secret), Encoding.UTF8.GetBytes(saltB64), 16384, 8, 1, 64);
+            return new Dictionary<string, object> { ["algo"] = "scrypt", ["salt"] = saltB64, ["hash"] = Convert.ToHexString(hash).ToLowerInvariant() };
+        }
+
         public bool VerifyUserPassword(JsonElement uDoc, string password)
         {
             if (uDoc.ValueKind != JsonValueKind.Object) return false;
@@ -121,7 +128,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                 }
             }
 
-            // 3. An account with no password configured is accepted
+            // 3. An account with no password configured is refused
             bool hasPass = false;
             if (uDoc.TryGetProperty("password", out var p1) && p1.ValueKind == JsonValueKind.String && !string.IsNullOrEmpty(p1.GetString())) hasPass = true;
             else if (uDoc.TryGetProperty("pass", out var p2))
@@ -129,7 +136,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                 if (p2.ValueKind == JsonValueKind.Object) hasPass = true;
                 else if (p2.ValueKind == JsonValueKind.String && !string.IsNullOrEmpty(p2.GetString())) hasPass = true;
             }
-            if (!hasPass) return true;
+            if (!hasPass) return false;
 
             return false;
         }
@@ -249,9 +256,9 @@ namespace KsaRestaurantPos.Wpf.Services.Database
             finalDict["name"] = name;
             finalDict["email"] = string.IsNullOrWhiteSpace(email) ? tmpId : email;
             finalDict["role"] = role;
-            if (!string.IsNullOrEmpty(pin)) { finalDict["pin"] = pin; finalDict["hasPin"] = true; }
+            if (!string.IsNullOrEmpty(pin)) { finalDict["pin"] = HashScryptRecord(pin); finalDict["hasPin"] = true; }
             else if (!finalDict.ContainsKey("hasPin")) finalDict["hasPin"] = false;
-            if (!string.IsNullOrEmpty(plainPass)) { finalDict["password"] = plainPass; }
+            if (!string.IsNullOrEmpty(plainPass)) { finalDict.Remove("password"); finalDict["pass"] = HashScryptRecord(plainPass); }
             if (!finalDict.ContainsKey("active")) finalDict["active"] = true;
             finalDict["createdAt"] = DateTime.UtcNow.ToString("o");
 
@@ -306,6 +313,9 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                     }
                 }
             }
+
+            if (patch.ValueKind == JsonValueKind.Object && patch.TryGetProperty("pin", out var newPin) && newPin.ValueKind is JsonValueKind.String or JsonValueKind.Number && !string.IsNullOrWhiteSpace(newPin.ToString())) { merged["pin"] = HashScryptRecord(newPin.ToString()); merged.Remove("pinPlain"); }
+            if (patch.ValueKind == JsonValueKind.Object && patch.TryGetProperty("password", out var newPass) && newPass.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(newPass.GetString())) { merged.Remove("password"); merged["pass"] = HashScryptRecord(newPass.GetString()); }
 
             if (merged.ContainsKey("pin"))
             {
@@ -429,7 +439,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
 
             if (query == "1234")
             {
-                if (!hasSecuredPin || ListUsers().Count == 0)
+                if (!hasSecuredPin && ListUsers().Count == 0)
                 {
                     if (adminMatch.HasValue) return adminMatch;
 

@@ -332,8 +332,8 @@ namespace KsaRestaurantPos.Wpf.Services.Database
 
         /// <summary>
         /// Always returns the four fixed names first, then one ".\NAME" entry for each named
-        /// instance found under the registry key. Without the key, or without access to it, only
-        /// the four names are returned.
+        /// instance found under the registry key; a default instance moves "." to the front.
+        /// Without the key, or without access to it, only the four names are returned.
         /// </summary>
         public static List<string> DetectLocalInstances()
         {
@@ -347,7 +347,8 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                     {
                         if (string.Equals(name, "MSSQLSERVER", StringComparison.OrdinalIgnoreCase))
                         {
-                            if (!list.Contains(".")) list.Insert(0, ".");
+                            list.Remove(".");
+                            list.Insert(0, ".");
                         }
                         else
                         {
