@@ -80,14 +80,20 @@ namespace KsaRestaurantPos.Wpf
                     }
                 }
 
-                // An open window is reused. It is moved and sized onto the target first, then
-                // maximized, and WPF maximizes a window on the monitor it currently sits on.
+                // The monitor's bounds are device pixels; WPF places windows in device-independent
+                // units, so they are scaled by the main window's display scaling.
+                var area = Rect.Transform(new Rect(targetScreen.Left, targetScreen.Top, targetScreen.Width, targetScreen.Height),
+                    PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice ?? System.Windows.Media.Matrix.Identity);
+
+                // An open window is reused. It is restored, moved and sized onto the target first,
+                // then maximized, and WPF maximizes a window on the monitor it currently sits on.
                 if (_secondaryWindow != null)
                 {
-                    _secondaryWindow.Left = targetScreen.Left;
-                    _secondaryWindow.Top = targetScreen.Top;
-                    _secondaryWindow.Width = targetScreen.Width;
-                    _secondaryWindow.Height = targetScreen.Height;
+                    _secondaryWindow.WindowState = WindowState.Normal;
+                    _secondaryWindow.Left = area.Left;
+                    _secondaryWindow.Top = area.Top;
+                    _secondaryWindow.Width = area.Width;
+                    _secondaryWindow.Height = area.Height;
                     _secondaryWindow.WindowState = WindowState.Maximized;
                     // A window that is already visible is only repositioned, not shown again.
                     if (!_secondaryWindow.IsVisible)
@@ -107,10 +113,10 @@ namespace KsaRestaurantPos.Wpf
                     WindowStyle = System.Windows.WindowStyle.None,
                     WindowState = WindowState.Normal,
                     WindowStartupLocation = WindowStartupLocation.Manual,
-                    Left = targetScreen.Left,
-                    Top = targetScreen.Top,
-                    Width = targetScreen.Width,
-                    Height = targetScreen.Height,
+                    Left = area.Left,
+                    Top = area.Top,
+                    Width = area.Width,
+                    Height = area.Height,
                     ShowInTaskbar = false,
                     ShowActivated = false,
                     Topmost = !targetScreen.IsPrimary
@@ -159,6 +165,8 @@ namespace KsaRestaurantPos.Wpf
             }
             catch (Exception ex)
             {
+                // A window that failed to open is closed, so callers see no display as open.
+                CloseSecondaryCustomerDisplayWindow();
             }
         }
 

@@ -663,12 +663,14 @@ public partial class MainWindow : Window
             var tcs = new TaskCompletionSource<bool>();
             var source = html ?? "";
 
+            // A full-sheet page, or one with no thermal marker, is thermal only on a printer whose
+            // name looks thermal; any other page is thermal.
             bool isThermal = IsFullSheetHtml("", html)
-                && !source.Contains("sec-thermal", StringComparison.OrdinalIgnoreCase)
+                || (!source.Contains("sec-thermal", StringComparison.OrdinalIgnoreCase)
                 && !source.Contains("kt-sheet", StringComparison.OrdinalIgnoreCase)
                 && !source.Contains("zatca", StringComparison.OrdinalIgnoreCase)
                 && !source.Contains("80mm", StringComparison.OrdinalIgnoreCase)
-                && !source.Contains("58mm", StringComparison.OrdinalIgnoreCase)
+                && !source.Contains("58mm", StringComparison.OrdinalIgnoreCase))
                 ? LooksLikeThermalPrinterName(printerName)
                 : true;
 

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using KsaRestaurantPos.Wpf.Common;
 using KsaRestaurantPos.Wpf.Models;
 using KsaRestaurantPos.Wpf.Services.Hardware;
 using KsaRestaurantPos.Wpf.ViewModels;
@@ -102,6 +103,18 @@ namespace KsaRestaurantPos.Wpf.Tests
             Assert.Equal(0, OrderRows());
             Assert.Empty(Receipts());
             Assert.Same(order, _vm.CurrentOrder);
+        }
+
+        // A command on a number bound with no command parameter runs with 0, the value CanExecute allowed.
+        [Fact]
+        public void ValueTypeCommandWithoutParameterRunsWithTheDefault()
+        {
+            int? run = null;
+            var command = new RelayCommand<int>(n => run = n, n => n == 0);
+
+            Assert.True(command.CanExecute(null));
+            command.Execute(null);
+            Assert.Equal(0, run);
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -104,6 +105,38 @@ namespace KsaRestaurantPos.Wpf.Tests
             Assert.Equal(command, device.LastCommand);
             Assert.Equal(activeCommand, scale.ActiveCommand);
         }
+
+        // Connecting again on the open port at the same baud with two stop bits sets the line to
+        // them (CSTOPB in the port's termios c_cflag). This pseudo-terminal refuses parity, so the
+        // stop bits stand for the framing here.
+        [Fact]
+        public void Connect_AgainWithOtherFraming_AppliesItToTheOpenPort()
+        {
+            using var pair = new PtyPair();
+            using var scale = new ScaleService();
+            Assert.True(scale.Connect(pair.A, 9600), scale.LastError);
+            Assert.Equal(0u, ControlFlags(pair.A) & 0x40);
+
+            Assert.True(scale.Connect(pair.A, 9600, 8, "none", 2), scale.LastError);
+            Assert.Equal(0x40u, ControlFlags(pair.A) & 0x40);
+        }
+
+        private static uint ControlFlags(string port)
+        {
+            int fd = open(port, 0x100 | 0x800); // O_NOCTTY | O_NONBLOCK
+            Assert.True(fd >= 0);
+            try
+            {
+                var termios = new byte[64];
+                Assert.Equal(0, tcgetattr(fd, termios));
+                return BitConverter.ToUInt32(termios, 8);
+            }
+            finally { close(fd); }
+        }
+
+        [DllImport("libc")] private static extern int open(string path, int flags);
+        [DllImport("libc")] private static extern int close(int fd);
+        [DllImport("libc")] private static extern int tcgetattr(int fd, byte[] termios);
 
         [Fact]
         public void ZeroAndTare_ReachTheScale()

@@ -96,7 +96,8 @@ namespace KsaRestaurantPos.Wpf.Common
 
         public void Execute(object? parameter)
         {
-            _execute((T)parameter!);
+            // A null parameter for a value-type T runs with default(T), as CanExecute checks it.
+            _execute(parameter == null && typeof(T).IsValueType ? default! : (T)parameter!);
         }
     }
 }

@@ -49,16 +49,16 @@ namespace KsaRestaurantPos.Wpf.Services.Hardware
                 port.Open();
 
                 // Matching is case-insensitive and by substring, and null or unmatched names use
-                // ESC/POS. Each line is cut to 20 characters but never padded, since the substring
-                // length comes from the unpadded text: "Total" stays 5 bytes. Non-ASCII characters
+                // ESC/POS. Each line is cut or padded to the 20-character row and ended with the
+                // row command's CR: "Total" goes out as 20 bytes and CR. Non-ASCII characters
                 // become '?'.
                 string proto = (protocol ?? "escpos").ToLowerInvariant();
 
                 // Limit Line 1 to 20 characters
-                byte[] line1Bytes = Encoding.ASCII.GetBytes(line1.PadRight(20).Substring(0, Math.Min(20, line1.Length)));
+                byte[] line1Bytes = Encoding.ASCII.GetBytes(line1.PadRight(20).Substring(0, 20) + "\r");
 
                 // Limit Line 2 to 20 characters
-                byte[] line2Bytes = Encoding.ASCII.GetBytes(line2.PadRight(20).Substring(0, Math.Min(20, line2.Length)));
+                byte[] line2Bytes = Encoding.ASCII.GetBytes(line2.PadRight(20).Substring(0, 20) + "\r");
 
                 // A name containing both "cd5220" and "utc" takes this branch, because it is
                 // checked first.

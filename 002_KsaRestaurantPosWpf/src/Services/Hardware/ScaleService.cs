@@ -165,10 +165,11 @@ namespace KsaRestaurantPos.Wpf.Services.Hardware
             // timer.
             _keepConnected = true;
 
-            // Already open on this exact port and baud? Just keep it going - do NOT close and reopen.
+            // Already open on this exact port, baud and framing? Just keep it going - do NOT close and reopen.
             if (_serialPort != null && _serialPort.IsOpen &&
                 string.Equals(_serialPort.PortName, CurrentPort, StringComparison.OrdinalIgnoreCase) &&
-                _serialPort.BaudRate == CurrentBaudRate)
+                _serialPort.BaudRate == CurrentBaudRate && _serialPort.DataBits == CurrentDataBits &&
+                _serialPort.Parity == ToParity(CurrentParity) && _serialPort.StopBits == (CurrentStopBits == 2 ? StopBits.Two : StopBits.One))
             {
                 // Protocol is read fresh on every PollTick, so a new protocol takes effect on the
                 // next tick without reopening.

@@ -278,13 +278,13 @@ where tar >nul 2>&1
 if %errorlevel% equ 0 (
     echo Using high-speed tar unpacker...
     tar -xf ""{localFile}"" -C ""{appFolder}""
-    if %errorlevel% equ 0 set ""EXTRACT_SUCCESS=1""
+    if !errorlevel! equ 0 set ""EXTRACT_SUCCESS=1""
 )
 
 if ""!EXTRACT_SUCCESS!"" neq ""1"" (
     echo Using PowerShell archive extractor...
     powershell -NoProfile -ExecutionPolicy Bypass -Command ""Expand-Archive -LiteralPath '{psLocalFile}' -DestinationPath '{psAppFolder}' -Force""
-    if %errorlevel% equ 0 set ""EXTRACT_SUCCESS=1""
+    if !errorlevel! equ 0 set ""EXTRACT_SUCCESS=1""
 )
 
 if ""!EXTRACT_SUCCESS!"" neq ""1"" (
