@@ -821,10 +821,15 @@ namespace KsaRestaurantPos.Wpf
                         if (_secondaryWindow != null)
                         {
                             var target = screens.FirstOrDefault(s => !s.IsPrimary) ?? screens[1];
-                            _secondaryWindow.Left = target.Left;
-                            _secondaryWindow.Top = target.Top;
-                            _secondaryWindow.Width = target.Width;
-                            _secondaryWindow.Height = target.Height;
+                            // Device pixels are scaled to WPF units, and the window is restored so
+                            // that the new bounds move it.
+                            var area = Rect.Transform(new Rect(target.Left, target.Top, target.Width, target.Height),
+                                PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice ?? System.Windows.Media.Matrix.Identity);
+                            _secondaryWindow.WindowState = WindowState.Normal;
+                            _secondaryWindow.Left = area.Left;
+                            _secondaryWindow.Top = area.Top;
+                            _secondaryWindow.Width = area.Width;
+                            _secondaryWindow.Height = area.Height;
                             // The bounds are set first so the window is on the target monitor when
                             // it is maximized there.
                             _secondaryWindow.WindowState = WindowState.Maximized;
