@@ -153,6 +153,21 @@ namespace KsaRestaurantPos.Wpf.Tests
         }
 
         [Fact]
+        public async Task SyncPushesLocalEditsWhileTheStoreHasNoVouchers()
+        {
+            using var server = new CloudSyncServer(Key);
+            using var s = new TestStore("Sqlite");
+            var db = Connect(s, server);
+            Assert.True((await db.SyncWithAwsLambdaAsync()).success);
+
+            Put(db, "items", "itm_mine", new { name = "Rice" });
+            var r = await db.SyncWithAwsLambdaAsync();
+            Assert.True(r.success, r.message);
+            Assert.Equal(1, r.pushed);
+            Assert.Equal(new[] { "itm_mine" }, (await ServerDocs(server, "items")).Select(d => d.GetProperty("id").GetString()));
+        }
+
+        [Fact]
         public async Task SyncMovesChangesBeyondOnePage()
         {
             using var server = new CloudSyncServer(Key);

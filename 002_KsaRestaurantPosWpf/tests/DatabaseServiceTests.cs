@@ -48,6 +48,9 @@ namespace KsaRestaurantPos.Wpf.Tests
 
             var q = Op(db, new { op = "query", collection = "stock", spec = new { where = new[] { new object[] { "qty", ">", 3 } } } }).GetProperty("result");
             Assert.Equal(new[] { "a" }, q.EnumerateArray().Select(e => e.GetProperty("id").GetString()));
+            Op(db, new { op = "update", collection = "stock", id = "b", data = new { tags = new[] { "hot", "veg" } } });
+            q = Op(db, new { op = "query", collection = "stock", spec = new { where = new[] { new object[] { "tags", "array-contains", "veg" } } } }).GetProperty("result");
+            Assert.Equal(new[] { "b" }, q.EnumerateArray().Select(e => e.GetProperty("id").GetString()));
             Assert.Equal(2, Count(db, "stock"));
 
             Op(db, new { op = "delete", collection = "stock", id = "a" });
@@ -63,6 +66,9 @@ namespace KsaRestaurantPos.Wpf.Tests
                 }
             });
             Assert.Equal(new[] { "c", "d" }, Op(db, new { op = "query", collection = "stock" }).GetProperty("result").EnumerateArray().Select(e => e.GetProperty("id").GetString()).OrderBy(x => x));
+            // A batch with a sub-operation that fails (a numeric id) answers with that error.
+            var failed = Op(db, new { op = "batch", ops = new object[] { new { op = "set", collection = "stock", id = "e", data = new { qty = 4 } }, new { op = "set", collection = "stock", id = 5, data = new { qty = 5 } } } });
+            Assert.True(failed.TryGetProperty("error", out _));
 
             Op(db, new { op = "clear", collection = "stock" });
             Assert.Equal(0, Count(db, "stock"));
@@ -71,6 +77,18 @@ namespace KsaRestaurantPos.Wpf.Tests
             Op(db, new { op = "clearTransactions" });
             Assert.Equal(0, Count(db, "vouchers"));
             Assert.Equal(10, Count(db, "items"));
+        }
+
+        [Theory, InlineData("Sqlite"), InlineData("PostgreSql")]
+        public void ChangesPagesMissNoDocSharingThePageEndStamp(string engine)
+        {
+            using var s = new TestStore(engine);
+            foreach (var id in new[] { "a", "b", "c" }) s.Db.PutDoc("log", id, "{}", 5000, skipAwsPush: true);
+            s.Db.PutDoc("log", "d", "{}", 6000, skipAwsPush: true);
+            string[] Page(long since) => Op(s.Db, new { op = "changes", collection = "log", since, limit = 2 }).GetProperty("result").EnumerateArray().Select(e => e.GetProperty("id").GetString()!).ToArray();
+
+            Assert.Equal(new[] { "a", "b", "c" }, Page(0));
+            Assert.Equal(new[] { "d" }, Page(5000));
         }
 
         [Theory, InlineData("Sqlite"), InlineData("PostgreSql")]

@@ -254,14 +254,17 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                         return JsonSerializer.Serialize(new { result = new { count = CountDocs(collection) } });
 
                     case "batch":
+                        // The first failed sub-operation's error is the batch's answer.
+                        string? batchError = null;
                         if (root.TryGetProperty("ops", out var opsArray) && opsArray.ValueKind == JsonValueKind.Array)
                         {
                             foreach (var opElem in opsArray.EnumerateArray())
                             {
-                                ExecuteOp(opElem.GetRawText());
+                                var subResult = ExecuteOp(opElem.GetRawText());
+                                if (batchError == null && subResult.StartsWith("{\"error\":", StringComparison.Ordinal)) batchError = subResult;
                             }
                         }
-                        return JsonSerializer.Serialize(new { result = new { ok = true } });
+                        return batchError ?? JsonSerializer.Serialize(new { result = new { ok = true } });
 
                     case "clear":
                     case "wipe":

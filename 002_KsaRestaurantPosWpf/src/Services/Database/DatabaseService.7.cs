@@ -34,7 +34,9 @@ namespace KsaRestaurantPos.Wpf.Services.Database
         /// <summary>
         /// Returns up to limit docs of one collection whose updated_at is strictly after since,
         /// oldest first with id breaking ties, each wrapped as an object with id, data, updatedAt
-        /// and deleted. deleted is always false here, since only rows present in docs are read.
+        /// and deleted, plus any further docs sharing the last one's updated_at, so that passing
+        /// that stamp back as since misses none. deleted is always false here, since only rows
+        /// present in docs are read.
         /// Example: since 1000 with rows stamped 900, 1200 and 1500 yields the 1200 and 1500 rows
         /// in that order, and passing 1500 back as since fetches the next page.
         /// </summary>
@@ -46,8 +48,8 @@ namespace KsaRestaurantPos.Wpf.Services.Database
             int lim = limit > 0 ? limit : 500;
 
             // Only one server backend is queried; on success its branch returns directly and
-            // SQLite is never read. If opening or querying throws, the outer catch swallows it and
-            // control drops through to the SQLite query below.
+            // SQLite is never read. If opening or querying throws, the outer catch drops any rows
+            // already read and control falls through to the SQLite query below.
             if (_isPostgresActive)
             {
                 try
@@ -55,7 +57,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                     using (var conn = new NpgsqlConnection(_config.BuildPostgresConnectionString()))
                     {
                         conn.Open();
-                        using (var cmd = new NpgsqlCommand("SELECT id, data, updated_at FROM docs WHERE collection = @col AND updated_at > @since ORDER BY updated_at ASC, id ASC LIMIT @lim", conn))
+                        using (var cmd = new NpgsqlCommand("SELECT id, data, updated_at FROM docs WHERE collection = @col AND updated_at > @since AND updated_at <= (SELECT MAX(updated_at) FROM (SELECT updated_at FROM docs WHERE collection = @col AND updated_at > @since ORDER BY updated_at ASC LIMIT @lim) AS page) ORDER BY updated_at ASC, id ASC", conn))
                         {
                             cmd.Parameters.AddWithValue("@col", collection);
                             cmd.Parameters.AddWithValue("@since", since);
@@ -85,7 +87,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                         }
                     }
                 }
-                catch { }
+                catch { items.Clear(); }
             }
             else if (_isSqlServerActive)
             {
@@ -97,7 +99,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                         // SQL Server has no LIMIT, so the row cap goes into TOP; lim is an int, so
                         // the interpolation only ever inserts a number while collection and since
                         // stay parameters.
-                        using (var cmd = new SqlCommand($"SELECT TOP ({lim}) id, data, updated_at FROM docs WHERE collection = @col AND updated_at > @since ORDER BY updated_at ASC, id ASC", conn))
+                        using (var cmd = new SqlCommand($"SELECT id, data, updated_at FROM docs WHERE collection = @col AND updated_at > @since AND updated_at <= (SELECT MAX(updated_at) FROM (SELECT TOP ({lim}) updated_at FROM docs WHERE collection = @col AND updated_at > @since ORDER BY updated_at ASC) AS page) ORDER BY updated_at ASC, id ASC", conn))
                         {
                             cmd.Parameters.AddWithValue("@col", collection);
                             cmd.Parameters.AddWithValue("@since", since);
@@ -120,7 +122,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                         }
                     }
                 }
-                catch { }
+                catch { items.Clear(); }
             }
 
             // SQLite fallback / Local LAN
@@ -131,7 +133,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                 using (var conn = new SqliteConnection(_sqliteConnectionString))
                 {
                     conn.Open();
-                    using (var cmd = new SqliteCommand("SELECT id, data, updated_at FROM docs WHERE collection = @col AND updated_at > @since ORDER BY updated_at ASC, id ASC LIMIT @lim", conn))
+                    using (var cmd = new SqliteCommand("SELECT id, data, updated_at FROM docs WHERE collection = @col AND updated_at > @since AND updated_at <= (SELECT MAX(updated_at) FROM (SELECT updated_at FROM docs WHERE collection = @col AND updated_at > @since ORDER BY updated_at ASC LIMIT @lim)) ORDER BY updated_at ASC, id ASC", conn))
                     {
                         cmd.Parameters.AddWithValue("@col", collection);
                         cmd.Parameters.AddWithValue("@since", since);

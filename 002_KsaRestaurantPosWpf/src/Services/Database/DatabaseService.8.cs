@@ -132,8 +132,8 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                 int localItemsCount = resetLocal ? 0 : CountDocs("items");
                 int localInvCount = resetLocal ? 0 : CountDocs("vouchers");
                 // If either items or vouchers is empty, the store is treated as unseeded. For
-                // example, 120 items and 0 vouchers give true, which skips the push and queries
-                // every collection in full.
+                // example, 120 items and 0 vouchers give true, which queries every collection in
+                // full; local changes since the push cursor are still pushed first.
                 bool needsFullPull = localItemsCount == 0 || localInvCount == 0;
 
                 // Any one of these conditions switches the pull to whole-collection queries over
@@ -146,7 +146,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                 long syncStartMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
                 // 2. PUSH DELTAS (Local changes to Cloud)
-                if (!resetLocal && !pullOnly && !needsFullPull && _lastAwsPullTimestamp > 0)
+                if (!resetLocal && !pullOnly && _lastAwsPullTimestamp > 0)
                 {
                     var localChanges = new List<(string collection, string id, string data, long updatedAt)>();
                     // The query takes rows strictly newer than the push cursor and excludes
@@ -154,14 +154,28 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                     // oldest first, since the push cursor moves past all of them below.
                     string sqlQuery = "SELECT collection, id, data, updated_at FROM docs WHERE collection <> '_sync_meta' AND updated_at > @since AND updated_at > 1000 ORDER BY updated_at ASC";
 
-                    // Only PostgreSQL and SQLite are read here; when SQL Server is the active
-                    // backend, this branch falls to the SQLite connection.
+                    // The active server backend is read, or SQLite when neither is active.
                     if (_isPostgresActive)
                     {
                         using (var conn = new NpgsqlConnection(_config.BuildPostgresConnectionString()))
                         {
                             conn.Open();
                             using (var cmd = new NpgsqlCommand(sqlQuery, conn))
+                            {
+                                cmd.Parameters.AddWithValue("@since", _lastAwsPushTimestamp);
+                                using (var reader = cmd.ExecuteReader())
+                                {
+                                    while (reader.Read()) localChanges.Add((reader.GetString(0), reader.GetString(1), reader.GetString(2), reader.GetInt64(3)));
+                                }
+                            }
+                        }
+                    }
+                    else if (_isSqlServerActive)
+                    {
+                        using (var conn = new Microsoft.Data.SqlClient.SqlConnection(_config.BuildSqlServerConnectionString()))
+                        {
+                            conn.Open();
+                            using (var cmd = new Microsoft.Data.SqlClient.SqlCommand(sqlQuery, conn))
                             {
                                 cmd.Parameters.AddWithValue("@since", _lastAwsPushTimestamp);
                                 using (var reader = cmd.ExecuteReader())
@@ -209,8 +223,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                                 // `updated_at` as `at`.
                                 opsList.Add(new { op = "set", collection = doc.collection, id = doc.id, data = docNode.RootElement.Clone(), options = new { merge = true, at = doc.updatedAt } });
                                 // The max stamp grows as rows are parsed, before the batch is
-                                // sent, so it also includes rows in a batch whose request later
-                                // returns no value.
+                                // sent; a batch that fails ends the sync before the cursor is set.
                                 if (doc.updatedAt > maxPushedStamp) maxPushedStamp = doc.updatedAt;
                             }
                             catch { }
@@ -220,8 +233,10 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                         {
                             var resp = await SendAwsDbRequestAsync(new { op = "batch", ops = opsList });
                             // A response with a value counts the whole batch as pushed. A null
-                            // response adds nothing and does not stop the remaining batches.
-                            if (resp.HasValue) pushedCount += opsList.Count;
+                            // response fails the sync like a refused request, so the cursor keeps
+                            // these rows for the next sync.
+                            if (!resp.HasValue) throw new HttpRequestException("Cloud endpoint returned no result for a batch.");
+                            pushedCount += opsList.Count;
                         }
                     }
 
@@ -433,6 +448,8 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                 // `break` ends the loop after a full read.
                 for (int attempt = 1; attempt <= 3; attempt++)
                 {
+                    // Rows read by a failed attempt are dropped before the next one.
+                    resultList.Clear();
                     try
                     {
                         using (var conn = new NpgsqlConnection(_config.BuildPostgresConnectionString()))
@@ -477,6 +494,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
             {
                 for (int attempt = 1; attempt <= 3; attempt++)
                 {
+                    resultList.Clear();
                     try
                     {
                         using (var conn = new Microsoft.Data.SqlClient.SqlConnection(_config.BuildSqlServerConnectionString()))
@@ -607,6 +625,8 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                                                         ? (val.ValueKind == JsonValueKind.String ? val.GetString() == e.GetString() : val.GetRawText() == e.GetRawText())
                                                         : false))))
                                         {
+                                            // A matched `array-contains` was settled above.
+                                            if (op == "array-contains") return true;
                                             // For `==` or `=`, the kinds must agree. Strings
                                             // compare exactly, numbers match within 0.0001 (for
                                             // example, 10 matches 10.00005), and booleans match by
