@@ -129,6 +129,8 @@ namespace KsaRestaurantPos.Wpf.Tests
         public void InvoiceNumbersAdvanceAsSalesVouchersAreStored(string engine)
         {
             using var s = new TestStore(engine);
+            // A number asked for another branch leaves the active branch's number alone.
+            Assert.Equal("B2/SAL/1", s.Db.GetNextInvoiceNumber("B2"));
             Assert.Equal("MAIN/SAL/1", s.Db.GetNextInvoiceNumber());
             Assert.Equal(0, s.Db.GetInvoiceCount());
 
@@ -144,6 +146,15 @@ namespace KsaRestaurantPos.Wpf.Tests
             s.Start();
             Assert.Equal("MAIN/SAL/43", s.Db.GetNextInvoiceNumber());
             Assert.Equal(2, s.Db.GetInvoiceCount());
+        }
+
+        [Fact]
+        public void ASaveThatNoStoreTakesIsReportedAsAnError()
+        {
+            using var s = new TestStore("Sqlite");
+            s.SqliteScalar("CREATE TRIGGER notes_locked BEFORE INSERT ON docs WHEN NEW.collection = 'notes' BEGIN SELECT RAISE(ABORT, 'notes are locked'); END");
+            Assert.True(Op(s.Db, new { op = "set", collection = "notes", id = "n1", data = new { text = "lost" } }).TryGetProperty("error", out _));
+            Assert.False(Exists(s.Db, "notes", "n1"));
         }
 
         [Theory]

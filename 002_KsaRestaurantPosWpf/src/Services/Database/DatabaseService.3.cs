@@ -347,8 +347,9 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                         {
                             // Re-serializing the JsonElement gives JSON text to search for the
                             // marker strings, so a match anywhere in the company object, not only
-                            // in name, triggers the cleanup.
-                            string companyJson = JsonSerializer.Serialize(companyObj);
+                            // in name, triggers the cleanup. The relaxed encoder keeps Arabic
+                            // text unescaped, so the Arabic marker can match.
+                            string companyJson = JsonSerializer.Serialize(companyObj, new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
                             if (companyJson.Contains("Al-Bustan Restaurant", StringComparison.OrdinalIgnoreCase) ||
                                 companyJson.Contains("مطعم البستان", StringComparison.OrdinalIgnoreCase) ||
                                 companyJson.Contains("King Fahd Road", StringComparison.OrdinalIgnoreCase) ||
@@ -464,7 +465,9 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                 if (!snap.HasValue || !snap.Value.TryGetProperty("exists", out var exists) || !exists.GetBoolean() || !snap.Value.TryGetProperty("data", out var dataProp))
                     return;
 
-                string rawJson = dataProp.GetRawText();
+                // Written with the relaxed encoder, since the raw text GetDoc returns has Arabic
+                // escaped and the Arabic marker would never match it.
+                string rawJson = JsonSerializer.Serialize(dataProp, new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
                 // A quick scan of the whole settings text, not only the company part; if none of
                 // the markers appears anywhere, nothing is parsed or written.
                 if (!rawJson.Contains("Al-Bustan Restaurant", StringComparison.OrdinalIgnoreCase) &&

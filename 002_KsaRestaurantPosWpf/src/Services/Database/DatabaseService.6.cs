@@ -226,14 +226,17 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                             {
                                 // sp_getapplock with LockOwner 'Transaction' holds an exclusive
                                 // application lock on the scope key until this transaction ends.
-                                // Its wait is bounded at 5000 ms.
+                                // Its wait is bounded at 5000 ms; a timeout or refusal comes back
+                                // as a negative return code, which throws so no token is allocated
+                                // without the lock.
                                 using (var scm = new SqlCommand(
-                                    "EXEC sp_getapplock @Resource = @lk, @LockMode = 'Exclusive', @LockOwner = 'Transaction', @LockTimeout = 5000;",
+                                    "DECLARE @rc int; EXEC @rc = sp_getapplock @Resource = @lk, @LockMode = 'Exclusive', @LockOwner = 'Transaction', @LockTimeout = 5000; SELECT @rc;",
                                     conn,
                                     tx))
                                 {
                                     scm.Parameters.AddWithValue("@lk", scopeKey);
-                                    _ = scm.ExecuteNonQuery();
+                                    if (Convert.ToInt32(scm.ExecuteScalar()) < 0)
+                                        throw new TimeoutException("sp_getapplock did not grant the token lock.");
                                 }
 
                                 // Same delegate contract as the PostgreSQL branch, with every
@@ -628,9 +631,10 @@ namespace KsaRestaurantPos.Wpf.Services.Database
         /// Upserts one document with the caller's updatedAt stamp. The server write, if any, comes
         /// first, then the SQLite write, then the collection-specific cache work and the optional
         /// cloud push. No stamp means now; syncOnline false means no cloud push; throwOnError
-        /// rethrows the SQLite failure when no server took the write either.
+        /// (the default) rethrows the SQLite failure when no server took the write either, so the
+        /// caller learns that the document was saved nowhere.
         /// </summary>
-        public void PutDoc(string collection, string id, string dataJson, long updatedAt = 0, bool skipAwsPush = false, bool syncOnline = true, bool throwOnError = false)
+        public void PutDoc(string collection, string id, string dataJson, long updatedAt = 0, bool skipAwsPush = false, bool syncOnline = true, bool throwOnError = true)
         {
             if (updatedAt <= 0) updatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             bool pgSuccess = false;
@@ -820,7 +824,8 @@ namespace KsaRestaurantPos.Wpf.Services.Database
             }
 
             // The local copy is always deleted, whatever happened on the server. Errors are
-            // swallowed, and deleting a missing row affects nothing.
+            // swallowed while a server took the delete (a failed server has cleared its flag
+            // above); otherwise they reach the caller. Deleting a missing row affects nothing.
             try
             {
                 using var connSqlite = new SqliteConnection(_sqliteConnectionString);
@@ -830,7 +835,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                 cmdSqlite.Parameters.AddWithValue("@id", id);
                 cmdSqlite.ExecuteNonQuery();
             }
-            catch { }
+            catch { if (!_isPostgresActive && !_isSqlServerActive) throw; }
 
             // حذف سحابي مباشر عبر `DeleteSingleDocOnAwsAsync` كـ fire-and-forget.
             if (!skipAwsPush && _config.AwsSyncEnabled && !string.IsNullOrWhiteSpace(_config.AwsLambdaUrl) && collection != "_sync_meta")

@@ -124,24 +124,25 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                 if (maxSeq == 0) maxSeq = GetInvoiceCount(); // last-resort fallback
                 var result = $"{br}/SAL/{maxSeq + 1}";
                 // `_cachedMaxSalSeq` only ever grows here, while `_cachedNextInvoiceNo` is
-                // overwritten with this result even when a branch was passed in.
+                // overwritten with this result only when no branch was passed in, so the cache
+                // keeps the active branch's prefix.
                 lock (_statsCacheLock)
                 {
                     if (maxSeq > _cachedMaxSalSeq) _cachedMaxSalSeq = maxSeq;
-                    _cachedNextInvoiceNo = result;
+                    if (branchCode == null) _cachedNextInvoiceNo = result;
                 }
                 return result;
             }
             catch
             {
                 // Reached when a fallback query throws, since those queries have no try of their
-                // own. The count-based number only fills the cache when it is empty, so an
-                // existing cached value is kept.
+                // own. The count-based number only fills the cache when it is empty and no branch
+                // was passed in, so an existing cached value is kept.
                 int nextSeq = GetInvoiceCount();
                 string result = $"{br}/SAL/{nextSeq + 1}";
                 lock (_statsCacheLock)
                 {
-                    if (_cachedNextInvoiceNo == null) _cachedNextInvoiceNo = result;
+                    if (branchCode == null && _cachedNextInvoiceNo == null) _cachedNextInvoiceNo = result;
                 }
                 return result;
             }

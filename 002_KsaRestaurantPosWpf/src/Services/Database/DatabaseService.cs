@@ -223,6 +223,9 @@ namespace KsaRestaurantPos.Wpf.Services.Database
             }
         }
         private readonly object _sqliteTokenLock = new object();
+        // Held by Reinitialize and by each reconnect tick, so a tick never sets an engine flag
+        // for a config that Reinitialize has replaced meanwhile.
+        private readonly object _engineLock = new object();
 
         /// <summary>
         /// The order matters: config first, because the SQLite path is fixed here and
@@ -248,9 +251,9 @@ namespace KsaRestaurantPos.Wpf.Services.Database
             _reconnectTimer = new System.Timers.Timer(20000);
             _reconnectTimer.AutoReset = true;
             // System.Timers.Timer raises Elapsed on a thread-pool thread, so
-            // CheckAndReconnectBackground runs off the UI thread and can overlap a slow earlier
-            // tick.
-            _reconnectTimer.Elapsed += (s, e) => CheckAndReconnectBackground();
+            // CheckAndReconnectBackground runs off the UI thread; _engineLock makes a slow tick
+            // and Reinitialize wait for each other.
+            _reconnectTimer.Elapsed += (s, e) => { lock (_engineLock) CheckAndReconnectBackground(); };
             _reconnectTimer.Start();
         }
 
@@ -296,18 +299,21 @@ namespace KsaRestaurantPos.Wpf.Services.Database
         /// </summary>
         public void Reinitialize(DbConfig? newConfig = null, bool triggerAutoSync = true, bool ensureSchema = true)
         {
-            ResetVoucherStatsCache();
-            if (newConfig != null)
+            lock (_engineLock)
             {
-                _config = newConfig;
-                _config.Save();
-            }
-            else
-            {
-                _config = DbConfig.Load();
-            }
+                ResetVoucherStatsCache();
+                if (newConfig != null)
+                {
+                    _config = newConfig;
+                    _config.Save();
+                }
+                else
+                {
+                    _config = DbConfig.Load();
+                }
 
-            InitializeDatabase(triggerAutoSync, ensureSchema);
+                InitializeDatabase(triggerAutoSync, ensureSchema);
+            }
         }
 
         /// <summary>
