@@ -22,14 +22,16 @@ namespace TormeVo;
 ///   GET  /api/printers              — list installed Windows printers (cached)
 ///   GET  /api/printers?refresh=1    — force re-enumeration
 ///   GET  /api/probe                 — check whether a printer accepts jobs
-///   GET  /api/kick-drawer           — pulse cash-drawer RJ-11 via the printer
+///   POST /api/kick-drawer           — pulse cash-drawer RJ-11 via the printer
 ///   POST /api/print                 — render HTML or use provided ESCPOS bytes
 ///   POST /api/render-escpos         — WYSIWYG: render HTML to ESC/POS bytes only
 ///   POST /api/shutdown              — request manager exit
 ///
 /// Design rules:
 ///   - Loopback only (127.0.0.1). Never binds to a public interface.
-///   - Permissive CORS so Vite dev and file:// origins can call us.
+///   - CORS only for the till page (https://fenrodex.pos) and Vite dev on
+///     localhost; a request from any other web origin is refused, and
+///     print, kick-drawer and shutdown take POST only.
 ///   - Async accept loop — never blocks on a slow client.
 ///   - Per-socket read/write timeouts so one stuck connection cannot
 ///     stall the listener thread.
@@ -133,10 +135,20 @@ public sealed class LocalPrintHttpServer : IDisposable
             try
             {
                 using var stream = client.GetStream();
-                var (method, path, body) = await ReadHttpRequestAsync(stream, ct).ConfigureAwait(false);
+                // ReceiveTimeout does not reach async reads: a client that sends no full request in
+                // that time is closed.
+                using var readTimer = new Timer(_ => client.Close(), null, client.ReceiveTimeout, Timeout.Infinite);
+                var (method, path, body, origin) = await ReadHttpRequestAsync(stream, ct).ConfigureAwait(false);
+                readTimer.Dispose();
 
                 if (string.IsNullOrEmpty(method))
                     return;
+
+                if (!IsAllowedOrigin(origin))
+                {
+                    await WriteHttpResponseAsync(stream, 403, "Forbidden", "{\"ok\":false,\"error\":\"Origin not allowed\"}", ct, cors: false).ConfigureAwait(false);
+                    return;
+                }
 
                 if (method.Equals("OPTIONS", StringComparison.OrdinalIgnoreCase))
                 {
@@ -146,6 +158,12 @@ public sealed class LocalPrintHttpServer : IDisposable
 
                 var cleanPath = path.Split('?')[0].TrimEnd('/').ToLowerInvariant();
                 if (string.IsNullOrEmpty(cleanPath)) cleanPath = "/";
+
+                if (cleanPath is "/api/print" or "/api/kick-drawer" or "/api/shutdown" && !method.Equals("POST", StringComparison.OrdinalIgnoreCase))
+                {
+                    await WriteHttpResponseAsync(stream, 405, "Method Not Allowed", "{\"ok\":false,\"error\":\"POST required\"}", ct).ConfigureAwait(false);
+                    return;
+                }
 
                 switch (cleanPath)
                 {
@@ -619,6 +637,12 @@ public sealed class LocalPrintHttpServer : IDisposable
         }
     }
 
+    // Native callers (the shell, curl) send no Origin; a browser sends the page's own.
+    private static bool IsAllowedOrigin(string origin) =>
+        origin.Length == 0
+        || origin.Equals("https://fenrodex.pos", StringComparison.OrdinalIgnoreCase)
+        || Regex.IsMatch(origin, @"^http://(localhost|127\.0\.0\.1)(:\d{1,5})?$", RegexOptions.IgnoreCase);
+
     private static bool TryParseIpEndpoint(string input, out string ip, out int port)
     {
         ip = "";
@@ -802,7 +826,7 @@ public sealed class LocalPrintHttpServer : IDisposable
     // Raw HTTP/1.1 I/O helpers (minimal, no dependencies)
     // --------------------------------------------------------------
 
-    private static async Task<(string Method, string Path, string Body)> ReadHttpRequestAsync(
+    private static async Task<(string Method, string Path, string Body, string Origin)> ReadHttpRequestAsync(
         NetworkStream stream, CancellationToken ct)
     {
         const int MaxHeaderSize = 64 * 1024;
@@ -836,22 +860,23 @@ public sealed class LocalPrintHttpServer : IDisposable
             }
         }
 
-        if (rawBuf.Length == 0 || headerEndIndex < 0) return ("", "", "");
+        if (rawBuf.Length == 0 || headerEndIndex < 0) return ("", "", "", "");
 
         var bufBytes = rawBuf.ToArray();
 
         // Split headers and body
         var headerBlock = System.Text.Encoding.ASCII.GetString(bufBytes, 0, headerEndIndex - 4);
         var headerLines = headerBlock.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-        if (headerLines.Length == 0) return ("", "", "");
+        if (headerLines.Length == 0) return ("", "", "", "");
 
         var requestLine = headerLines[0].Split(' ');
-        if (requestLine.Length < 2) return ("", "", "");
+        if (requestLine.Length < 2) return ("", "", "", "");
 
         var method = requestLine[0].Trim();
         var path = requestLine[1].Trim();
 
         var contentLength = 0;
+        var origin = "";
         foreach (var h in headerLines.Skip(1))
         {
             var colon = h.IndexOf(':');
@@ -864,10 +889,14 @@ public sealed class LocalPrintHttpServer : IDisposable
             {
                 int.TryParse(value, out contentLength);
             }
+            else if (name.Equals("Origin", StringComparison.OrdinalIgnoreCase))
+            {
+                origin = value;
+            }
         }
 
         if (contentLength <= 0 || contentLength > MaxBodySize)
-            return (method, path, "");
+            return (method, path, "", origin);
 
         var bodyBytes = new byte[contentLength];
         var bytesAlreadyInChunk = Math.Min(contentLength, bufBytes.Length - headerEndIndex);
@@ -883,11 +912,11 @@ public sealed class LocalPrintHttpServer : IDisposable
         }
 
         var body = Encoding.UTF8.GetString(bodyBytes, 0, offset);
-        return (method, path, body);
+        return (method, path, body, origin);
     }
 
     private static async Task WriteHttpResponseAsync(
-        NetworkStream stream, int statusCode, string statusText, string jsonBody, CancellationToken ct)
+        NetworkStream stream, int statusCode, string statusText, string jsonBody, CancellationToken ct, bool cors = true)
     {
         var payload = string.IsNullOrEmpty(jsonBody)
             ? Array.Empty<byte>()
@@ -897,10 +926,10 @@ public sealed class LocalPrintHttpServer : IDisposable
             $"HTTP/1.1 {statusCode} {statusText}\r\n" +
             "Content-Type: application/json; charset=utf-8\r\n" +
             $"Content-Length: {payload.Length}\r\n" +
-            "Access-Control-Allow-Origin: *\r\n" +
+            (cors ? "Access-Control-Allow-Origin: *\r\n" +
             "Access-Control-Allow-Methods: GET, POST, OPTIONS\r\n" +
             "Access-Control-Allow-Headers: *\r\n" +
-            "Access-Control-Allow-Private-Network: true\r\n" +
+            "Access-Control-Allow-Private-Network: true\r\n" : "") +
             "Connection: close\r\n" +
             "\r\n";
 

@@ -175,6 +175,11 @@ public sealed class PrintManagerForm : Form
 
     private void StartEngine()
     {
+        // The handle is made before any worker can log, so that AppendLogLine's InvokeRequired
+        // moves every line to this thread even before the window is shown.
+        if (!IsHandleCreated)
+            CreateHandle();
+
         AppendLogLine($"[{DateTime.Now:HH:mm:ss}] Starting FenroDex Print Manager v1.2.3 (Non-WPF WinForms + Direct USB Kernel)...");
         // Any start failure is shown as a busy port and logged. The app keeps running, so the tray
         // and printer tools still work without the server.

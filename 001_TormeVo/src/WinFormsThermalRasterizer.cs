@@ -415,7 +415,8 @@ namespace TormeVo
                             // height within 8 px, then waits one frame so the layout is painted
                             // before capture.
                             string chkScript = "new Promise(function(r){ var n=0; (function chk(){ if (window.innerHeight >= " + (formHeightTarget - 8) + " || ++n > 15) requestAnimationFrame(function(){ r(1); }); else setTimeout(chk, 8); })(); })";
-                            await wv.ExecuteScriptAsync(chkScript);
+                            // ExecuteScriptAsync does not wait for a Promise; Runtime.evaluate does.
+                            await wv.CoreWebView2.CallDevToolsProtocolMethodAsync("Runtime.evaluate", JsonSerializer.Serialize(new { expression = chkScript, awaitPromise = true }));
                         }
                         catch { await Task.Delay(25); }
                     }

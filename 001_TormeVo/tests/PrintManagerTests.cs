@@ -413,6 +413,59 @@ public sealed class PrintManagerTests : IDisposable
     }
 
     [Fact]
+    public void Window_LogLinesBeforeWindowShows_AreWrittenOnItsUiThread()
+    {
+        // A second window, built as Program builds it and pumped on its own thread but never shown,
+        // so the warm-up's log line arrives before any window exists.
+        var writers = new ConcurrentQueue<int>();
+        var ui = 0;
+        var text = "";
+        var thread = new Thread(() =>
+        {
+            ui = Thread.CurrentThread.ManagedThreadId;
+            using var form = new PrintManagerForm(true);
+            var console = _d.AllControls(form).OfType<TextBox>().Single();
+            console.TextChanged += (_, _) => writers.Enqueue(Thread.CurrentThread.ManagedThreadId);
+            for (var sw = Stopwatch.StartNew(); !console.Text.Contains("Pre-warmed") && sw.ElapsedMilliseconds < 20000; Thread.Sleep(20))
+                Application.DoEvents();
+            text = console.Text;
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+
+        Assert.Contains("Pre-warmed dual HTML->ESC/POS raster engines ready=True.", text);
+        Assert.All(writers, id => Assert.Equal(ui, id));
+    }
+
+    [Fact]
+    public void Http_ForeignOriginOrGetToActionRoute_IsRefusedAndDoesNothing_TillPageOriginIsServed()
+    {
+        var pos = AddPrinter("POS-80", "USB001", "POS-80 Printer", isDefault: true);
+        Call("/api/printers?refresh=1");
+        (HttpStatusCode, bool) Send(HttpMethod method, string path, string? origin, string text = "Hi")
+        {
+            using var req = new HttpRequestMessage(method, path);
+            if (method == HttpMethod.Post) req.Content = new StringContent(JsonSerializer.Serialize(new { printer = "POS-80", text }), Encoding.UTF8, "application/json");
+            if (origin != null) req.Headers.Add("Origin", origin);
+            using var resp = _http.SendAsync(req).GetAwaiter().GetResult();
+            return (resp.StatusCode, resp.Headers.Contains("Access-Control-Allow-Origin"));
+        }
+
+        Assert.Equal((HttpStatusCode.Forbidden, false), Send(HttpMethod.Post, "/api/print", "https://example.com"));
+        Assert.Equal((HttpStatusCode.Forbidden, false), Send(HttpMethod.Post, "/api/kick-drawer", "https://example.com"));
+        Assert.Equal((HttpStatusCode.Forbidden, false), Send(HttpMethod.Post, "/api/shutdown", "https://example.com"));
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, Send(HttpMethod.Get, "/api/kick-drawer", null).Item1);
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, Send(HttpMethod.Get, "/api/shutdown", null).Item1);
+        Assert.Equal((HttpStatusCode.OK, true), Send(HttpMethod.Post, "/api/print", "https://fenrodex.pos", "Till"));
+
+        // One queue per printer: once the till page's job is spooled, any earlier one would be too.
+        var jobs = WaitFor(() => Jobs(pos), j => j.Any(b => Latin1(b).Contains("Till")));
+        Assert.Contains("Till", Latin1(Assert.Single(jobs)));
+        Assert.True(Call("/api/health").Json.GetProperty("ok").GetBoolean());
+    }
+
+    [Fact]
     public void Start_ClearsBidiOnUsbThermalPrinterOnly_AndLogsIt()
     {
         // The fixture laid these printers out before the start, each with bidi (0x800) and 0x40 set.
