@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -17,7 +16,7 @@ using System.Threading.Tasks;
 
 namespace KsaRestaurantPos.Stubs
 {
-    public sealed class CloudSyncServer : IDisposable
+    public sealed class CloudSyncServer : LoopbackHttpServer
     {
         private sealed class Doc
         {
@@ -27,38 +26,15 @@ namespace KsaRestaurantPos.Stubs
         }
 
         private readonly Dictionary<string, Dictionary<string, Doc>> _collections = new Dictionary<string, Dictionary<string, Doc>>();
-        private readonly HttpListener _listener = new HttpListener();
         private readonly string? _apiKey;
         private long _lastStamp;
-
-        /// <summary>Base URL to put in DbConfig.AwsLambdaUrl, e.g. http://127.0.0.1:PORT.</summary>
-        public string Url { get; }
 
         public CloudSyncServer(string? apiKey = null)
         {
             _apiKey = apiKey;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Url = $"http://127.0.0.1:{port}";
-            _listener.Prefixes.Add(Url + "/");
-            _listener.Start();
-            _ = Task.Run(ServeAsync);
         }
 
-        private async Task ServeAsync()
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = await _listener.GetContextAsync(); }
-                catch { return; }
-                _ = Task.Run(() => Handle(ctx));
-            }
-        }
-
-        private void Handle(HttpListenerContext ctx)
+        protected override void Handle(HttpListenerContext ctx)
         {
             int status = 200;
             JsonObject reply;
@@ -180,11 +156,6 @@ namespace KsaRestaurantPos.Stubs
         {
             _lastStamp = Math.Max(_lastStamp + 1, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
             return _lastStamp;
-        }
-
-        public void Dispose()
-        {
-            _listener.Close();
         }
     }
 }

@@ -16,7 +16,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
 using System.Text;
@@ -38,7 +37,7 @@ using Org.BouncyCastle.X509;
 
 namespace KsaRestaurantPos.Stubs
 {
-    public sealed class ZatcaApiServer : IDisposable
+    public sealed class ZatcaApiServer : LoopbackHttpServer
     {
         private sealed class Csid
         {
@@ -58,29 +57,17 @@ namespace KsaRestaurantPos.Stubs
             ("xades", "http://uri.etsi.org/01903/v1.3.2#"),
         };
 
-        private readonly HttpListener _listener = new HttpListener();
         private readonly AsymmetricCipherKeyPair _caKey;
         private readonly HashSet<string> _otps = new HashSet<string>();
         private readonly Dictionary<string, Csid> _compliance = new Dictionary<string, Csid>();
         private readonly Dictionary<string, Csid> _production = new Dictionary<string, Csid>();
         private long _lastRequestId = 1234567890;
 
-        /// <summary>Base URL to put in the ZATCA baseUrl setting, e.g. http://127.0.0.1:PORT.</summary>
-        public string Url { get; }
-
         public ZatcaApiServer()
         {
             var gen = new ECKeyPairGenerator("EC");
             gen.Init(new ECKeyGenerationParameters(SecObjectIdentifiers.SecP256k1, new SecureRandom()));
             _caKey = gen.GenerateKeyPair();
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Url = $"http://127.0.0.1:{port}";
-            _listener.Prefixes.Add(Url + "/");
-            _listener.Start();
-            _ = Task.Run(ServeAsync);
         }
 
         /// <summary>A fresh six-digit one-time password, as the Fatoora portal gives a taxpayer.</summary>
@@ -91,18 +78,7 @@ namespace KsaRestaurantPos.Stubs
             return otp;
         }
 
-        private async Task ServeAsync()
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = await _listener.GetContextAsync(); }
-                catch { return; }
-                _ = Task.Run(() => Handle(ctx));
-            }
-        }
-
-        private void Handle(HttpListenerContext ctx)
+        protected override void Handle(HttpListenerContext ctx)
         {
             int code;
             object answer;
@@ -229,10 +205,5 @@ namespace KsaRestaurantPos.Stubs
         }
 
         private static object Error(string code, string? message = null) => new { code, message = message ?? code };
-
-        public void Dispose()
-        {
-            try { _listener.Stop(); _listener.Close(); } catch { }
-        }
     }
 }
