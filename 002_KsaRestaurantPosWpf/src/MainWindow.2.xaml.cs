@@ -821,10 +821,8 @@ namespace KsaRestaurantPos.Wpf
                         if (_secondaryWindow != null)
                         {
                             var target = screens.FirstOrDefault(s => !s.IsPrimary) ?? screens[1];
-                            // Device pixels are scaled to WPF units, and the window is restored so
-                            // that the new bounds move it.
-                            var area = Rect.Transform(new Rect(target.Left, target.Top, target.Width, target.Height),
-                                PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice ?? System.Windows.Media.Matrix.Identity);
+                            // The window is restored so that the new bounds, in WPF units, move it.
+                            var area = ToWpfUnits(target);
                             _secondaryWindow.WindowState = WindowState.Normal;
                             _secondaryWindow.Left = area.Left;
                             _secondaryWindow.Top = area.Top;

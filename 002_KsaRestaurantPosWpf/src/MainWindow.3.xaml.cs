@@ -80,10 +80,7 @@ namespace KsaRestaurantPos.Wpf
                     }
                 }
 
-                // The monitor's bounds are device pixels; WPF places windows in device-independent
-                // units, so they are scaled by the main window's display scaling.
-                var area = Rect.Transform(new Rect(targetScreen.Left, targetScreen.Top, targetScreen.Width, targetScreen.Height),
-                    PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice ?? System.Windows.Media.Matrix.Identity);
+                var area = ToWpfUnits(targetScreen);
 
                 // An open window is reused. It is restored, moved and sized onto the target first,
                 // then maximized, and WPF maximizes a window on the monitor it currently sits on.
@@ -187,6 +184,14 @@ namespace KsaRestaurantPos.Wpf
             }
             catch { }
         }
+
+        /// <summary>
+        /// A monitor's bounds are device pixels; WPF places windows in device-independent units, so
+        /// they are scaled by the main window's display scaling.
+        /// </summary>
+        private Rect ToWpfUnits(ScreenInfo screen) =>
+            Rect.Transform(new Rect(screen.Left, screen.Top, screen.Width, screen.Height),
+                PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice ?? System.Windows.Media.Matrix.Identity);
 
         /// <summary>
         /// Holds one monitor's full bounds taken from rcMonitor, so the taskbar area is included.
