@@ -20,6 +20,9 @@ namespace KsaRestaurantPos.Wpf.Services.Database
 {
     public partial class DatabaseService
     {
+        // Keeps Arabic text unescaped, so the company markers below can match it.
+        private static readonly JsonSerializerOptions RelaxedJson = new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
         /// <summary>
         /// Safe to call on every start: every write is guarded by a check of what is already
         /// stored, so a second run with nothing missing writes nothing. The now argument stamps
@@ -349,7 +352,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                             // marker strings, so a match anywhere in the company object, not only
                             // in name, triggers the cleanup. The relaxed encoder keeps Arabic
                             // text unescaped, so the Arabic marker can match.
-                            string companyJson = JsonSerializer.Serialize(companyObj, new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
+                            string companyJson = JsonSerializer.Serialize(companyObj, RelaxedJson);
                             if (companyJson.Contains("Al-Bustan Restaurant", StringComparison.OrdinalIgnoreCase) ||
                                 companyJson.Contains("مطعم البستان", StringComparison.OrdinalIgnoreCase) ||
                                 companyJson.Contains("King Fahd Road", StringComparison.OrdinalIgnoreCase) ||
@@ -467,7 +470,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
 
                 // Written with the relaxed encoder, since the raw text GetDoc returns has Arabic
                 // escaped and the Arabic marker would never match it.
-                string rawJson = JsonSerializer.Serialize(dataProp, new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
+                string rawJson = JsonSerializer.Serialize(dataProp, RelaxedJson);
                 // A quick scan of the whole settings text, not only the company part; if none of
                 // the markers appears anywhere, nothing is parsed or written.
                 if (!rawJson.Contains("Al-Bustan Restaurant", StringComparison.OrdinalIgnoreCase) &&

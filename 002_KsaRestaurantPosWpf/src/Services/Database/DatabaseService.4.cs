@@ -89,21 +89,21 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                 string hashHex = recElem.TryGetProperty("hash", out var hashP) && hashP.ValueKind == JsonValueKind.String ? hashP.GetString() ?? "" : "";
                 if (string.IsNullOrEmpty(saltB64) || string.IsNullOrEmpty(hashHex)) return false;
 
-                var computed = Org.BouncyCastle.Crypto.Generators.SCrypt.Generate(
-                    Encoding.UTF8.GetBytes(secret ?? ""),
-                    Encoding.UTF8.GetBytes(saltB64),
-                    16384, 8, 1, 64);
+                var computed = ScryptHash(secret ?? "", saltB64);
                 var expected = Convert.FromHexString(hashHex);
                 return System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(computed, expected);
             }
             catch { return false; }
         }
 
+        // The one set of scrypt parameters that stored records are made and checked with.
+        private static byte[] ScryptHash(string secret, string saltB64) =>
+            Org.BouncyCastle.Crypto.Generators.SCrypt.Generate(Encoding.UTF8.GetBytes(secret), Encoding.UTF8.GetBytes(saltB64), 16384, 8, 1, 64);
+
         private static Dictionary<string, object> HashScryptRecord(string secret)
         {
             string saltB64 = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
-            var hash = Org.BouncyCastle.Crypto.Generators.SCrypt.Generate(Encoding.UTF8.GetBytes(secret), Encoding.UTF8.GetBytes(saltB64), 16384, 8, 1, 64);
-            return new Dictionary<string, object> { ["algo"] = "scrypt", ["salt"] = saltB64, ["hash"] = Convert.ToHexString(hash).ToLowerInvariant() };
+            return new Dictionary<string, object> { ["algo"] = "scrypt", ["salt"] = saltB64, ["hash"] = Convert.ToHexString(ScryptHash(secret, saltB64)).ToLowerInvariant() };
         }
 
         public bool VerifyUserPassword(JsonElement uDoc, string password)

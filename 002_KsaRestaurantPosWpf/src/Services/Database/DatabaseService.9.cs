@@ -444,11 +444,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                     }
                 }
                 // A replace overwrites unconditionally; a merge keeps stored rows that are newer.
-                if (rows.Count > 0)
-                {
-                    if (!replace) UpsertRemoteBatchLocally(coll.Name, rows, false);
-                    else UpsertRemoteBatchLocally(coll.Name, rows, true);
-                }
+                if (rows.Count > 0) UpsertRemoteBatchLocally(coll.Name, rows, replace);
             }
             // The company document is read only from the root, so a company object nested under
             // "data" is not applied.
