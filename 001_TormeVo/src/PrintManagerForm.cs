@@ -140,7 +140,7 @@ public sealed class PrintManagerForm : Form
         _trayIcon.DoubleClick += (_, _) => ShowMainWindow();
 
         _rasterizer = new WinFormsThermalRasterizer();
-        _httpServer = new LocalPrintHttpServer(_rasterizer, 9101);
+        _httpServer = new LocalPrintHttpServer(_rasterizer, LocalPrintHttpServer.DefaultPort);
         _httpServer.OnLog += AppendLogLine;
         // The server may raise this on its own thread, so the exit is marshalled to the UI thread
         // before closing the form.

@@ -94,7 +94,7 @@ internal static class Program
             // stopping when nothing is running simply exits.
             using var client = new HttpClient { Timeout = TimeSpan.FromMilliseconds(1200) };
             using var content = new StringContent("{}", Encoding.UTF8, "application/json");
-            client.PostAsync($"http://127.0.0.1:{9101}/api/shutdown", content)
+            client.PostAsync($"http://127.0.0.1:{LocalPrintHttpServer.DefaultPort}/api/shutdown", content)
                   .GetAwaiter()
                   .GetResult();
         }
