@@ -69,7 +69,7 @@ public sealed class LocalPrintHttpServer : IDisposable
     public void Start()
     {
         _listener = new TcpListener(IPAddress.Loopback, _port);
-        _listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, false);
+        _listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
         _listener.Start(backlog: 64);
         Log($"HTTP Print Daemon v1.2.3 listening on http://127.0.0.1:{_port}");
         RawSpoolerEngine.DisableBidiOnAllUsbThermalPrintersAsync(Log);
@@ -248,15 +248,15 @@ public sealed class LocalPrintHttpServer : IDisposable
                                 port = prt;
                         }
 
-                        if (string.IsNullOrWhiteSpace(ip) && TryParseIpEndpoint(printerName, out var parsedIp, out var parsedPort))
+                        if (string.IsNullOrWhiteSpace(ip) && TryParseIpEndpoint(printerName, out var printerIp, out var printerPort))
+                        {
+                            ip = printerIp;
+                            port = printerPort;
+                        }
+                        else if (!string.IsNullOrWhiteSpace(ip) && TryParseIpEndpoint(ip, out var parsedIp, out var parsedPort))
                         {
                             ip = parsedIp;
-                            port = parsedPort;
-                        }
-                        else if (!string.IsNullOrWhiteSpace(ip) && TryParseIpEndpoint(ip, out var p_ip, out var p_port))
-                        {
-                            ip = p_ip;
-                            if (p_port != 9100) port = p_port;
+                            if (parsedPort != 9100) port = parsedPort;
                         }
 
                         var job = new PrintJobRequest
@@ -542,13 +542,13 @@ public sealed class LocalPrintHttpServer : IDisposable
             {
                 if (!string.IsNullOrWhiteSpace(job.Html))
                 {
-                    var okDrvGrand = false;
+                    var printedViaDriver = false;
                     for (int i = 0; i < copies; i++)
-                        if (await _rasterizer.PrintFullPageViaDriverAsync(resolvedName, job.Html, job.RollWidthMm)) okDrvGrand = true;
+                        if (await _rasterizer.PrintFullPageViaDriverAsync(resolvedName, job.Html, job.RollWidthMm)) printedViaDriver = true;
                     
                     swTotal.Stop();
-                    if (okDrvGrand) Interlocked.Increment(ref _jobsCompleted);
-                    Log($"{(okDrvGrand ? "OK" : "ERR")} FullPage/Driver (x{copies}) -> {resolvedName} via Driver ({swTotal.ElapsedMilliseconds}ms)");
+                    if (printedViaDriver) Interlocked.Increment(ref _jobsCompleted);
+                    Log($"{(printedViaDriver ? "OK" : "ERR")} FullPage/Driver (x{copies}) -> {resolvedName} via Driver ({swTotal.ElapsedMilliseconds}ms)");
                     return;
                 }
             }
@@ -707,10 +707,10 @@ public sealed class LocalPrintHttpServer : IDisposable
             if (parsedPort != 9100) job.Port = parsedPort;
         }
         // If printer name itself is an IP address (common in manual ESC/POS targets)
-        else if (string.IsNullOrWhiteSpace(job.Ip) && TryParseIpEndpoint(job.Printer, out var parsedIp2, out var parsedPort2))
+        else if (string.IsNullOrWhiteSpace(job.Ip) && TryParseIpEndpoint(job.Printer, out var printerIp, out var printerPort))
         {
-            job.Ip = parsedIp2;
-            job.Port = parsedPort2;
+            job.Ip = printerIp;
+            job.Port = printerPort;
         }
 
         if (root.TryGetProperty("html", out var htmlEl) &&
