@@ -430,7 +430,7 @@ public partial class MainWindow : Window
     // Forward a print job to the FenroDex Print Manager daemon at
     // http://127.0.0.1:9101. Returns true if the daemon accepted the job.
     // Process-wide HttpClient (_printDaemonHttp, declared with its 5 s timeout in
-    // MainWindow.3.xaml.cs) so every print forward reuses ONE connection to the
+    // MainWindow.BridgeHelpers.cs) so every print forward reuses ONE connection to the
     // Print Manager daemon instead of allocating + finalizing a fresh TCP socket
     // per receipt (which stacked up under burst printing).
 
