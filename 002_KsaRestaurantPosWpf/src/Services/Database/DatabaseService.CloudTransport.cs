@@ -246,31 +246,31 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                 {
                     // The payload is fetched with a plain GET on the same client; the
                     // Authorization header above belongs to req and is not copied to this request.
-                    byte[] gzippedBytes = await _awsHttpClient.GetByteArrayAsync(presignedUrl);
-                    string unzippedJson;
+                    byte[] downloadedBytes = await _awsHttpClient.GetByteArrayAsync(presignedUrl);
+                    string downloadedJson;
 
                     // The first two bytes are checked against the gzip signature 0x1F 0x8B, so
                     // both compressed and plain bodies are accepted; anything else is decoded
                     // directly as UTF-8 text.
-                    if (gzippedBytes.Length >= 2 && gzippedBytes[0] == 0x1F && gzippedBytes[1] == 0x8B)
+                    if (downloadedBytes.Length >= 2 && downloadedBytes[0] == 0x1F && downloadedBytes[1] == 0x8B)
                     {
-                        using (var ms = new MemoryStream(gzippedBytes))
+                        using (var ms = new MemoryStream(downloadedBytes))
                         using (var gz = new System.IO.Compression.GZipStream(ms, System.IO.Compression.CompressionMode.Decompress))
                         using (var sr = new StreamReader(gz, Encoding.UTF8))
                         {
-                            unzippedJson = await sr.ReadToEndAsync();
+                            downloadedJson = await sr.ReadToEndAsync();
                         }
                     }
                     else
                     {
-                        unzippedJson = Encoding.UTF8.GetString(gzippedBytes);
+                        downloadedJson = Encoding.UTF8.GetString(downloadedBytes);
                     }
 
                     // A blank downloaded body skips the spill handling and also falls through to
                     // unwrapping the pointer reply itself.
-                    if (!string.IsNullOrWhiteSpace(unzippedJson))
+                    if (!string.IsNullOrWhiteSpace(downloadedJson))
                     {
-                        using var innerDoc = JsonDocument.Parse(unzippedJson);
+                        using var innerDoc = JsonDocument.Parse(downloadedJson);
                         // The S3 object is a serialized LambdaResult envelope `{ ok, result }`. Unwrap it the
                         // same way the inline path below does, cloning before `innerDoc` is disposed.
                         JsonElement spilled;
@@ -402,10 +402,10 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                 var doc = GetDoc("_sync_meta", "aws_cursor");
                 if (doc.HasValue)
                 {
-                    var val = doc.Value;
+                    var envelope = doc.Value;
                     // GetBoolean throws if exists is not a boolean, which the catch below turns
                     // into leaving the cursors at zero.
-                    if (val.TryGetProperty("exists", out var existsProp) && existsProp.GetBoolean() && val.TryGetProperty("data", out var dataProp))
+                    if (envelope.TryGetProperty("exists", out var existsProp) && existsProp.GetBoolean() && envelope.TryGetProperty("data", out var dataProp))
                     {
                         if (dataProp.TryGetProperty("lastPushAt", out var pushProp) && pushProp.ValueKind == JsonValueKind.Number)
                         {

@@ -45,7 +45,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                 // holding true. A missing document, a missing property or a false value falls
                 // through to full seeding. A non-boolean value makes GetBoolean throw, and the
                 // outer catch then ends the method.
-                if (appSettings.HasValue && appSettings.Value.TryGetProperty("exists", out var ex) && ex.GetBoolean())
+                if (appSettings.HasValue && appSettings.Value.TryGetProperty("exists", out var exists) && exists.GetBoolean())
                 {
                     // Only the already-seeded path reaches this call, and nothing after it runs on
                     // that path.

@@ -22,7 +22,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
             var pin = string.IsNullOrWhiteSpace(newPin) ? "1234" : newPin.Trim();
             var pw = string.IsNullOrWhiteSpace(newPassword) ? "admin" : newPassword.Trim();
             var usersRes = QueryDocs("users", null);
-            string rowUid = "admin";
+            string uid = "admin";
             JsonObject user = null;
             if (usersRes.HasValue && usersRes.Value.ValueKind == JsonValueKind.Array)
             {
@@ -36,7 +36,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                         && !string.Equals(rName, "admin", StringComparison.OrdinalIgnoreCase)
                         && !string.Equals(rRole, "admin", StringComparison.OrdinalIgnoreCase))
                         continue;
-                    rowUid = string.IsNullOrEmpty(rId) ? "admin" : rId;
+                    uid = string.IsNullOrEmpty(rId) ? "admin" : rId;
                     user = JsonNode.Parse(jdata.GetRawText()) as JsonObject;
                     if (string.Equals(rId, "admin", StringComparison.OrdinalIgnoreCase))
                         break;
@@ -56,7 +56,6 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                     ["branches"] = new JsonArray("b_main")
                 };
             }
-            var uid = rowUid;
             user["id"] = uid;
             user["role"] = "admin";
             user["active"] = true;
@@ -180,8 +179,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                 switch (op)
                 {
                     case "get":
-                        var doc2 = GetDoc(collection, id);
-                        return JsonSerializer.Serialize(new { result = doc2 });
+                        return JsonSerializer.Serialize(new { result = GetDoc(collection, id) });
 
                     case "add":
                         if (string.IsNullOrEmpty(id))
@@ -201,10 +199,10 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                             var existing = GetDoc(collection, id);
                             if (existing != null)
                             {
-                                var exists = existing.Value;
-                                if (exists.TryGetProperty("exists", out var ex) && ex.GetBoolean())
+                                var envelope = existing.Value;
+                                if (envelope.TryGetProperty("exists", out var existsProp) && existsProp.GetBoolean())
                                 {
-                                    var oldData = exists.GetProperty("data");
+                                    var oldData = envelope.GetProperty("data");
                                     setStr = MergeJson(oldData.GetRawText(), setStr);
                                 }
                             }
@@ -217,14 +215,14 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                             ? uDataProp.GetRawText()
                             : (root.TryGetProperty("patch", out var pProp) ? pProp.GetRawText() : "{}");
                         long ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-                        var extRes = GetDoc(collection, id);
+                        var currentDoc = GetDoc(collection, id);
                         string currentJson = "{}";
-                        if (extRes != null)
+                        if (currentDoc != null)
                         {
-                            var exists = extRes.Value;
-                            if (exists.TryGetProperty("exists", out var ex) && ex.GetBoolean())
+                            var envelope = currentDoc.Value;
+                            if (envelope.TryGetProperty("exists", out var existsProp) && existsProp.GetBoolean())
                             {
-                                var oldData = exists.GetProperty("data");
+                                var oldData = envelope.GetProperty("data");
                                 currentJson = oldData.GetRawText();
                             }
                         }
@@ -241,13 +239,13 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                         if (root.TryGetProperty("since", out var sinceProp) && sinceProp.ValueKind == JsonValueKind.Number)
                             sinceProp.TryGetInt64(out since);
                         int lim = 500;
-                        if (root.TryGetProperty("limit", out var limProp) && limProp.ValueKind == JsonValueKind.Number && limProp.TryGetInt32(out int limi) && limi > 0)
-                            lim = limi;
+                        if (root.TryGetProperty("limit", out var limProp) && limProp.ValueKind == JsonValueKind.Number && limProp.TryGetInt32(out int requestedLimit) && requestedLimit > 0)
+                            lim = requestedLimit;
                         var cs = ChangesDocs(collection, since, lim);
                         return JsonSerializer.Serialize(new { result = cs });
 
                     case "query":
-                        var qres = QueryDocs(collection, root.TryGetProperty("spec", out var sProp) ? sProp : (object)root);
+                        var qres = QueryDocs(collection, root.TryGetProperty("spec", out var sProp) ? sProp : root);
                         return JsonSerializer.Serialize(new { result = qres });
 
                     case "count":

@@ -154,13 +154,13 @@ namespace KsaRestaurantPos.Wpf.Services.Database
         {
             // Lists each distinct collection name once, sorted. A remote failure falls through to
             // the local SQLite query instead of returning an empty list.
-            var out_ = new List<string>();
-            if (_isPostgresActive) { try { using var pg = new NpgsqlConnection(_config.BuildPostgresConnectionString()); pg.Open(); using var cmd = new NpgsqlCommand("SELECT DISTINCT collection FROM docs ORDER BY collection", pg); using var r = cmd.ExecuteReader(); while (r.Read()) out_.Add(r.GetString(0)); return out_; } catch { } }
-            else if (_isSqlServerActive) { try { using var ms = new SqlConnection(_config.BuildSqlServerConnectionString()); ms.Open(); using var cmd = new SqlCommand("SELECT DISTINCT collection FROM docs ORDER BY collection", ms); using var r = cmd.ExecuteReader(); while (r.Read()) out_.Add(r.GetString(0)); return out_; } catch { } }
+            var names = new List<string>();
+            if (_isPostgresActive) { try { using var pg = new NpgsqlConnection(_config.BuildPostgresConnectionString()); pg.Open(); using var cmd = new NpgsqlCommand("SELECT DISTINCT collection FROM docs ORDER BY collection", pg); using var r = cmd.ExecuteReader(); while (r.Read()) names.Add(r.GetString(0)); return names; } catch { } }
+            else if (_isSqlServerActive) { try { using var ms = new SqlConnection(_config.BuildSqlServerConnectionString()); ms.Open(); using var cmd = new SqlCommand("SELECT DISTINCT collection FROM docs ORDER BY collection", ms); using var r = cmd.ExecuteReader(); while (r.Read()) names.Add(r.GetString(0)); return names; } catch { } }
             // Local SQLite path, used when no remote engine is active or the remote query threw.
             // Errors here propagate to the caller.
-            using var sq = new SqliteConnection(_sqliteConnectionString); sq.Open(); using var c2 = new SqliteCommand("SELECT DISTINCT collection FROM docs ORDER BY collection", sq); using var r2 = c2.ExecuteReader(); while (r2.Read()) out_.Add(r2.GetString(0));
-            return out_;
+            using var sq = new SqliteConnection(_sqliteConnectionString); sq.Open(); using var sqliteCmd = new SqliteCommand("SELECT DISTINCT collection FROM docs ORDER BY collection", sq); using var sqliteReader = sqliteCmd.ExecuteReader(); while (sqliteReader.Read()) names.Add(sqliteReader.GetString(0));
+            return names;
         }
         /// <summary>Deletes every document of one collection from the active server and from SQLite.</summary>
         public void ClearCollection(string collection)
@@ -168,7 +168,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
             ResetVoucherStatsCache();
             if (_isPostgresActive) { try { using var pg = new NpgsqlConnection(_config.BuildPostgresConnectionString()); pg.Open(); using var cmd = new NpgsqlCommand("DELETE FROM docs WHERE collection = @col", pg); cmd.Parameters.AddWithValue("@col", collection); cmd.ExecuteNonQuery(); } catch { } }
             else if (_isSqlServerActive) { try { using var ms = new SqlConnection(_config.BuildSqlServerConnectionString()); ms.Open(); using var cmd = new SqlCommand("DELETE FROM docs WHERE collection = @col", ms); cmd.Parameters.AddWithValue("@col", collection); cmd.ExecuteNonQuery(); } catch { } }
-            try { using var sq = new SqliteConnection(_sqliteConnectionString); sq.Open(); using var c2 = new SqliteCommand("DELETE FROM docs WHERE collection = @col", sq); c2.Parameters.AddWithValue("@col", collection); c2.ExecuteNonQuery(); } catch { }
+            try { using var sq = new SqliteConnection(_sqliteConnectionString); sq.Open(); using var cmd = new SqliteCommand("DELETE FROM docs WHERE collection = @col", sq); cmd.Parameters.AddWithValue("@col", collection); cmd.ExecuteNonQuery(); } catch { }
         }
         /// <summary>Clears the transaction collections (sales, sessions, voids, tokens), keeping masters and settings.</summary>
         public void ClearAllTransactions()
@@ -183,13 +183,13 @@ namespace KsaRestaurantPos.Wpf.Services.Database
             {
                 // A target or patch that is valid JSON but not an object is treated as an empty
                 // object, so only the patch's keys survive.
-                var t = JsonNode.Parse(targetJson) as JsonObject ?? new JsonObject();
-                var p = JsonNode.Parse(patchJson) as JsonObject ?? new JsonObject();
+                var target = JsonNode.Parse(targetJson) as JsonObject ?? new JsonObject();
+                var patch = JsonNode.Parse(patchJson) as JsonObject ?? new JsonObject();
                 // Patch keys replace whole values, and nested objects are not merged: target
                 // {"a":1,"b":{"x":1}} with patch {"b":{"y":2}} gives {"a":1,"b":{"y":2}}.
                 // `DeepClone` is required because a `JsonNode` cannot belong to two parents.
-                foreach (var kv in p) t[kv.Key] = kv.Value?.DeepClone();
-                return t.ToJsonString();
+                foreach (var kv in patch) target[kv.Key] = kv.Value?.DeepClone();
+                return target.ToJsonString();
             }
             catch { return patchJson; }
         }
@@ -326,7 +326,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                 if (json == null || json.Value.ValueKind != JsonValueKind.Array) continue;
                 var docs = new List<JsonElement>();
                 foreach (var e in json.Value.EnumerateArray())
-                    if (e.TryGetProperty("data", out var d)) docs.Add(e.Clone());
+                    if (e.TryGetProperty("data", out _)) docs.Add(e.Clone());
                 output[col] = docs;
             }
             // Produces the native collections-at-top shape that the JSON restore below recognises
@@ -376,17 +376,17 @@ namespace KsaRestaurantPos.Wpf.Services.Database
             var collSource = root;
             // True only when collection names sit directly on the root, which is when reserved
             // metadata keys must be skipped.
-            bool collSourceHasNamed = true;
+            bool collectionsAtRoot = true;
             if (root.TryGetProperty("collections", out var topLevelColls) && topLevelColls.ValueKind == JsonValueKind.Object)
-            { collSource = topLevelColls; collSourceHasNamed = false; }
+            { collSource = topLevelColls; collectionsAtRoot = false; }
             else if (root.TryGetProperty("data", out var dataEl) && dataEl.ValueKind == JsonValueKind.Object &&
                      dataEl.TryGetProperty("collections", out var innerColls) && innerColls.ValueKind == JsonValueKind.Object)
-            { collSource = innerColls; collSourceHasNamed = false; }
+            { collSource = innerColls; collectionsAtRoot = false; }
             if (replace)
             {
                 // The pre-restore backup is attempted only when some collection exists, and any
                 // failure is ignored. The wipe then runs regardless.
-                try { if (ListCollections().Count > 0) { var tmp = Path.Combine(GetBackupDirectory(), $"fenrodex-pre-restore-{DateTime.Now:yyyy-MM-dd_HHmmss}.json"); CreateBackupFile(tmp); } } catch { }
+                try { if (ListCollections().Count > 0) { var backupFile = Path.Combine(GetBackupDirectory(), $"fenrodex-pre-restore-{DateTime.Now:yyyy-MM-dd_HHmmss}.json"); CreateBackupFile(backupFile); } } catch { }
                 WipeAllLocalDocs();
             }
             int total = 0;
@@ -395,34 +395,34 @@ namespace KsaRestaurantPos.Wpf.Services.Database
             var RESERVED = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "format", "version", "exportedAt", "company", "meta", "schemaVersion", "checksum" };
             foreach (var coll in collSource.EnumerateObject())
             {
-                if (collSourceHasNamed && RESERVED.Contains(coll.Name)) continue;
+                if (collectionsAtRoot && RESERVED.Contains(coll.Name)) continue;
                 var rows = new List<(string Id, string Json, long UpdatedAt)>();
                 if (coll.Value.ValueKind == JsonValueKind.Array)
                 {
                     foreach (var entry in coll.Value.EnumerateArray())
                     {
                         if (entry.ValueKind != JsonValueKind.Object) continue;
-                        var dataForIdScan = entry;
+                        var body = entry;
                         // An entry is treated as a wrapper only when it has both an "id" and an
                         // object "data". Otherwise the entry itself is the document body.
-                        if (entry.TryGetProperty("data", out var nestedData) && nestedData.ValueKind == JsonValueKind.Object && entry.TryGetProperty("id", out _)) dataForIdScan = nestedData;
+                        if (entry.TryGetProperty("data", out var nestedData) && nestedData.ValueKind == JsonValueKind.Object && entry.TryGetProperty("id", out _)) body = nestedData;
                         string id = "";
                         // Id precedence is the entry's string "id", then the body's, then a
                         // generated "doc_" plus 12 hex characters. Non-string ids count as
                         // missing.
                         if (entry.TryGetProperty("id", out var topId) && topId.ValueKind == JsonValueKind.String) id = topId.GetString() ?? "";
-                        else if (dataForIdScan.TryGetProperty("id", out var dataId) && dataId.ValueKind == JsonValueKind.String) id = dataId.GetString() ?? "";
+                        else if (body.TryGetProperty("id", out var dataId) && dataId.ValueKind == JsonValueKind.String) id = dataId.GetString() ?? "";
                         if (string.IsNullOrEmpty(id)) id = "doc_" + Guid.NewGuid().ToString("N").Substring(0, 12);
-                        var rawJson = dataForIdScan.GetRawText();
+                        var rawJson = body.GetRawText();
                         // Writes the chosen id into bodies that lack one, so a stored body always
                         // carries its id.
-                        if (!dataForIdScan.TryGetProperty("id", out _))
-                        { try { if (JsonNode.Parse(rawJson) is JsonObject selfMut) { selfMut["id"] = id; rawJson = selfMut.ToJsonString(); } } catch { } }
+                        if (!body.TryGetProperty("id", out _))
+                        { try { if (JsonNode.Parse(rawJson) is JsonObject bodyObj) { bodyObj["id"] = id; rawJson = bodyObj.ToJsonString(); } } catch { } }
                         long updMs = fallbackUpdatedAt;
                         // Takes the first positive integer "updatedAt" from the entry, then the
                         // body. Otherwise the import time is used.
-                        if (entry.TryGetProperty("updatedAt", out var topUpd) && topUpd.ValueKind == JsonValueKind.Number && topUpd.TryGetInt64(out var n1) && n1 > 0) updMs = n1;
-                        else if (dataForIdScan.TryGetProperty("updatedAt", out var dataUpd) && dataUpd.ValueKind == JsonValueKind.Number && dataUpd.TryGetInt64(out var n2) && n2 > 0) updMs = n2;
+                        if (entry.TryGetProperty("updatedAt", out var topUpd) && topUpd.ValueKind == JsonValueKind.Number && topUpd.TryGetInt64(out var topUpdMs) && topUpdMs > 0) updMs = topUpdMs;
+                        else if (body.TryGetProperty("updatedAt", out var dataUpd) && dataUpd.ValueKind == JsonValueKind.Number && dataUpd.TryGetInt64(out var dataUpdMs) && dataUpdMs > 0) updMs = dataUpdMs;
                         rows.Add((id, rawJson, updMs)); total++;
                     }
                 }
@@ -439,7 +439,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                         // for an "id".
                         if (prop.Value.TryGetProperty("data", out var nested) && nested.ValueKind == JsonValueKind.Object) docToRestore = nested;
                         var rawJson = docToRestore.GetRawText();
-                        try { if (JsonNode.Parse(rawJson) is JsonObject selfMut && !selfMut.ContainsKey("id")) { selfMut["id"] = id; rawJson = selfMut.ToJsonString(); } } catch { }
+                        try { if (JsonNode.Parse(rawJson) is JsonObject bodyObj && !bodyObj.ContainsKey("id")) { bodyObj["id"] = id; rawJson = bodyObj.ToJsonString(); } } catch { }
                         rows.Add((id, rawJson, fallbackUpdatedAt)); total++;
                     }
                 }
@@ -453,7 +453,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                 var existingComp = GetDoc("settings", "company");
                 // The backup's company is written only when the existing company document is
                 // absent or its "exists" flag is not true.
-                if (existingComp == null || !existingComp.Value.TryGetProperty("exists", out var ep) || !ep.GetBoolean()) PutDoc("settings", "company", company.GetRawText(), fallbackUpdatedAt);
+                if (existingComp == null || !existingComp.Value.TryGetProperty("exists", out var existsProp) || !existsProp.GetBoolean()) PutDoc("settings", "company", company.GetRawText(), fallbackUpdatedAt);
             }
             // When the restore leaves no users, `ResetAdminPin` is called with fixed admin
             // credentials.
@@ -470,7 +470,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
             if (!File.Exists(sqlitePath)) throw new FileNotFoundException("SQLite backup file not found", sqlitePath);
             if (replace)
             {
-                try { if (ListCollections().Count > 0) { var tmp = Path.Combine(GetBackupDirectory(), $"fenrodex-pre-restore-{DateTime.Now:yyyy-MM-dd_HHmmss}.json"); CreateBackupFile(tmp); } } catch { }
+                try { if (ListCollections().Count > 0) { var backupFile = Path.Combine(GetBackupDirectory(), $"fenrodex-pre-restore-{DateTime.Now:yyyy-MM-dd_HHmmss}.json"); CreateBackupFile(backupFile); } } catch { }
                 WipeAllLocalDocs();
             }
             // Grouping ignores case, so "Menu" and "menu" rows are loaded together under whichever

@@ -294,12 +294,12 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                         // as a string, still arrives as a JsonElement, so the "as" cast yields
                         // null and the value is replaced by a fresh dictionary holding only the
                         // defaults set below.
-                        if (settingsDict.TryGetValue("voucherTemplates", out object? vtJson))
+                        if (settingsDict.TryGetValue("voucherTemplates", out object? vtValue))
                         {
-                            if (vtJson is JsonElement elem && elem.ValueKind == JsonValueKind.Object)
+                            if (vtValue is JsonElement elem && elem.ValueKind == JsonValueKind.Object)
                                 vtDict = JsonSerializer.Deserialize<Dictionary<string, object>>(elem.GetRawText());
                             else
-                                vtDict = vtJson as Dictionary<string, object>;
+                                vtDict = vtValue as Dictionary<string, object>;
                         }
                         if (vtDict == null) vtDict = new Dictionary<string, object>();
 

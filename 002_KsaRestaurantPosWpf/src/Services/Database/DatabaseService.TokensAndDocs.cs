@@ -32,8 +32,8 @@ namespace KsaRestaurantPos.Wpf.Services.Database
         {
             // An empty branch or the wildcard "*" is treated as "b_main", so every device that
             // omits the branch competes for the same lock and counter.
-            string readB = ReadJsonStr(root, "branch");
-            string normBranch = string.IsNullOrEmpty(readB) || readB == "*" ? "b_main" : readB;
+            string requestedBranch = ReadJsonStr(root, "branch");
+            string normBranch = string.IsNullOrEmpty(requestedBranch) || requestedBranch == "*" ? "b_main" : requestedBranch;
             // The mode is lowercased here, so the value passed on carries no casing differences
             // from the request.
             string reqMode = ReadJsonStr(root, "mode").ToLowerInvariant();
@@ -87,7 +87,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                 // locking, allocating or committing, disposes the transaction uncommitted and
                 // retries. After the second failure the loop ends without clearing
                 // _isPostgresActive, and control falls through to the SQLite allocation below.
-                for (int pgAtt = 1; pgAtt <= 2; pgAtt++)
+                for (int attempt = 1; attempt <= 2; attempt++)
                 {
                     try
                     {
@@ -206,7 +206,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                     }
                     catch (Exception)
                     {
-                        if (pgAtt != 2)
+                        if (attempt != 2)
                             System.Threading.Thread.Sleep(40);
                     }
                 }
@@ -215,7 +215,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
             {
                 // Same two-attempt pattern as PostgreSQL, with a 40 ms pause. Two failures fall
                 // through to SQLite without clearing _isSqlServerActive.
-                for (int atM = 1; atM <= 2; atM++)
+                for (int attempt = 1; attempt <= 2; attempt++)
                 {
                     try
                     {
@@ -324,7 +324,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                     }
                     catch (Exception)
                     {
-                        if (atM != 2)
+                        if (attempt != 2)
                             System.Threading.Thread.Sleep(40);
                     }
                 }
@@ -342,7 +342,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                 using var stx = sconn.BeginTransaction();
                 // The counter JSON and stamp are discarded here because the counter was written
                 // straight into SQLite, so no mirror step is needed.
-                var (atT, sKey, session, _, _) = AllocateTokenWithinLock(
+                var (newToken, tokenScopeKey, session, _, _) = AllocateTokenWithinLock(
                     (col, since) =>
                     {
                         var L = new List<string>();
@@ -413,7 +413,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
 
                 // Commit, then return the same anonymous shape the server paths return.
                 stx.Commit();
-                return new { token = atT, scopeKey = sKey, counterSession = session };
+                return new { token = newToken, scopeKey = tokenScopeKey, counterSession = session };
             }
         }
 
@@ -440,9 +440,9 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                     using var sd = JsonDocument.Parse(sJson);
                     var s = sd.RootElement;
                     if (s.ValueKind != JsonValueKind.Object) continue;
-                    string sb = ReadJsonStr(s, "branch");
-                    if (sb == "") sb = ReadJsonStr(s, "branchId");
-                    if (ReadJsonStr(s, "status").Equals("closed", StringComparison.OrdinalIgnoreCase) || ReadJsonLong(s, "closedAt") > 0 || !BranchMatchesForToken(sb, branch)) continue;
+                    string sessionBranch = ReadJsonStr(s, "branch");
+                    if (sessionBranch == "") sessionBranch = ReadJsonStr(s, "branchId");
+                    if (ReadJsonStr(s, "status").Equals("closed", StringComparison.OrdinalIgnoreCase) || ReadJsonLong(s, "closedAt") > 0 || !BranchMatchesForToken(sessionBranch, branch)) continue;
                     long at = ReadJsonLong(s, "openedAt");
                     if (session == null || at > openedAt) { session = ReadJsonStr(s, "id"); openedAt = at; }
                 }
@@ -462,11 +462,11 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                 using var vd = JsonDocument.Parse(vJson);
                 var v = vd.RootElement;
                 if (v.ValueKind != JsonValueKind.Object) continue;
-                string vb = ReadJsonStr(v, "branch");
-                if (vb == "") vb = ReadJsonStr(v, "branchId");
+                string voucherBranch = ReadJsonStr(v, "branch");
+                if (voucherBranch == "") voucherBranch = ReadJsonStr(v, "branchId");
                 long vAt = ReadJsonLong(v, "createdAt");
                 string vSession = ReadJsonStr(v, "sessionId");
-                if (!BranchMatchesForToken(vb, branch) || (vAt > 0 && (vAt < since || vAt >= until))) continue;
+                if (!BranchMatchesForToken(voucherBranch, branch) || (vAt > 0 && (vAt < since || vAt >= until))) continue;
                 if (session != null && vSession != "" && vSession != session) continue;
                 last = Math.Max(last, ReadJsonInt(v, "token"));
             }
@@ -538,7 +538,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                 // Two attempts with a 50 ms pause. The second failure turns PostgreSQL off for
                 // this service, and the read continues against SQLite. A query that succeeds but
                 // finds no row returns exists=false without consulting SQLite.
-                for (int pgAtt = 1; pgAtt <= 2; pgAtt++)
+                for (int attempt = 1; attempt <= 2; attempt++)
                 {
                     try
                     {
@@ -562,7 +562,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                     }
                     catch (Exception)
                     {
-                        if (pgAtt == 2)
+                        if (attempt == 2)
                         {
                             _isPostgresActive = false;
                         }
@@ -577,7 +577,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
             {
                 // SQL Server read, with the same retry count, pause and deactivation on the second
                 // failure.
-                for (int pgAtt = 1; pgAtt <= 2; pgAtt++)
+                for (int attempt = 1; attempt <= 2; attempt++)
                 {
                     try
                     {
@@ -598,7 +598,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                     }
                     catch (Exception)
                     {
-                        if (pgAtt == 2)
+                        if (attempt == 2)
                         {
                             _isSqlServerActive = false;
                         }
@@ -637,13 +637,13 @@ namespace KsaRestaurantPos.Wpf.Services.Database
         public void PutDoc(string collection, string id, string dataJson, long updatedAt = 0, bool skipAwsPush = false, bool syncOnline = true, bool throwOnError = true)
         {
             if (updatedAt <= 0) updatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            bool pgSuccess = false;
+            bool serverWriteSucceeded = false;
             if (_isPostgresActive)
             {
                 // Two attempts with a 50 ms pause. The second failure sets _isPostgresActive to
                 // false, so later calls skip the server. The SQLite write below still runs either
                 // way.
-                for (int pgAtt = 1; pgAtt <= 2; pgAtt++)
+                for (int attempt = 1; attempt <= 2; attempt++)
                 {
                     try
                     {
@@ -662,12 +662,12 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                         cmd.Parameters.AddWithValue("@data", dataJson);
                         cmd.Parameters.AddWithValue("@stamp", updatedAt);
                         cmd.ExecuteNonQuery();
-                        pgSuccess = true;
+                        serverWriteSucceeded = true;
                         break;
                     }
                     catch (Exception)
                     {
-                        if (pgAtt == 2)
+                        if (attempt == 2)
                         {
                             _isPostgresActive = false;
                         }
@@ -682,7 +682,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
             {
                 // SQL Server write, with the same retry and deactivation rules as the PostgreSQL
                 // branch.
-                for (int pgAtt = 1; pgAtt <= 2; pgAtt++)
+                for (int attempt = 1; attempt <= 2; attempt++)
                 {
                     try
                     {
@@ -705,12 +705,12 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                         cmd.Parameters.AddWithValue("@data", dataJson);
                         cmd.Parameters.AddWithValue("@stamp", updatedAt);
                         cmd.ExecuteNonQuery();
-                        pgSuccess = true;
+                        serverWriteSucceeded = true;
                         break;
                     }
                     catch (Exception)
                     {
-                        if (pgAtt == 2)
+                        if (attempt == 2)
                         {
                             _isSqlServerActive = false;
                         }
@@ -739,7 +739,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                 cmdSqlite.Parameters.AddWithValue("@stamp", updatedAt);
                 cmdSqlite.ExecuteNonQuery();
             }
-            catch (Exception) { if (throwOnError && !pgSuccess) throw; }
+            catch (Exception) { if (throwOnError && !serverWriteSucceeded) throw; }
 
             // تحديث عدّاد عدد الاستخدامات per-coupon عند حفظ سند جديد
             if (collection == "vouchers")
@@ -783,7 +783,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
             {
                 // Two attempts with a 50 ms pause. The second failure turns PostgreSQL off, but
                 // the local delete below still runs.
-                for (int pgAtt = 1; pgAtt <= 2; pgAtt++)
+                for (int attempt = 1; attempt <= 2; attempt++)
                 {
                     try
                     {
@@ -797,14 +797,14 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                     }
                     catch (Exception)
                     {
-                        if (pgAtt == 2) _isPostgresActive = false; else System.Threading.Thread.Sleep(50);
+                        if (attempt == 2) _isPostgresActive = false; else System.Threading.Thread.Sleep(50);
                     }
                 }
             }
             else if (_isSqlServerActive)
             {
                 // SQL Server delete, with the same retry and deactivation rules.
-                for (int pgAtt = 1; pgAtt <= 2; pgAtt++)
+                for (int attempt = 1; attempt <= 2; attempt++)
                 {
                     try
                     {
@@ -818,7 +818,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                     }
                     catch (Exception)
                     {
-                        if (pgAtt == 2) _isSqlServerActive = false; else System.Threading.Thread.Sleep(50);
+                        if (attempt == 2) _isSqlServerActive = false; else System.Threading.Thread.Sleep(50);
                     }
                 }
             }

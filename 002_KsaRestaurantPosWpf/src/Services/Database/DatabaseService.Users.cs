@@ -130,11 +130,11 @@ namespace KsaRestaurantPos.Wpf.Services.Database
 
             // 3. An account with no password configured is refused
             bool hasPass = false;
-            if (uDoc.TryGetProperty("password", out var p1) && p1.ValueKind == JsonValueKind.String && !string.IsNullOrEmpty(p1.GetString())) hasPass = true;
-            else if (uDoc.TryGetProperty("pass", out var p2))
+            if (uDoc.TryGetProperty("password", out var passwordEl) && passwordEl.ValueKind == JsonValueKind.String && !string.IsNullOrEmpty(passwordEl.GetString())) hasPass = true;
+            else if (uDoc.TryGetProperty("pass", out var passEl))
             {
-                if (p2.ValueKind == JsonValueKind.Object) hasPass = true;
-                else if (p2.ValueKind == JsonValueKind.String && !string.IsNullOrEmpty(p2.GetString())) hasPass = true;
+                if (passEl.ValueKind == JsonValueKind.Object) hasPass = true;
+                else if (passEl.ValueKind == JsonValueKind.String && !string.IsNullOrEmpty(passEl.GetString())) hasPass = true;
             }
             if (!hasPass) return false;
 
@@ -148,7 +148,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
 
             // 1. Direct ID lookup
             var doc = GetDoc("users", q);
-            if (doc.HasValue && doc.Value.TryGetProperty("exists", out var ex) && ex.GetBoolean())
+            if (doc.HasValue && doc.Value.TryGetProperty("exists", out var exists) && exists.GetBoolean())
             {
                 return NormalizeUserElement(doc.Value.GetProperty("data"), q);
             }
@@ -190,8 +190,8 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                 {
                     if (el.TryGetProperty("data", out var d))
                     {
-                        string did = el.TryGetProperty("id", out var eid) && eid.ValueKind == JsonValueKind.String ? eid.GetString() ?? "" : "";
-                        list.Add(NormalizeUserElement(d, did));
+                        string docId = el.TryGetProperty("id", out var eid) && eid.ValueKind == JsonValueKind.String ? eid.GetString() ?? "" : "";
+                        list.Add(NormalizeUserElement(d, docId));
                     }
                 }
             }
@@ -211,17 +211,17 @@ namespace KsaRestaurantPos.Wpf.Services.Database
             string role = userData.TryGetProperty("role", out var rl) ? rl.GetString() ?? "cashier" : "cashier";
             string pin = userData.TryGetProperty("pin", out var pn) ? pn.GetString() ?? "" : "";
             string plainPass = userData.TryGetProperty("password", out var pw) ? pw.GetString() ?? "" : "";
-            string tmpId = userData.TryGetProperty("id", out var uid) ? uid.GetString() ?? "" : "";
+            string userId = userData.TryGetProperty("id", out var uid) ? uid.GetString() ?? "" : "";
 
             if (string.IsNullOrWhiteSpace(name)) { error = "User name is required."; return new { ok = false, error = error }; }
 
-            if (string.IsNullOrWhiteSpace(tmpId))
+            if (string.IsNullOrWhiteSpace(userId))
             {
-                tmpId = !string.IsNullOrWhiteSpace(email) ? email.ToLower().Replace("@", "_").Replace(".", "_") : "user_" + System.Guid.NewGuid().ToString("N").Substring(0,8);
+                userId = !string.IsNullOrWhiteSpace(email) ? email.ToLower().Replace("@", "_").Replace(".", "_") : "user_" + System.Guid.NewGuid().ToString("N").Substring(0,8);
             }
 
-            var existing = GetUser(tmpId);
-            if (existing != null) { error = $"User '{tmpId}' already exists."; return new { ok = false, error = error }; }
+            var existing = GetUser(userId);
+            if (existing != null) { error = $"User '{userId}' already exists."; return new { ok = false, error = error }; }
 
             var finalDict = new Dictionary<string, object>();
             if (userData.ValueKind == JsonValueKind.Object)
@@ -252,9 +252,9 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                 }
             }
 
-            finalDict["id"] = tmpId;
+            finalDict["id"] = userId;
             finalDict["name"] = name;
-            finalDict["email"] = string.IsNullOrWhiteSpace(email) ? tmpId : email;
+            finalDict["email"] = string.IsNullOrWhiteSpace(email) ? userId : email;
             finalDict["role"] = role;
             if (!string.IsNullOrEmpty(pin)) { finalDict["pin"] = HashScryptRecord(pin); finalDict["hasPin"] = true; }
             else if (!finalDict.ContainsKey("hasPin")) finalDict["hasPin"] = false;
@@ -263,9 +263,9 @@ namespace KsaRestaurantPos.Wpf.Services.Database
             finalDict["createdAt"] = DateTime.UtcNow.ToString("o");
 
             long modTs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            PutDoc("users", tmpId, System.Text.Json.JsonSerializer.Serialize(finalDict), modTs);
+            PutDoc("users", userId, System.Text.Json.JsonSerializer.Serialize(finalDict), modTs);
 
-            return new { ok = true, id = tmpId, user = finalDict };
+            return new { ok = true, id = userId, user = finalDict };
         }
 
         public object UpdateUser(string id, JsonElement patch)
@@ -374,22 +374,22 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                             if (pp.GetString() == query) pinMatched = true;
                         }
 
-                        if (!pinMatched && d.TryGetProperty("pin", out var plainPin))
+                        if (!pinMatched && d.TryGetProperty("pin", out var pinP))
                         {
-                            if (plainPin.ValueKind == JsonValueKind.String && !string.IsNullOrEmpty(plainPin.GetString()))
+                            if (pinP.ValueKind == JsonValueKind.String && !string.IsNullOrEmpty(pinP.GetString()))
                             {
                                 hasSecuredPin = true;
-                                if (plainPin.GetString() == query) pinMatched = true;
+                                if (pinP.GetString() == query) pinMatched = true;
                             }
-                            else if (plainPin.ValueKind == JsonValueKind.Number)
+                            else if (pinP.ValueKind == JsonValueKind.Number)
                             {
                                 hasSecuredPin = true;
-                                if (plainPin.ToString() == query) pinMatched = true;
+                                if (pinP.ToString() == query) pinMatched = true;
                             }
-                            else if (plainPin.ValueKind == JsonValueKind.Object)
+                            else if (pinP.ValueKind == JsonValueKind.Object)
                             {
                                 hasSecuredPin = true;
-                                if (VerifyScryptRecord(query, plainPin)) pinMatched = true;
+                                if (VerifyScryptRecord(query, pinP)) pinMatched = true;
                             }
                         }
 

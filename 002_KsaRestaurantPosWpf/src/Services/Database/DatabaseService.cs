@@ -796,8 +796,8 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                         // Rows stamped 1000 or lower and the _sync_meta collection are never sent.
                         // Ascending order means the running maximum tracks the latest row handled
                         // so far.
-                        string selectCmd = "SELECT collection, id, data, updated_at FROM docs WHERE updated_at > 1000 AND collection <> '_sync_meta' ORDER BY updated_at ASC";
-                        using (var cmd = new SqliteCommand(selectCmd, sqliteConn))
+                        string selectSql = "SELECT collection, id, data, updated_at FROM docs WHERE updated_at > 1000 AND collection <> '_sync_meta' ORDER BY updated_at ASC";
+                        using (var cmd = new SqliteCommand(selectSql, sqliteConn))
                         using (var reader = cmd.ExecuteReader())
                         {
                             long maxStamp = _lastSyncTimestamp;
@@ -844,7 +844,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                                 if (col.Equals("settings", StringComparison.OrdinalIgnoreCase) && docId.Equals("app", StringComparison.OrdinalIgnoreCase))
                                 {
                                     var sqliteSettings = GetDoc("settings", "app");
-                                    if (sqliteSettings.HasValue && sqliteSettings.Value.TryGetProperty("exists", out var exEl) && exEl.GetBoolean())
+                                    if (sqliteSettings.HasValue && sqliteSettings.Value.TryGetProperty("exists", out var existsEl) && existsEl.GetBoolean())
                                     {
                                         try
                                         {
@@ -874,12 +874,12 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                                         using (var pgConn = new NpgsqlConnection(_config.BuildPostgresConnectionString()))
                                         {
                                             pgConn.Open();
-                                            string upsertCmd = @"
+                                            string upsertSql = @"
                                     INSERT INTO docs (collection, id, data, updated_at) VALUES (@col, @id, @data, @stamp)
                                     ON CONFLICT (collection, id) DO UPDATE SET data = EXCLUDED.data, updated_at = EXCLUDED.updated_at
                                     WHERE docs.updated_at <= EXCLUDED.updated_at;
                                 ";
-                                            using (var pgCmd = new NpgsqlCommand(upsertCmd, pgConn))
+                                            using (var pgCmd = new NpgsqlCommand(upsertSql, pgConn))
                                             {
                                                 pgCmd.Parameters.AddWithValue("@col", col);
                                                 pgCmd.Parameters.AddWithValue("@id", docId);
@@ -895,13 +895,13 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                                 {
                                     try
                                     {
-                                        using (var miConn = new SqlConnection(_config.BuildSqlServerConnectionString()))
+                                        using (var sqlConn = new SqlConnection(_config.BuildSqlServerConnectionString()))
                                         {
-                                            miConn.Open();
+                                            sqlConn.Open();
                                             // SQL Server gets the same newest-wins rule with IF
                                             // EXISTS: an existing row is updated only when its
                                             // stamp is not newer, and a missing row is inserted.
-                                            string upsertCmd = @"
+                                            string upsertSql = @"
                                     IF EXISTS (SELECT 1 FROM docs WHERE collection = @col AND id = @id)
                                     BEGIN
                                         UPDATE docs SET data = @data, updated_at = @stamp WHERE collection = @col AND id = @id AND updated_at <= @stamp;
@@ -911,13 +911,13 @@ namespace KsaRestaurantPos.Wpf.Services.Database
                                         INSERT INTO docs (collection, id, data, updated_at) VALUES (@col, @id, @data, @stamp);
                                     END
                                 ";
-                                            using (var miCmd = new SqlCommand(upsertCmd, miConn))
+                                            using (var sqlCmd = new SqlCommand(upsertSql, sqlConn))
                                             {
-                                                miCmd.Parameters.AddWithValue("@col", col);
-                                                miCmd.Parameters.AddWithValue("@id", docId);
-                                                miCmd.Parameters.AddWithValue("@data", data);
-                                                miCmd.Parameters.AddWithValue("@stamp", stamp);
-                                                miCmd.ExecuteNonQuery();
+                                                sqlCmd.Parameters.AddWithValue("@col", col);
+                                                sqlCmd.Parameters.AddWithValue("@id", docId);
+                                                sqlCmd.Parameters.AddWithValue("@data", data);
+                                                sqlCmd.Parameters.AddWithValue("@stamp", stamp);
+                                                sqlCmd.ExecuteNonQuery();
                                             }
                                         }
                                     }

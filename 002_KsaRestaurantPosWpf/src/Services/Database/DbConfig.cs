@@ -189,10 +189,9 @@ namespace KsaRestaurantPos.Wpf.Services.Database
         {
             // Unlike the PostgreSQL builder, this passes the server name through as given, so
             // instance names like ".\SQLEXPRESS" stay intact.
-            var srv = GetEffectiveServer();
             var builder = new SqlConnectionStringBuilder
             {
-                DataSource = srv,
+                DataSource = GetEffectiveServer(),
                 InitialCatalog = overrideDb ?? (string.IsNullOrWhiteSpace(Database) ? "FenroDexKsaPos" : Database.Trim()),
                 TrustServerCertificate = TrustServerCertificate,
                 Encrypt = Encrypt,
@@ -322,8 +321,7 @@ namespace KsaRestaurantPos.Wpf.Services.Database
             {
                 using var client = new TcpClient();
                 var result = client.BeginConnect(host, port, null, null);
-                var waitHandle = result.AsyncWaitHandle;
-                if (!waitHandle.WaitOne(timeoutMs)) return false;
+                if (!result.AsyncWaitHandle.WaitOne(timeoutMs)) return false;
                 client.EndConnect(result);
                 return true;
             }
