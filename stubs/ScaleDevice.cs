@@ -24,7 +24,7 @@ namespace KsaRestaurantPos.Stubs
         private readonly string _protocol;
         private readonly StringBuilder _command = new StringBuilder();
         private readonly object _lock = new object();
-        private readonly Timer? _stream;
+        private readonly Timer? _streamTimer;
         private double _zero, _tare;
         // Set once a write fails (the line is gone) or on Dispose; nothing is written after that.
         private bool _gone;
@@ -45,7 +45,7 @@ namespace KsaRestaurantPos.Stubs
             _port = new SerialPort(portName, baudRate) { Encoding = Encoding.Latin1, WriteTimeout = 1000 };
             _port.DataReceived += OnDataReceived;
             _port.Open();
-            if (protocol == "generic") _stream = new Timer(_ => Send(Frame()), null, 100, 100);
+            if (protocol == "generic") _streamTimer = new Timer(_ => Send(Frame()), null, 100, 100);
         }
 
         private string? PollCommand => _protocol switch
@@ -95,19 +95,19 @@ namespace KsaRestaurantPos.Stubs
         {
             double kg = Load - _zero - _tare;
             double value = Math.Abs(Unit == "g" ? kg * 1000 : Unit == "lb" ? kg / 0.45359237 : kg);
-            string num = value.ToString(Unit == "g" ? "0" : "0.000", CultureInfo.InvariantCulture);
+            string weightText = value.ToString(Unit == "g" ? "0" : "0.000", CultureInfo.InvariantCulture);
             string sign = kg < 0 ? "-" : "+";
             bool stable = !InMotion;
             switch (_protocol)
             {
                 case "sics":        // S S / S D, weight right-aligned, unit
-                    return "S " + (stable ? "S " : "D ") + ((kg < 0 ? "-" : "") + num).PadLeft(10) + " " + Unit + "\r\n";
+                    return "S " + (stable ? "S " : "D ") + ((kg < 0 ? "-" : "") + weightText).PadLeft(10) + " " + Unit + "\r\n";
                 case "dialog06":    // A&D: ST/US, signed zero-padded weight, unit
-                    return (stable ? "ST," : "US,") + sign + num.PadLeft(8, '0') + " " + Unit + "\r\n";
+                    return (stable ? "ST," : "US,") + sign + weightText.PadLeft(8, '0') + " " + Unit + "\r\n";
                 case "toledo_poll": // STX weight CR; "?" while the weight is not settled
-                    return stable ? "\x02" + (kg < 0 ? "-" : "") + num + Unit + "\r" : "\x02?\r";
+                    return stable ? "\x02" + (kg < 0 ? "-" : "") + weightText + Unit + "\r" : "\x02?\r";
                 default:            // CAS: ST/US, GS (gross) or NT (net of a tare), signed weight, unit
-                    return (stable ? "ST," : "US,") + (_tare != 0 ? "NT," : "GS,") + sign + num.PadLeft(7) + Unit + "\r\n";
+                    return (stable ? "ST," : "US,") + (_tare != 0 ? "NT," : "GS,") + sign + weightText.PadLeft(7) + Unit + "\r\n";
             }
         }
 
@@ -154,7 +154,7 @@ namespace KsaRestaurantPos.Stubs
 
         public void Dispose()
         {
-            _stream?.Dispose();
+            _streamTimer?.Dispose();
             lock (_lock)
             {
                 _gone = true;
