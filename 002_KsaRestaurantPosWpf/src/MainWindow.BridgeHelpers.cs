@@ -139,12 +139,12 @@ namespace KsaRestaurantPos.Wpf
                     try
                     {
                         await PosWebView.EnsureCoreWebView2Async();
-                        var env = PosWebView.CoreWebView2;
+                        var posCore = PosWebView.CoreWebView2;
                         // The _secondaryWebView check covers the window being closed while the
                         // awaits above were pending, because the Closed handler nulls the field.
-                        if (env != null && env.Environment != null && _secondaryWebView != null)
+                        if (posCore != null && posCore.Environment != null && _secondaryWebView != null)
                         {
-                            await _secondaryWebView.EnsureCoreWebView2Async(env.Environment);
+                            await _secondaryWebView.EnsureCoreWebView2Async(posCore.Environment);
                             // Once the page has loaded it gets the welcome texts and the till's
                             // last order state, which may have been sent before it could listen.
                             _secondaryWebView.CoreWebView2.NavigationCompleted += (_, _) => ReplayCustomerDisplay();
@@ -698,7 +698,7 @@ namespace KsaRestaurantPos.Wpf
             if (sfd.ShowDialog(this) == true && !string.IsNullOrEmpty(sfd.FileName))
             {
                 var res = _dbService.CreateBackupFile(sfd.FileName);
-                return new { canceled = false, file = (string?)res.Item1, name = (string?)res.Item2, size = res.Item3 };
+                return new { canceled = false, file = res.file, name = res.name, size = res.size };
             }
 
             return new { canceled = true, file = (string?)null, name = (string?)null, size = 0L };
@@ -719,7 +719,7 @@ namespace KsaRestaurantPos.Wpf
 
             if (ofd.ShowDialog(this) == true && !string.IsNullOrEmpty(ofd.FileName))
             {
-                return new { canceled = false, file = (string?)ofd.FileName, name = (string?)System.IO.Path.GetFileName(ofd.FileName) };
+                return new { canceled = false, file = ofd.FileName, name = System.IO.Path.GetFileName(ofd.FileName) };
             }
 
             return new { canceled = true, file = (string?)null, name = (string?)null };

@@ -82,8 +82,8 @@ namespace KsaRestaurantPos.Wpf
                     ? cleanHtml.Replace("</head>", zeroScrollbarCss + "</head>", StringComparison.OrdinalIgnoreCase)
                     : zeroScrollbarCss + cleanHtml;
 
-                ((FrameworkElement)targetWebView).Width = wPx;
-                ((FrameworkElement)targetWebView).Height = 160;
+                targetWebView.Width = wPx;
+                targetWebView.Height = 160;
 
                 // Fast path: write the document into the already-loaded page instead of navigating.
                 bool renderedFast = false;
@@ -94,7 +94,7 @@ namespace KsaRestaurantPos.Wpf
                 {
                     // Serializing the HTML as a JSON string yields a correctly escaped JavaScript
                     // string literal to pass to document.write.
-                    var writeJson = System.Text.Json.JsonSerializer.Serialize(finalHtml, (JsonSerializerOptions?)null);
+                    var writeJson = System.Text.Json.JsonSerializer.Serialize(finalHtml);
                     // The script writes the document in place. It waits at most 40 ms for fonts,
                     // at most 150 ms for images (load errors are ignored), then one animation
                     // frame. It returns the largest of the root height, the body height and the
@@ -262,9 +262,9 @@ namespace KsaRestaurantPos.Wpf
                 int capturedSurfH = Math.Clamp(captureH + 48, 160, 32000);
                 // Resizes only when the height differs by more than 4 px, skipping the layout wait
                 // when the surface already fits. For example, captureH 832 gives a surface of 880.
-                if (Math.Abs(((FrameworkElement)targetWebView).Height - capturedSurfH) > 4)
+                if (Math.Abs(targetWebView.Height - capturedSurfH) > 4)
                 {
-                    ((FrameworkElement)targetWebView).Height = capturedSurfH;
+                    targetWebView.Height = capturedSurfH;
                     try
                     {
                         // Polls every 8 ms until the viewport is within 8 px of the new height or
@@ -432,8 +432,8 @@ namespace KsaRestaurantPos.Wpf
                 {
                     // The resolved thermal queue name is used when one is returned; otherwise the
                     // configured name is used unchanged.
-                    var rawThermal = PrinterService.ResolveThermalPrinterName(pName);
-                    var effectivePrinter = !string.IsNullOrWhiteSpace(rawThermal) ? rawThermal : pName;
+                    var resolvedThermalName = PrinterService.ResolveThermalPrinterName(pName);
+                    var effectivePrinter = !string.IsNullOrWhiteSpace(resolvedThermalName) ? resolvedThermalName : pName;
 
                     // 2. Local RAW thermal printing: Pass raw ESC/POS bytes directly to local spooler
                     if (explicitRawEscPos || (!forceDriver && !hasHtml))

@@ -182,12 +182,12 @@ namespace KsaRestaurantPos.Wpf.Views
                     DialogResult = true;
                     Close();
                 }
-                catch (Exception en)
+                catch (Exception ex)
                 {
                     btnRestoreLocalBackup.IsEnabled = true;
                     btnMainLocalAction.IsEnabled = true;
-                    ShowStatus("Restore failed: " + en.Message, false);
-                    MessageBox.Show(this, "Restore failed:\n\n" + en.Message, "Restore Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    ShowStatus("Restore failed: " + ex.Message, false);
+                    MessageBox.Show(this, "Restore failed:\n\n" + ex.Message, "Restore Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
@@ -316,20 +316,20 @@ namespace KsaRestaurantPos.Wpf.Views
 
             // Now initialize and configure the local database (Local-Only mode)
             ShowStatus("Configuring local PostgreSQL database (Local-Only mode)...", true, true);
-            int port2 = int.TryParse(txtLocalPort.Text, out var p2) ? p2 : 5432;
-            string host2 = !string.IsNullOrWhiteSpace(txtLocalHost.Text) ? txtLocalHost.Text.Trim() : "127.0.0.1";
-            string user2 = !string.IsNullOrWhiteSpace(txtLocalUser.Text) ? txtLocalUser.Text.Trim() : "postgres";
-            string pass2 = pbLocalPassword.Password;
-            if (string.IsNullOrEmpty(pass2)) pass2 = "postgres";
+            int port = int.TryParse(txtLocalPort.Text, out var p) ? p : 5432;
+            string host = !string.IsNullOrWhiteSpace(txtLocalHost.Text) ? txtLocalHost.Text.Trim() : "127.0.0.1";
+            string user = !string.IsNullOrWhiteSpace(txtLocalUser.Text) ? txtLocalUser.Text.Trim() : "postgres";
+            string pass = pbLocalPassword.Password;
+            if (string.IsNullOrEmpty(pass)) pass = "postgres";
 
             var localConfig = new DbConfig
             {
                 Engine = "PostgreSql",
-                Server = host2,
-                Port = port2,
+                Server = host,
+                Port = port,
                 Database = string.IsNullOrWhiteSpace(txtLocalDbName.Text) ? "FenroDexKsaPos" : txtLocalDbName.Text.Trim(),
-                UserId = user2,
-                Password = pass2,
+                UserId = user,
+                Password = pass,
                 TrustServerCertificate = true,
                 ConnectTimeout = 8,
                 AwsSyncEnabled = false, // Switch back to Local-Only mode

@@ -741,7 +741,7 @@ namespace KsaRestaurantPos.Wpf.Services.Hardware
                     if (ch >= 0x20 && ch <= 0x7E || ch == 0x0D || ch == 0x0A || ch == 0x02 || ch == 0x03)
                     {
                         readable++;
-                        sample.Append((char)(ch >= 0x20 && ch <= 0x7E ? (char)ch : '\n'));
+                        sample.Append(ch >= 0x20 && ch <= 0x7E ? (char)ch : '\n');
                     }
                 }
                 // Bytes are masked to 7 bits; printable plus CR, LF, STX and ETX count as

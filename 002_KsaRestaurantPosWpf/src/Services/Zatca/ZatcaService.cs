@@ -270,7 +270,7 @@ public class ZatcaService
         // cac:Signature and the QR reference added below. As ZATCA's rules have it, the signature
         // value is the ECDSA signature of that hash with the EGS key; the CSID's certificate gives
         // the QR's public key and CA signature tags.
-        byte[] digest = Canonical(Bytes());
+        byte[] digest = CanonicalDigest(Bytes());
         string hash = Convert.ToBase64String(digest);
         var key = (AsymmetricCipherKeyPair)new PemReader(new StringReader((string)s["privateKey"]!)).ReadObject();
         var signer = SignerUtilities.GetSigner("SHA-256withECDSA");
@@ -302,7 +302,7 @@ public class ZatcaService
                 new XElement(Xades + "SigningCertificate", new XElement(Xades + "Cert",
                     new XElement(Xades + "CertDigest", Digest(Convert.ToBase64String(SHA256.HashData(cert.GetEncoded())))),
                     new XElement(Xades + "IssuerSerial", new XElement(Ds + "X509IssuerName", cert.IssuerDN.ToString()), new XElement(Ds + "X509SerialNumber", cert.SerialNumber.ToString()))))));
-        string propsDigest = Convert.ToBase64String(Canonical(Encoding.UTF8.GetBytes(props.ToString(SaveOptions.DisableFormatting))));
+        string propsDigest = Convert.ToBase64String(CanonicalDigest(Encoding.UTF8.GetBytes(props.ToString(SaveOptions.DisableFormatting))));
 
         // The stamp: the XAdES signature in UBLExtensions, the invoice's first child; then, after the
         // PIH, the QR reference and cac:Signature naming the signature.
@@ -335,7 +335,7 @@ public class ZatcaService
     }
 
     // SHA-256 over the canonical form (C14N) of an XML text.
-    private static byte[] Canonical(byte[] xml)
+    private static byte[] CanonicalDigest(byte[] xml)
     {
         var c14n = new XmlDsigC14NTransform();
         c14n.LoadInput(new MemoryStream(xml));
@@ -344,8 +344,7 @@ public class ZatcaService
 
     private JsonObject Load()
     {
-        var snap = _db.GetDoc("settings", "zatca");
-        if (snap is { } doc && doc.TryGetProperty("data", out var data) && data.ValueKind == JsonValueKind.Object)
+        if (_db.GetDoc("settings", "zatca") is { } doc && doc.TryGetProperty("data", out var data) && data.ValueKind == JsonValueKind.Object)
             return JsonNode.Parse(data.GetRawText())!.AsObject();
         return new JsonObject { ["environment"] = "sandbox", ["baseUrl"] = SandboxUrl, ["counter"] = 0L, ["previousHash"] = FirstInvoiceHash };
     }
